@@ -1,0 +1,659 @@
+using System.IO;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+using System.Windows.Shapes;
+using Microsoft.Win32;
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
+using BrariTecRadioStudio.Controls;
+using BrariTecRadioStudio.Services;
+using BrariTecRadioStudio.ViewModels;
+
+namespace BrariTecRadioStudio.UI;
+
+public partial class MainWindow : Window
+{
+    // Header and title bar
+    internal Grid RootGrid = new();
+    /// <summary>
+    /// The app menu is attached as this button's ContextMenu, and its Click handler is wired in
+    /// InitializeComponent.
+    /// </summary>
+    internal Button AppMenuButton = new();
+    internal ContextMenu AppMenu = new();
+    internal TextBlock AppSubtitleText = new();
+    internal TextBlock HeaderTitleText = new();
+    internal TextBlock WebsiteLinkText = new();
+    internal TextBlock DateText = new();
+    internal TextBlock ClockText = new();
+    internal Border StreamTile = new();
+    internal Ellipse StreamDot = new();
+    internal TextBlock StreamStateText = new();
+    internal Border ListenersTile = new();
+    internal TextBlock CurrentListenersText = new();
+    internal Border ProcessorTile = new();
+    internal TextBlock ProcessorTileGlyph = new();
+    internal TextBlock ProcessorStateText = new();
+    internal Button MaximizeButton = new();
+    internal Grid ContentGrid = new();
+
+    // Deck A
+    internal Border DeckAPanel = new();
+    internal Border DeckABadge = new();
+    internal System.Windows.Shapes.Path DeckABadgeIcon = new();
+    internal TextBlock DeckABadgeText = new();
+    internal TextBlock DeckASourceText = new();
+    internal Border DeckAArt = new();
+    internal TextBlock DeckAArtLetter = new();
+    internal System.Windows.Shapes.Path DeckAArtIcon = new();
+    internal TextBlock DeckAArtGlyph = new();
+    internal Border DeckATypeBadge = new();
+    internal TextBlock DeckATypeText = new();
+    internal TextBlock DeckAArtistText = new();
+    internal TextBlock DeckATitleText = new();
+    internal TextBlock DeckAFormatText = new();
+    internal Button DeckALocateButton = new();
+    internal Button DeckAActionButton = new();
+    internal TextBlock DeckAActionGlyph = new();
+    internal TextBlock DeckAActionText = new();
+    /// <summary>
+    /// Seeking is wired on PreviewMouseLeftButtonDown, so the waveform gets the press in the
+    /// tunnelling phase, before child elements can handle it.
+    /// </summary>
+    internal Grid WaveformA = new();
+    internal System.Windows.Shapes.Path WaveBarsRestA = new();
+    internal Border WaveFillA = new();
+    internal System.Windows.Shapes.Path WaveBarsPlayedA = new();
+    internal System.Windows.Shapes.Rectangle WaveKnobA = new();
+    internal Run DeckAElapsedText = new();
+    internal Run DeckATotalText = new();
+    internal Button DeckAPlayButton = new();
+    internal TextBlock DeckAPlayGlyph = new();
+    internal Button DeckAStopButton = new();
+    internal Button DeckANextButton = new();
+    internal TextBlock DeckANextLabel = new();
+    internal TextBlock DeckANextText = new();
+
+    // Braritec panel
+    internal Border BrariTecGlow = new();
+    internal Border BrariTecPanel = new();
+    internal System.Windows.Shapes.Path BrariTecIcon = new();
+    internal TextBlock BrariTecHeaderText = new();
+    internal Canvas VuScaleCanvas = new();
+    internal UniformGrid VuTrackL = new();
+    internal Border VuClipL = new();
+    internal TextBlock VuClipTextL = new();
+    internal TextBlock BrariTecCaptionText = new();
+    internal Border BrariTecSourceBadge = new();
+    internal TextBlock BrariTecSourceText = new();
+    internal TextBlock BrariTecTitleText = new();
+    internal TextBlock BrariTecRemainingText = new();
+    internal TextBlock BrariTecElapsedText = new();
+    internal TextBlock BrariTecSwitchCaption = new();
+    internal RadioButton SwitchAfterCurrentRadio = new();
+    internal RadioButton SwitchNowRadio = new();
+    internal UniformGrid VuTrackR = new();
+    internal Canvas VuScaleCanvasR = new();
+    internal Border VuClipR = new();
+    internal TextBlock VuClipTextR = new();
+    internal Border PendingInfoPanel = new();
+    internal Button CancelPendingSwitchButton = new();
+    internal TextBlock PendingInfoText = new();
+    internal RadioButton SwitchFadeRadio = new();
+    internal RadioButton SwitchCutRadio = new();
+    internal Button AirSwitchButton = new();
+    internal TextBlock AirSwitchGlyph = new();
+    internal TextBlock AirSwitchText = new();
+
+    // Deck B
+    internal Border DeckBPanel = new();
+    internal Border DeckBBadge = new();
+    internal System.Windows.Shapes.Path DeckBBadgeIcon = new();
+    internal TextBlock DeckBBadgeText = new();
+    internal TextBlock DeckBSourceText = new();
+    internal Border DeckBArt = new();
+    internal TextBlock DeckBArtLetter = new();
+    internal System.Windows.Shapes.Path DeckBArtIcon = new();
+    internal TextBlock DeckBArtGlyph = new();
+    internal Border DeckBTypeBadge = new();
+    internal TextBlock DeckBTypeText = new();
+    internal TextBlock DeckBArtistText = new();
+    internal TextBlock DeckBTitleText = new();
+    internal TextBlock DeckBFormatText = new();
+    internal Button DeckBLocateButton = new();
+    internal Button DeckBActionButton = new();
+    internal TextBlock DeckBActionGlyph = new();
+    internal TextBlock DeckBActionText = new();
+    /// <summary>
+    /// Shares WaveformSeek_MouseLeftButtonDown with WaveformA, so the handler works out the deck
+    /// from the sender.
+    /// </summary>
+    internal Grid WaveformB = new();
+    internal System.Windows.Shapes.Path WaveBarsRestB = new();
+    internal Border WaveFillB = new();
+    internal System.Windows.Shapes.Path WaveBarsPlayedB = new();
+    internal System.Windows.Shapes.Rectangle WaveKnobB = new();
+    internal Run DeckBElapsedText = new();
+    internal Run DeckBTotalText = new();
+    internal Button DeckBPlayButton = new();
+    internal TextBlock DeckBPlayGlyph = new();
+    internal Button DeckBStopButton = new();
+    internal Button DeckBNextButton = new();
+    internal TextBlock DeckBNextLabel = new();
+    internal TextBlock DeckBNextText = new();
+
+    // Playlist A
+    internal Border ListAPanel = new();
+    internal DockPanel ListAHeader = new();
+    internal Button ShuffleAButton = new();
+    internal TextBlock ShuffleAButtonGlyph = new();
+    internal TextBlock ShuffleAButtonText = new();
+    internal Border ListAAirBadge = new();
+    internal TextBlock ListAAirBadgeText = new();
+    internal Border ShuffleABadge = new();
+    internal TextBlock ShuffleABadgeText = new();
+    internal TextBlock CountTextADisplay = new();
+    internal ListBox ListA = new();
+
+    // Braritec tab, stop and time announcement
+    internal System.Windows.Shapes.Path BrariTecTabGlow = new();
+    internal Border BrariTecTab = new();
+    /// <summary>
+    /// Wired to press, release, mouse leave and key down rather than Click, so the handlers see the
+    /// whole press and release.
+    /// </summary>
+    internal Button StopBroadcastButton = new();
+    internal Border StopHoldFill = new();
+    internal TextBlock StopBroadcastText = new();
+    internal Button TimeAnnounceButton = new();
+    internal TextBlock TimeAnnounceModeText = new();
+
+    // Cart wall
+    internal UniformGrid CartwallGrid = new();
+    internal Button CartPad1 = new();
+    /// <summary>
+    /// Each CartPadTextN becomes the Content of CartPadN. A WPF element can have only one logical
+    /// parent, so a text block must not be reused elsewhere.
+    /// </summary>
+    internal TextBlock CartPadText1 = new();
+    internal Button CartPad2 = new();
+    internal TextBlock CartPadText2 = new();
+    internal Button CartPad3 = new();
+    internal TextBlock CartPadText3 = new();
+    internal Button CartPad4 = new();
+    internal TextBlock CartPadText4 = new();
+    internal Button CartPad5 = new();
+    internal TextBlock CartPadText5 = new();
+    internal Button CartPad6 = new();
+    internal TextBlock CartPadText6 = new();
+    internal Button CartPad7 = new();
+    internal TextBlock CartPadText7 = new();
+    internal Button CartPad8 = new();
+    internal TextBlock CartPadText8 = new();
+    internal Button CartPad9 = new();
+    internal TextBlock CartPadText9 = new();
+    internal Button CartPad10 = new();
+    internal TextBlock CartPadText10 = new();
+    internal Button CartPad11 = new();
+    internal TextBlock CartPadText11 = new();
+    internal Button CartPad12 = new();
+    internal TextBlock CartPadText12 = new();
+
+    // Playlist B
+    internal Border ListBPanel = new();
+    internal DockPanel ListBHeader = new();
+    internal Button ShuffleBButton = new();
+    internal TextBlock ShuffleBButtonGlyph = new();
+    internal TextBlock ShuffleBButtonText = new();
+    internal Border ListBAirBadge = new();
+    internal TextBlock ListBAirBadgeText = new();
+    internal Border ShuffleBBadge = new();
+    internal TextBlock ShuffleBBadgeText = new();
+    internal TextBlock CountTextBDisplay = new();
+    /// <summary>
+    /// Wired through WirePlaylist with the same handlers as ListA.
+    /// </summary>
+    internal ListBox ListB = new();
+
+    // Library
+    internal RadioButton LibraryTabMusic = new();
+    internal RadioButton LibraryTabMasks = new();
+    internal RadioButton LibraryTabAds = new();
+    internal TextBox LibrarySearchBox = new();
+    internal TextBox MaskSearchBox = new();
+    internal TextBox AdsSearchBox = new();
+    internal Grid LibraryPanelMusic = new();
+    internal ListBox LibraryList = new();
+    internal TextBlock LibraryCountText = new();
+    internal Grid LibraryPanelMasks = new();
+    internal ListBox MaskList = new();
+    internal TextBlock MaskCountText = new();
+    internal Grid LibraryPanelAds = new();
+    /// <summary>
+    /// Takes drops through PlaylistList_PreviewDragOver, shared with the playlists, but drops go to
+    /// its own AdsList_Drop.
+    /// </summary>
+    internal ListView AdsList = new();
+    internal TextBlock AdsCountText = new();
+
+    // Encoder
+    internal Border EncoderStateBadge = new();
+    internal Ellipse EncoderStateDot = new();
+    internal TextBlock EncoderStateText = new();
+    internal Grid EncoderInfoGrid = new();
+    internal TextBlock EncoderServerText = new();
+    internal TextBlock EncoderPortText = new();
+    internal TextBlock EncoderFormatText = new();
+    internal TextBlock EncoderUptimeText = new();
+    internal TextBlock EncoderMetaText = new();
+    internal TextBlock ListenersBigText = new();
+    internal ItemsControl ListenerHistoryBars = new();
+    internal Button StartStreamButton = new();
+    internal Button StopStreamButton = new();
+
+    // Processor, master and microphone
+    internal Border ProcessorBadge = new();
+    internal TextBlock ProcessorBadgeText = new();
+    internal Slider MasterVolumeSlider = new();
+    internal TextBlock MasterVolumeText = new();
+    internal Button MasterMuteButton = new();
+    internal UniformGrid ProcessorAirButtons = new();
+    internal TextBlock MicPttText = new();
+    internal Button MicButton = new();
+    internal TextBlock MicStateText = new();
+    internal TextBlock MicButtonText = new();
+    internal TextBlock DuckingChipText = new();
+    internal ComboBox MicDeviceCombo = new();
+    internal TextBlock LineInStatusText = new();
+
+    // Program overview
+    internal Border ProgramStatusBadge = new();
+    internal Ellipse ProgramStatusDot = new();
+    internal TextBlock ProgramStatusText = new();
+    internal TextBlock OverviewNowText = new();
+    internal TextBlock OverviewNextText = new();
+    internal TextBlock EnergyValueText = new();
+    internal Border EnergySeg1 = new();
+    internal Border EnergySeg2 = new();
+    internal Border EnergySeg3 = new();
+    internal TextBlock NextBlockText = new();
+    internal Button EmitTimeButton = new();
+    internal ToggleButton AutoTimeToggle = new();
+    internal TextBlock AutoTimeText = new();
+    internal Button AssistantSuggestButton = new();
+    internal ItemsControl SystemMessagesList = new();
+
+    // Scheduler overlay
+    internal Border SchedulerOverlay = new();
+    internal TextBlock SchedulerCountText = new();
+    internal TextBlock SchedulerSourceTypeText = new();
+    internal TextBox SchedulerSourceBox = new();
+    internal RadioButton SchedulerModeOff = new();
+    internal RadioButton SchedulerModeOnce = new();
+    internal RadioButton SchedulerModeDaily = new();
+    internal RadioButton SchedulerModeHourly = new();
+    internal DatePicker SchedulerDatePicker = new();
+    internal TextBox SchedulerTimeBox = new();
+    internal ComboBox SchedulerActionBox = new();
+    internal CheckBox SchedulerSuspendBox = new();
+    internal CheckBox SchedulerMaskBox = new();
+    internal CheckBox DayMon = new();
+    internal CheckBox DayTue = new();
+    internal CheckBox DayWed = new();
+    internal CheckBox DayThu = new();
+    internal CheckBox DayFri = new();
+    internal CheckBox DaySat = new();
+    internal CheckBox DaySun = new();
+    internal CheckBox Hour00 = new();
+    internal CheckBox Hour01 = new();
+    internal CheckBox Hour02 = new();
+    internal CheckBox Hour03 = new();
+    internal CheckBox Hour04 = new();
+    internal CheckBox Hour05 = new();
+    internal CheckBox Hour06 = new();
+    internal CheckBox Hour07 = new();
+    internal CheckBox Hour08 = new();
+    internal CheckBox Hour09 = new();
+    internal CheckBox Hour10 = new();
+    internal CheckBox Hour11 = new();
+    internal CheckBox Hour12 = new();
+    internal CheckBox Hour13 = new();
+    internal CheckBox Hour14 = new();
+    internal CheckBox Hour15 = new();
+    internal CheckBox Hour16 = new();
+    internal CheckBox Hour17 = new();
+    internal CheckBox Hour18 = new();
+    internal CheckBox Hour19 = new();
+    internal CheckBox Hour20 = new();
+    internal CheckBox Hour21 = new();
+    internal CheckBox Hour22 = new();
+    internal CheckBox Hour23 = new();
+    internal ListBox SchedulerList = new();
+
+    // Status bar and popups
+    internal StackPanel OperatorAlertHost = new();
+    internal TextBlock CpuText = new();
+    internal TextBlock RamText = new();
+    internal TextBlock DiskText = new();
+    internal TextBlock SchedulerStatusText = new();
+    internal TextBlock AppVersionText = new();
+    internal TextBlock StationFooterText = new();
+    internal TextBlock StatusCountersText = new();
+    internal Popup GlobalSearchPopup = new();
+    internal TextBox GlobalSearchBox = new();
+    internal TextBlock GlobalSearchHintText = new();
+    internal Popup FormatClockPopup = new();
+    internal TextBlock FormatClockTitleText = new();
+    internal Canvas FormatClockCanvas = new();
+    internal TextBlock ClockToTopText = new();
+    internal TextBlock ClockGapText = new();
+
+    // Legacy host
+    internal StackPanel LegacyHost = new();
+    /// <summary>
+    /// These legacy controls are created and some are wired, but nothing in InitializeComponent
+    /// adds them to LegacyHost or RootGrid.
+    /// </summary>
+    internal Border SeekBarTrackA = new();
+    internal Border SeekFillA = new();
+    internal Ellipse SeekKnobA = new();
+    internal Slider SliderB = new();
+    internal Slider SliderA = new();
+    internal TextBlock EngineStatusText = new();
+    internal TextBlock StreamEndpointText = new();
+    internal TextBlock StreamStatusText = new();
+    internal TextBlock NowPlayingA = new();
+    internal TextBlock TimeTextA = new();
+    internal TextBlock NowPlayingB = new();
+    internal TextBlock TimeTextB = new();
+    internal ProgressBar VuRight = new();
+    internal TextBlock AiStatusText = new();
+    internal TextBlock AiTickerStateText = new();
+    internal TextBlock AiMessageText = new();
+    internal TextBlock AiLastActionText = new();
+    internal TextBlock AiStreamStatusText = new();
+    internal TextBlock AiNowNextText = new();
+    internal TextBlock AiEnergyText = new();
+    internal ScrollViewer AiTickerScroll = new();
+    internal TextBlock AiTickerText = new();
+    internal TextBlock StatusText = new();
+    internal TextBlock CountTextA = new();
+    internal TextBlock CountTextB = new();
+    internal TextBlock FooterText = new();
+    internal TextBlock CartwallInfoText = new();
+    internal TextBox SearchABox = new();
+    internal TextBox SearchBBox = new();
+    internal ComboBox MainDeviceBox = new();
+    internal ComboBox CueDeviceBox = new();
+    internal ComboBox CartColorBox = new();
+    internal ListBox BlocksList = new();
+    internal ListBox BlockItemsList = new();
+    internal TextBlock BlockInfoText = new();
+
+    // Shared context menus
+    internal ContextMenu TrackContextMenu = new();
+    internal ContextMenu AdsContextMenu = new();
+    internal ContextMenu ListMoreMenu = new();
+
+    /// <summary>
+    /// Builds the window in code: every field is already constructed, so this only sets content,
+    /// hooks handlers and adds children. Handlers shared by deck A and deck B (locate, waveform
+    /// seek, playlist events) must tell the decks apart from the sender, because the same method is
+    /// attached to both.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        Content = RootGrid;
+        Closing += Window_Closing;
+        PreviewKeyDown += MainWindow_PreviewKeyDown;
+
+        // Track context menu
+        TrackContextMenu.Opened += TrackContextMenu_Opened;
+        AddMenuItem(TrackContextMenu, ContextPreview_Click);
+        AddMenuItem(TrackContextMenu, ContextPlayNow_Click);
+        AddMenuItem(TrackContextMenu, ContextPlayOverlay_Click);
+        AddMenuItem(TrackContextMenu, ContextPlayAfterCurrent_Click);
+        AddMenuItem(TrackContextMenu, ContextSetNext_Click);
+        AddMenuItem(TrackContextMenu, ContextMoveToOtherList_Click);
+        AddMenuItem(TrackContextMenu, ContextAddToListA_Click);
+        AddMenuItem(TrackContextMenu, ContextAddToListB_Click);
+        AddMenuItem(TrackContextMenu, ContextShuffle_Click);
+        AddMenuItem(TrackContextMenu, ContextRemove_Click);
+        AddMenuItem(TrackContextMenu, ContextOpenFileLocation_Click);
+
+        // Ads context menu
+        AddMenuItem(AdsContextMenu, ContextPreview_Click);
+        AddMenuItem(AdsContextMenu, AdsPlayNow_Click);
+        AddMenuItem(AdsContextMenu, AdsPlayAfterTrack_Click);
+        AddMenuItem(AdsContextMenu, AdsPlayNowWithDucking_Click);
+        AddMenuItem(AdsContextMenu, AdsPlayAfterTrackWithDucking_Click);
+        AddMenuItem(AdsContextMenu, AdsScheduleSetup_Click);
+        AddMenuItem(AdsContextMenu, AdsRemove_Click);
+
+        // Playlist "more" menu
+        AddMenuItem(ListMoreMenu, ListLoad_Click);
+        AddMenuItem(ListMoreMenu, ListSave_Click);
+        AddMenuItem(ListMoreMenu, ListShuffleMode_Click);
+        AddMenuItem(ListMoreMenu, ListShuffleSettings_Click);
+        AddMenuItem(ListMoreMenu, ListShuffleOnce_Click);
+        AddMenuItem(ListMoreMenu, ListClear_Click);
+
+        // Application menu
+        AppMenuButton.Click += AppMenuButton_Click;
+        AppMenuButton.ContextMenu = AppMenu;
+        AddMenuItem(AppMenu, OpenScheduler_Click);
+        AddMenuItem(AppMenu, OpenAdsPopup_Click);
+        AddMenuItem(AppMenu, OpenReports_Click);
+        AddMenuItem(AppMenu, OpenEncoderButton_Click);
+        AddMenuItem(AppMenu, OpenAudioProcessor_Click);
+        AddMenuItem(AppMenu, EmitTimeButton_Click);
+        AddMenuItem(AppMenu, ShowFormatClock_Click);
+        AddMenuItem(AppMenu, OpenDiagnostics_Click);
+        AddMenuItem(AppMenu, OpenSettings_Click);
+
+        // Header
+        WebsiteLinkText.MouseLeftButtonUp += WebsiteLink_MouseLeftButtonUp;
+        var clockPanel = new StackPanel();
+        clockPanel.Children.Add(DateText);
+        clockPanel.Children.Add(ClockText);
+        clockPanel.MouseLeftButtonUp += Clock_MouseLeftButtonUp;
+        StreamTile.MouseLeftButtonUp += StreamTile_MouseLeftButtonUp;
+        ProcessorTile.MouseLeftButtonUp += ProcessorTile_MouseLeftButtonUp;
+        NewButton(OpenSettings_Click);
+        NewButton(MinimizeWindow_Click);
+        MaximizeButton.Click += MaximizeWindow_Click;
+        NewButton(CloseWindow_Click);
+
+        // Deck A
+        DeckALocateButton.Click += DeckLocate_Click;
+        DeckAActionButton.Click += DeckANext_Click;
+        WaveformA.PreviewMouseLeftButtonDown += WaveformSeek_MouseLeftButtonDown;
+        DeckAPlayButton.Click += DeckAPlay_Click;
+        DeckAStopButton.Click += DeckAStop_Click;
+        DeckANextButton.Click += DeckANext_Click;
+
+        // Braritec switch
+        SwitchAfterCurrentRadio.Click += SwitchTimingAfterCurrent_Click;
+        SwitchNowRadio.Click += SwitchTimingNow_Click;
+        CancelPendingSwitchButton.Click += CancelPendingSwitch_Click;
+        SwitchFadeRadio.Click += SwitchStyleFade_Click;
+        SwitchCutRadio.Click += SwitchStyleCut_Click;
+        AirSwitchButton.Click += AirSwitchButton_Click;
+
+        // Deck B
+        DeckBLocateButton.Click += DeckLocate_Click;
+        DeckBActionButton.Click += DeckBNext_Click;
+        WaveformB.PreviewMouseLeftButtonDown += WaveformSeek_MouseLeftButtonDown;
+        DeckBPlayButton.Click += DeckBPlay_Click;
+        DeckBStopButton.Click += DeckBStop_Click;
+        DeckBNextButton.Click += DeckBNext_Click;
+
+        // Playlists
+        BuildListHeader(ListAHeader, ShuffleAButton);
+        WirePlaylist(ListA);
+        BuildListHeader(ListBHeader, ShuffleBButton);
+        WirePlaylist(ListB);
+
+        // Stop broadcast and time announcement
+        StopBroadcastButton.PreviewMouseLeftButtonDown += StopBroadcast_PreviewMouseDown;
+        StopBroadcastButton.PreviewMouseLeftButtonUp += StopBroadcast_PreviewMouseUp;
+        StopBroadcastButton.MouseLeave += StopBroadcast_MouseLeave;
+        StopBroadcastButton.PreviewKeyDown += StopBroadcast_PreviewKeyDown;
+        TimeAnnounceButton.Click += EmitTimeButton_Click;
+        TimeAnnounceButton.ContextMenu = new ContextMenu();
+        AddMenuItem(TimeAnnounceButton.ContextMenu, EmitTimeButton_Click);
+        AddMenuItem(TimeAnnounceButton.ContextMenu, PreviewTimeAnnouncement_Click);
+        AddMenuItem(TimeAnnounceButton.ContextMenu, OpenTimeSettings_Click);
+
+        // Cart wall
+        Button[] cartPads = { CartPad1, CartPad2, CartPad3, CartPad4, CartPad5, CartPad6, CartPad7, CartPad8, CartPad9, CartPad10, CartPad11, CartPad12 };
+        TextBlock[] cartPadTexts = { CartPadText1, CartPadText2, CartPadText3, CartPadText4, CartPadText5, CartPadText6, CartPadText7, CartPadText8, CartPadText9, CartPadText10, CartPadText11, CartPadText12 };
+        for (int i = 0; i < cartPads.Length; i++)
+        {
+            cartPads[i].Content = cartPadTexts[i];
+            cartPads[i].PreviewMouseLeftButtonDown += CartwallPad_LeftButtonDown;
+            cartPads[i].PreviewMouseRightButtonUp += CartwallPad_RightClick;
+            CartwallGrid.Children.Add(cartPads[i]);
+        }
+
+        // Library
+        LibraryTabMusic.Checked += LibraryTab_Checked;
+        LibraryTabMasks.Checked += LibraryTab_Checked;
+        LibraryTabAds.Checked += LibraryTab_Checked;
+        var libraryMoreButton = NewButton(LibraryMoreButton_Click);
+        libraryMoreButton.ContextMenu = new ContextMenu();
+        AddMenuItem(libraryMoreButton.ContextMenu, LibraryModuleAddFiles_Click);
+        AddMenuItem(libraryMoreButton.ContextMenu, LibraryModuleAddFolder_Click);
+        AddMenuItem(libraryMoreButton.ContextMenu, MaskClear_Click);
+        AddMenuItem(libraryMoreButton.ContextMenu, AdsClear_Click);
+        LibrarySearchBox.TextChanged += LibrarySearch_TextChanged;
+        MaskSearchBox.TextChanged += MaskSearch_TextChanged;
+        AdsSearchBox.TextChanged += AdsSearch_TextChanged;
+        LibraryList.PreviewMouseRightButtonDown += AnyList_PreviewMouseRightButtonDown;
+        LibraryList.MouseMove += LibraryList_MouseMove;
+        MaskList.PreviewMouseRightButtonDown += AnyList_PreviewMouseRightButtonDown;
+        AdsList.PreviewMouseRightButtonDown += AnyList_PreviewMouseRightButtonDown;
+        AdsList.PreviewDragOver += PlaylistList_PreviewDragOver;
+        AdsList.Drop += AdsList_Drop;
+
+        // Encoder
+        StartStreamButton.Click += StartStreamButton_Click;
+        StopStreamButton.Click += StopStreamButton_Click;
+        NewButton(OpenEncoderButton_Click);
+
+        // Processor, master and microphone
+        ProcessorBadge.MouseLeftButtonUp += ProcessorTile_MouseLeftButtonUp;
+        MasterVolumeSlider.ValueChanged += MasterVolumeSlider_ValueChanged;
+        MasterMuteButton.Click += MasterMuteButton_Click;
+        ProcessorAirButtons.Children.Add(NewButton(SwitchToA_Click));
+        ProcessorAirButtons.Children.Add(NewButton(SwitchToB_Click));
+        MicButton.Click += MicButton_Click;
+        MicDeviceCombo.SelectionChanged += MicDeviceCombo_SelectionChanged;
+
+        // Program overview
+        NextBlockText.MouseLeftButtonUp += NextBlock_MouseLeftButtonUp;
+        EmitTimeButton.Click += EmitTimeButton_Click;
+        AutoTimeToggle.Click += AutoTimeToggle_Click;
+        AssistantSuggestButton.Click += AssistantSuggestButton_Click;
+        NewButton(ShowAllMessages_Click);
+
+        // Scheduler overlay
+        NewButton(CloseScheduler_Click);
+        NewButton(SchedulerPickFile_Click);
+        NewButton(SchedulerPickFolder_Click);
+        NewButton(SchedulerUseLibrary_Click);
+        NewButton(SchedulerUseBlock_Click);
+        NewButton(SchedulerAdd_Click);
+        NewButton(SchedulerToggle_Click);
+        NewButton(SchedulerSuspend_Click);
+        NewButton(SchedulerRemove_Click);
+
+        // Status bar and popups
+        SchedulerStatusText.MouseLeftButtonUp += SchedulerStatus_MouseLeftButtonUp;
+        GlobalSearchPopup.Closed += GlobalSearchPopup_Closed;
+        GlobalSearchBox.TextChanged += GlobalSearchBox_TextChanged;
+        GlobalSearchBox.PreviewKeyDown += GlobalSearchBox_PreviewKeyDown;
+
+        // Legacy host
+        SliderB.PreviewMouseLeftButtonDown += SliderB_Down;
+        SliderB.PreviewMouseLeftButtonUp += SliderB_Up;
+        SliderA.PreviewMouseLeftButtonDown += SliderA_Down;
+        SliderA.PreviewMouseLeftButtonUp += SliderA_Up;
+        SearchABox.TextChanged += SearchA_TextChanged;
+        SearchBBox.TextChanged += SearchB_TextChanged;
+        MainDeviceBox.SelectionChanged += MainDeviceBox_SelectionChanged;
+        CueDeviceBox.SelectionChanged += CueDeviceBox_SelectionChanged;
+        CartColorBox.SelectionChanged += CartColorBox_SelectionChanged;
+        BlocksList.SelectionChanged += BlocksList_Changed;
+    }
+
+    /// <summary>
+    /// Header children are added in a fixed order: add, folder, remove, shuffle, then the more-menu
+    /// button. The DockPanel lays them out in that order, so reordering these calls moves the
+    /// buttons. The same handlers are attached for both playlists.
+    /// </summary>
+    private void BuildListHeader(DockPanel header, Button shuffleButton)
+    {
+        header.Children.Add(NewButton(ListAdd_Click));
+        header.Children.Add(NewButton(ListFolder_Click));
+        header.Children.Add(NewButton(ListRemove_Click));
+        // The shuffle button keeps its own ContextMenu with settings and shuffle-once, separate
+        // from the shared ListMoreMenu.
+        shuffleButton.Click += ListShuffleMode_Click;
+        shuffleButton.ContextMenu = new ContextMenu();
+        AddMenuItem(shuffleButton.ContextMenu, ListShuffleSettings_Click);
+        AddMenuItem(shuffleButton.ContextMenu, ListShuffleOnce_Click);
+        header.Children.Add(shuffleButton);
+        header.Children.Add(NewButton(OpenListMoreMenu_Click));
+    }
+
+    /// <summary>
+    /// Attaches the same eight handlers to one playlist. It is called once per list; a second call
+    /// on the same list would attach every handler twice.
+    /// </summary>
+    private void WirePlaylist(ListBox list)
+    {
+        list.PreviewMouseRightButtonDown += AnyList_PreviewMouseRightButtonDown;
+        // Left press is taken in the preview phase, together with MouseMove, so the handlers see
+        // the press before the ListBox changes selection.
+        list.PreviewMouseLeftButtonDown += PlaylistList_PreviewMouseLeftButtonDown;
+        list.MouseMove += PlaylistList_MouseMove;
+        list.PreviewDragOver += PlaylistList_PreviewDragOver;
+        list.Drop += PlaylistList_Drop;
+        list.SelectionChanged += PlaylistList_SelectionChanged;
+        list.GotFocus += PlaylistList_GotFocus;
+        list.MouseDoubleClick += PlaylistList_MouseDoubleClick;
+    }
+
+    /// <summary>
+    /// Appends a MenuItem with only a Click handler and no header. Items appear in call order, so
+    /// menu order follows the order of the AddMenuItem calls. The same handler may be added to
+    /// several menus, such as ContextPreview_Click in both the track and ads menus.
+    /// </summary>
+    private static MenuItem AddMenuItem(ItemsControl menu, RoutedEventHandler handler)
+    {
+        var item = new MenuItem();
+        item.Click += handler;
+        menu.Items.Add(item);
+        return item;
+    }
+
+    /// <summary>
+    /// Returns a new Button with one Click handler. It is not placed in any panel; only buttons the
+    /// caller adds to a parent become visible.
+    /// </summary>
+    private static Button NewButton(RoutedEventHandler handler)
+    {
+        var button = new Button();
+        button.Click += handler;
+        return button;
+    }
+}
