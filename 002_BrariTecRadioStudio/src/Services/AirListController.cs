@@ -193,7 +193,7 @@ public sealed class AirListController
 
         var available = state.Tracks.Where(IsAvailable).ToList();
         var pool = ShufflePool(side, available, currentPath);
-        state.LockedNext = state.Shuffle.GetNextTrack(pool, currentPath, enforceCooldown: true, state.ArtistCooldown);
+        state.LockedNext = state.Shuffle.GetNextTrack(pool, currentPath, shuffleEnabled: true, state.ArtistCooldown);
         if (state.LockedNext is not null)
             AppLogger.Info($"SHUFFLE_IZBOR | lista={Name(side)} | sledeća={state.LockedNext.DisplayName} | izbor iz {pool.Count} od {available.Count}");
         return state.LockedNext;

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using BrariTecRadioStudio.Models;
 using BrariTecRadioStudio.Services;
 using BrariTecRadioStudio.Services.Ads;
-using BrariTecRadioStudio.UI.Panels;
 
 namespace BrariTecRadioStudio.UI
 {

@@ -1,5 +1,4 @@
 using NAudio.Wave;
-using BrariTecRadioStudio.AI;
 using BrariTecRadioStudio.Models;
 using BrariTecRadioStudio.Services;
 using System;

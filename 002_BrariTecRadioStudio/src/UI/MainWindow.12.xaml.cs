@@ -13,9 +13,7 @@ using System.Windows.Shapes;
 using Microsoft.Win32;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using BrariTecRadioStudio.Controls;
 using BrariTecRadioStudio.Services;
-using BrariTecRadioStudio.ViewModels;
 
 namespace BrariTecRadioStudio.UI;
 

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using NAudio.Dsp;
 using NAudio.Wave;
-using BrariTecRadioStudio.Helpers;
 using BrariTecRadioStudio.Models;
 using BrariTecRadioStudio.Services;
 using BrariTecStudio.Ui;

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using BrariTecRadioStudio.Infrastructure;
 using BrariTecRadioStudio.Models;
 using BrariTecRadioStudio.Services;
 using BrariTecStudio.Ui;

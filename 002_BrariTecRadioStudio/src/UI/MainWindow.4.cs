@@ -2,7 +2,6 @@ using Microsoft.VisualBasic.FileIO;
 using Microsoft.Win32;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using BrariTecRadioStudio.Audio;
 using BrariTecRadioStudio.Models;
 using BrariTecRadioStudio.Services;
 using BrariTecStudio.Ui;

@@ -21,7 +21,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using BrariTecRadioStudio.Models;
 using BrariTecRadioStudio.Services;
-using BrariTecRadioStudio.Services.Audio;
 using BrariTecRadioStudio.Services.Operations;
 using Forms = System.Windows.Forms;
 

@@ -118,6 +118,5 @@ namespace BrariTecRadioStudio.UI
         /// These strings are used as keys, so changing their wording changes the keys themselves.
         /// </summary>
         private static readonly string[] SchedulerActionKeys = { "Odmah - prekid programa", "Posle pesme - sama reklama", "U zadato vreme preko muzike (ducking kao maske)", "Posle pesme preko sledeće muzike (ducking kao maske)" };
-    private sealed partial record DeckView(AirSide Side, Border Panel, Border Badge, System.Windows.Shapes.Path BadgeIcon, TextBlock BadgeText, TextBlock Source, System.Windows.Shapes.Path ArtIcon, TextBlock ArtGlyph, Border TypeBadge, TextBlock TypeText, TextBlock Artist, TextBlock Title, TextBlock Format, TextBlock ActionGlyph, TextBlock ActionText, Button ActionButton, Grid Wave, System.Windows.Shapes.Path WaveRest, System.Windows.Shapes.Path WavePlayed, Border WaveFill, Rectangle WaveKnob, Run Elapsed, Run Total, Button PlayButton, TextBlock PlayGlyph, Button StopButton, Button NextButton, TextBlock NextLabel, TextBlock NextText, Border ListAirBadge, TextBlock ListAirBadgeText, Border Art, TextBlock ArtLetter);
     }
 }

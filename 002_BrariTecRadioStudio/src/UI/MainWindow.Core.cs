@@ -1,14 +1,12 @@
 using Microsoft.Win32;
 using NAudio.Wave;
-using BrariTecRadioStudio.Audio;
 using BrariTecRadioStudio.Models;
 using BrariTecRadioStudio.Services;
 using BrariTecStudio.Ui;
-using BrariTecRadioStudio.UI.Controls;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using LanguageManager = BrariTecRadioStudio.Models.LanguageManager;
+using LanguageManager = BrariTecRadioStudio.LanguageManager;
 using System.Linq;
 using System.Net.Http;
 using System.Windows;
@@ -21,7 +19,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using MediaColor = System.Windows.Media.Color;
 using Point = System.Windows.Point;
-using SuspendState = BrariTecRadioStudio.Models.SuspendState;
 using WpfMouseButtons = System.Windows.Forms.MouseButtons;
 
 namespace BrariTecRadioStudio.UI;

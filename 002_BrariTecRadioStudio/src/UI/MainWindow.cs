@@ -1,11 +1,7 @@
 using NAudio.Wave;
-using BrariTecRadioStudio.Configuration;
 using BrariTecRadioStudio.Models;
 using BrariTecRadioStudio.Services;
 using System.Collections.Concurrent;
-using BrariTecRadioStudio.Utils;
-using BrariTecRadioStudio.Audio;
-using BrariTecRadioStudio.Licensing;
 using System.ComponentModel;
 using System;
 using System.IO;
@@ -50,7 +46,6 @@ namespace BrariTecRadioStudio.UI;
 
 public partial class MainWindow : Window
 {
-    private readonly BroadcastReportService _broadcastReportService;
 
     private bool TryLoadSequenceItemToA(string path, string sequenceName)
     {

@@ -12,23 +12,10 @@ using System.Windows.Threading;
 using BrariTecRadioStudio.Models;
 using BrariTecRadioStudio.Services;
 using BrariTecRadioStudio.Services.Ads;
-using BrariTecRadioStudio.Services.Fix;
-using BrariTecRadioStudio.UI.Abstractions;
-using BrariTecRadioStudio.UI.Services;
 using NAudio.Mixer;
 using BrariTecRadioStudio.Controllers;
-using BrariTecRadioStudio.Services.IntroTiming;
-using BrariTecRadioStudio.Services.Importing;
-using BrariTecRadioStudio.Services.Reporting;
-using BrariTecRadioStudio.Services.Storage;
-using BrariTecRadioStudio.Services.Storage.Backup;
-using BrariTecRadioStudio.Services.Stream;
-using BrariTecRadioStudio.Services.Trace;
 using BrariTecRadioStudio.Services.Licensing;
 using BrariTecRadioStudio.Services.Operations;
-using BrariTecRadioStudio.Services.AsRun;
-using BrariTecRadioStudio.Services.Stream.Profiles;
-using BrariTecRadioStudio.Services.Stream.Metadata;
 
 namespace BrariTecRadioStudio.UI;
 
