@@ -58,8 +58,7 @@ namespace BrariTecRadioStudio
                 BrariTecStudio.Ui.OasDialog.Show(
                     LanguageManager.T("BrariTec Studio je već pokrenut."),
                     "BrariTec Studio", MessageBoxButton.OK, MessageBoxImage.Information);
-                // Returns without calling base.OnStartup, so StartupUri never opens the main
-                // window.
+                // Returns before the main window is created below.
                 Shutdown(0);
                 return;
             }
@@ -82,6 +81,11 @@ namespace BrariTecRadioStudio
 
             StartDiagnosticHeartbeat();
             base.OnStartup(e);
+
+            // Last step: the main window loads the data, so it comes after the restore.
+            var window = new UI.MainWindow();
+            MainWindow = window;
+            window.Show();
         }
 
         // Postavlja jezik PRE ikakvog prozora i povezuje prevod poruka (OasDialog.Translate).

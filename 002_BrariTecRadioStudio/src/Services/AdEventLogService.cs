@@ -46,6 +46,9 @@ namespace BrariTecRadioStudio.Services
     /// </summary>
     public sealed class AdEventLogService
     {
+        /// <summary>One log per process, so the repeat window and the day list are shared.</summary>
+        public static AdEventLogService Instance { get; } = new();
+
         private const int MaxEvents = 400;
         /// <summary>Isti događaj se ne beleži ponovo unutar ovog perioda.</summary>
         private static readonly TimeSpan RepeatWindow = TimeSpan.FromMinutes(10);

@@ -8,8 +8,8 @@ namespace BrariTecRadioStudio.Services
 {
     internal sealed class CyvoRioInputConfig
     {
-        public string MainPipe { get; set; } = "main";
-        public string AutoDjPipe { get; set; } = string.Empty;
+        public string MainPipe { get; set; } = "BrariTecStudio.Main";
+        public string AutoDjPipe { get; set; } = "BrariTecStudio.AutoDJ";
         /// <summary>
         /// Delays are kept as "hh:mm:ss" text, so "00:00:03" means three seconds before switching
         /// away from the main feed.

@@ -287,9 +287,9 @@ namespace BrariTecRadioStudio.Services
                     return enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
 
                 // An out-of-range index skips matching and uses the default endpoint.
-                if (waveOutDeviceIndex >= 0 && waveOutDeviceIndex < WaveOut.DeviceCount)
+                if (waveOutDeviceIndex >= 0 && waveOutDeviceIndex < AudioDeviceService.OutputDeviceCount)
                 {
-                    var caps = WaveOut.GetCapabilities(waveOutDeviceIndex);
+                    var caps = AudioDeviceService.GetOutputCapabilities(waveOutDeviceIndex);
                     string productName = (caps.ProductName ?? string.Empty).Trim();
                     if (!string.IsNullOrWhiteSpace(productName))
                     {

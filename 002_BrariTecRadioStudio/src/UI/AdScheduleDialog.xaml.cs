@@ -16,7 +16,7 @@ namespace BrariTecRadioStudio.UI
         public AdScheduleDialog(string adFilePath, string adDisplayName, ScheduledItem? existingItem = null)
         {
             InitializeComponent();
-            BrariTecStudio.Ui.OasWindow.Apply(this, center: false);
+            BrariTecStudio.Ui.OasWindow.Apply(this, dialog: false);
             LanguageManager.ApplyTo(this);
 
             _adFilePath = adFilePath;

@@ -185,7 +185,7 @@ namespace BrariTecRadioStudio.UI
             var items = _blockDraft.Items ?? [];
             // Only campaign items with an Id that still exists in the data count toward used
             // categories; stale Ids are dropped.
-            var inBlock = items.Where(x => x.Role == AdItemRole.Campaign && x.CampaignId != null)
+            var inBlock = items.Where(x => x.CampaignId != null)
                 .Select(x => data.Campaigns.FirstOrDefault(c => c.Id == x.CampaignId)).Where(c => c != null).ToList();
             var usedCategories = new HashSet<string>(inBlock.Select(c => c.Category).Where(c => !string.IsNullOrWhiteSpace(c)));
 
@@ -200,14 +200,14 @@ namespace BrariTecRadioStudio.UI
                 .Where(c => client == null || string.Equals(c.Client, client, StringComparison.CurrentCultureIgnoreCase))
                 .Select(c =>
                 {
-                    // Emission counts come from the plan, and the checker passes an Id to ignore
-                    // so a campaign can be excluded from its own count.
+                    // Emission counts come from the plan of the slot's day, for the campaign id the
+                    // checker passes; a block without a slot has no plan and counts none.
                     var availability = AdAvailabilityChecker.Check(c, slotAt?.Date, slotAt?.TimeOfDay,
-                        (from, to, ignoreId) => plan.CountEmissions(from, to, ignoreId));
+                        (from, to, campaignId) => plan?.CountEmissions(from, to, campaignId) ?? 0);
                     return new WsPickerRow(c, ColoredReasons(availability), usedCategories.Contains(c.Category),
-                        items.Any(x => x.Role == AdItemRole.Campaign && x.CampaignId == c.Id));
+                        items.Any(x => x.CampaignId == c.Id));
                 })
-                .OrderByDescending(r => r.Selectable)
+                .OrderByDescending(r => r.CanAdd)
                 .ThenBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
 

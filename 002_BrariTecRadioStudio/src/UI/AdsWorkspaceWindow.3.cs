@@ -220,7 +220,7 @@ namespace BrariTecRadioStudio.UI
                 .SelectMany(p => p.Slots)
                 .Where(s => s.BlockId == blockId
                             && (s.At >= now.AddMinutes(-20) || s.Status == AdSlotStatus.BrariTec)
-                            && s.Status != AdSlotStatus.Aired)
+                            && s.Status != AdSlotStatus.Emitted)
                 .OrderBy(s => s.At)
                 .FirstOrDefault();
         }
@@ -398,7 +398,7 @@ namespace BrariTecRadioStudio.UI
             RenderBlockEditor();
         }
 
-        private (DateTime?, AdDayPlan) NextSlotFor(Guid blockId)
+        private (DateTime? Slot, AdDayPlan Plan) NextSlotFor(Guid blockId)
         {
             var slot = NextSlotOf(blockId);
             if (slot == null || _data == null)

@@ -365,9 +365,9 @@ namespace BrariTecRadioStudio.UI
                 string sub;
                 var subBrush = Res("Text3");
                 // Broadcast outcomes (played, missed, unknown) take precedence over validation
-                // issues in the subtitle; a Played slot without an emission time falls through to
+                // issues in the subtitle; an emitted slot without an emission time falls through to
                 // the issue or content text.
-                if (s.Status == AdSlotStatus.Played && s.EmittedAt.HasValue)
+                if (s.Status == AdSlotStatus.Emitted && s.EmittedAt.HasValue)
                     sub = F("Emitovano u {0}", s.EmittedAt.Value.ToString("HH:mm:ss"));
                 else if (s.Status == AdSlotStatus.Missed)
                 {

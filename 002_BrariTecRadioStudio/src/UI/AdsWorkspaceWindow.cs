@@ -280,12 +280,11 @@ namespace BrariTecRadioStudio.UI
 
             // Eight day plans starting at the selected date: the selected day plus the next seven.
             const int horizon = 8;
-            var plans = Enumerable.Range(0, horizon).Select(day => AdTimeline.DayPlan(
-                campaigns, infos, timers, date.AddDays(day), durations))
+            var plans = Enumerable.Range(0, horizon).Select(day => Plan(date.AddDays(day)))
                 .ToList();
             // plans[0] is already the selected date, so the fallback to Plan(date) only applies if
-            // DayPlan returns a different Day.
-            AdDayPlan datePlan = plans.FirstOrDefault(p => p.Day == date.Date) ?? Plan(date);
+            // a plan comes back for another date.
+            AdDayPlan datePlan = plans.FirstOrDefault(p => p.Date == date.Date) ?? Plan(date);
 
             return new WsData
             {
@@ -301,8 +300,28 @@ namespace BrariTecRadioStudio.UI
                 Upcoming = plans,
                 AdTimerText = adTimerText,
                 BrariTec = brariTec,
-                AsRunTodayCount = history.FirstOrDefault(d => d.Day == date.Date)?.Entries.Count ?? 0
+                AsRunTodayCount = history.FirstOrDefault(d => d.Date == date.Date)?.Entries.Count ?? 0
             };
+
+            void AddOnce(string path)
+            {
+                if (!string.IsNullOrWhiteSpace(path) && !durations.ContainsKey(path))
+                    durations[path] = MainWindow.AdItemDuration(path);
+            }
+
+            // The day plan of the ads planner, over the same as-run history and measured durations.
+            AdDayPlan Plan(DateTime day) => AdSchedulePlanner.Build(new AdDayPlanInput
+            {
+                Date = day.Date,
+                Now = now,
+                Campaigns = campaigns,
+                Blocks = infos,
+                Timers = timers,
+                AsRun = history.FirstOrDefault(d => d.Date == day.Date) ?? new AsRunDay { Date = day.Date },
+                FileExists = AdCampaignService.FileExistsSafe,
+                ItemDuration = path => durations.TryGetValue(path, out var d) ? d : MainWindow.AdItemDuration(path),
+                BrariTec = brariTec,
+            });
         }
 
         // Ažurira zapamćena trajanja fajlova iz obračuna (odvojeno od prikaza).

@@ -130,7 +130,7 @@ public sealed class AudioProcessorViewModel : INotifyPropertyChanged
         try
         {
             if (string.IsNullOrWhiteSpace(name)) throw new ArgumentException(LanguageManager.T("Unesi ime preseta."));
-            Presets.Save(name, description, Chain.State);
+            Presets.Save(name, description, Chain.State, false);
             ReloadPresets();
             // Matches case-insensitively on the trimmed name, so the repository is expected to
             // store the trimmed name; First throws if no match, and that lands in the catch as an

@@ -91,13 +91,13 @@ public partial class AudioProcessorWindow : Window
     void SavePreset_Click(object s, RoutedEventArgs e) { Report(Model.Save(out var error), error); }
     void SaveAsPreset_Click(object s, RoutedEventArgs e)
     {
-        var dialog = new TextInputDialog(title: LanguageManager.T("Novi preset"), prompt: LanguageManager.T("Ime novog preseta (sadrži trenutna podešavanja):"), initial: "") { Owner = this };
+        var dialog = new TextInputDialog(title: LanguageManager.T("Novi preset"), prompt: LanguageManager.T("Ime novog preseta (sadrži trenutna podešavanja):"), initialValue: "") { Owner = this };
         if (dialog.ShowDialog() != true) return;
         Report(Model.SaveAs(dialog.InputText, "", out var error), error);
     }
     void RenamePreset_Click(object s, RoutedEventArgs e)
     {
-        var dialog = new TextInputDialog(title: LanguageManager.T("Preimenuj preset"), prompt: LanguageManager.T("Novo ime preseta:"), initial: Model.SelectedPreset?.Name ?? "") { Owner = this };
+        var dialog = new TextInputDialog(title: LanguageManager.T("Preimenuj preset"), prompt: LanguageManager.T("Novo ime preseta:"), initialValue: Model.SelectedPreset?.Name ?? "") { Owner = this };
         if (dialog.ShowDialog() != true) return;
         Report(Model.RenameSelected(dialog.InputText, out var error), error);
     }

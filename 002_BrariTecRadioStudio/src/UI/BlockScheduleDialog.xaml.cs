@@ -110,6 +110,31 @@ namespace BrariTecRadioStudio.UI
         }
         private void ModeSelectionChanged(object sender, RoutedEventArgs e)
         {
+            UpdateModeUi();
+        }
+        private void UpdateModeUi()
+        {
+            var once = ModeOnceRadio.IsChecked == true;
+            var daily = ModeDailyRadio.IsChecked == true;
+            var hourly = ModeHourlyRadio.IsChecked == true;
+            var disabled = ModeDisabledRadio.IsChecked == true;
+            // The date also stays editable while disabled, because RunAt is still saved from it.
+            OnceDatePicker.IsEnabled = once || disabled;
+            ModeHintText.Text = once ? LanguageManager.T("Jednokratno emitovanje u tačno zadato vreme i datum.")
+                : daily ? LanguageManager.T("Emitovanje jednom dnevno u zadato vreme, po izabranim danima.")
+                : hourly ? LanguageManager.T("Emitovanje svakog označenog sata u minuti i sekundi koje zadaš.")
+                : LanguageManager.T("Tajmer ostaje upisan, ali isključen dok ga ponovo ne aktiviraš.");
+            // Going to hourly cuts a full time down to mm:ss, so 14:07:30 becomes 07:30.
+            if (hourly && TimeTextBox.Text.Count(c => c == ':') >= 2 && TimeSpan.TryParse(TimeTextBox.Text, out var full))
+            {
+                TimeTextBox.Text = $"{full.Minutes:00}:{full.Seconds:00}";
+                return;
+            }
+            // Going back to a full-time mode reads mm:ss as minutes and seconds, so 07:30 becomes
+            // 00:07:30.
+            var parts = TimeTextBox.Text.Split(':');
+            if (!hourly && parts.Length == 2 && int.TryParse(parts[0], out var first) && int.TryParse(parts[1], out var second))
+                TimeTextBox.Text = $"00:{first:00}:{second:00}";
         }
         private void ChooseIntro_Click(object sender, RoutedEventArgs e)
         {

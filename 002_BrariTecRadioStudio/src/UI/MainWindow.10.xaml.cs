@@ -124,6 +124,9 @@ public partial class MainWindow : Window
 
     internal static string DisplayVersionText => DisplayVersion;
 
+    /// <summary>Label of the mic ducking level (the settings slider runs from -40 to 0 dB).</summary>
+    internal static string FormatDuckingDb(int db) => db.ToString(System.Globalization.CultureInfo.InvariantCulture) + " dB";
+
     /// Sažetak iz Priključenih stanica.
     internal IReadOnlyList<EncoderProfileRow> GetEncoderProfilesForSettings()
     {
@@ -179,7 +182,9 @@ public partial class MainWindow : Window
 
     internal void RefreshDevicesFromSettings() => RefreshDevices_Click(this, new RoutedEventArgs());
 
-    internal void OpenEncoderFromSettings() => OpenEncoderButton_Click(this, new RoutedEventArgs());
+    // The settings' streaming tab opens the stream settings window; the app menu and the encoder
+    // card keep opening the encoder's own window.
+    internal void OpenEncoderFromSettings() => OpenStreamingEncoderWindow();
 
     internal void OpenAdsBlocksFromSettings(bool blocks)
     {

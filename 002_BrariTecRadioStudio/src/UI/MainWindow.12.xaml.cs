@@ -204,6 +204,11 @@ public partial class MainWindow : Window
     internal TextBlock CartPadText11 = new();
     internal Button CartPad12 = new();
     internal TextBlock CartPadText12 = new();
+    /// <summary>
+    /// Cart wall header (caption, selected slot, pad colour); CompactHeightLayout hides it by this
+    /// name when the window gets short.
+    /// </summary>
+    internal DockPanel MasksHeader = new();
 
     // Playlist B
     internal Border ListBPanel = new();
@@ -348,6 +353,7 @@ public partial class MainWindow : Window
     internal Popup GlobalSearchPopup = new();
     internal TextBox GlobalSearchBox = new();
     internal TextBlock GlobalSearchHintText = new();
+    internal ListBox GlobalSearchResultsList = new();
     internal Popup FormatClockPopup = new();
     internal TextBlock FormatClockTitleText = new();
     internal Canvas FormatClockCanvas = new();
@@ -410,52 +416,55 @@ public partial class MainWindow : Window
     private void InitializeComponent()
     {
         Content = RootGrid;
+        // A code-built window has no name scope of its own; FindName (RefreshCartwall,
+        // CompactHeightLayout) only sees the names registered in this one.
+        NameScope.SetNameScope(this, new NameScope());
         Closing += Window_Closing;
         PreviewKeyDown += MainWindow_PreviewKeyDown;
 
         // Track context menu
         TrackContextMenu.Opened += TrackContextMenu_Opened;
-        AddMenuItem(TrackContextMenu, ContextPreview_Click);
-        AddMenuItem(TrackContextMenu, ContextPlayNow_Click);
-        AddMenuItem(TrackContextMenu, ContextPlayOverlay_Click);
-        AddMenuItem(TrackContextMenu, ContextPlayAfterCurrent_Click);
-        AddMenuItem(TrackContextMenu, ContextSetNext_Click);
-        AddMenuItem(TrackContextMenu, ContextMoveToOtherList_Click);
-        AddMenuItem(TrackContextMenu, ContextAddToListA_Click);
-        AddMenuItem(TrackContextMenu, ContextAddToListB_Click);
-        AddMenuItem(TrackContextMenu, ContextShuffle_Click);
-        AddMenuItem(TrackContextMenu, ContextRemove_Click);
-        AddMenuItem(TrackContextMenu, ContextOpenFileLocation_Click);
+        AddMenuItem(TrackContextMenu, ContextPreview_Click, "Preslušaj (CUE)", "Preview");
+        AddMenuItem(TrackContextMenu, ContextPlayNow_Click, "Pusti odmah u etar", "PlayNow");
+        AddMenuItem(TrackContextMenu, ContextPlayOverlay_Click, "Pusti preko muzike (maska)", "PlayOverlay");
+        AddMenuItem(TrackContextMenu, ContextPlayAfterCurrent_Click, "Emituj po završetku trenutne", "PlayAfter");
+        AddMenuItem(TrackContextMenu, ContextSetNext_Click, "Postavi kao sledeću", "SetNext");
+        AddMenuItem(TrackContextMenu, ContextMoveToOtherList_Click, "Premesti u listu", "MoveOther");
+        AddMenuItem(TrackContextMenu, ContextAddToListA_Click, "Dodaj u listu A", "AddToA");
+        AddMenuItem(TrackContextMenu, ContextAddToListB_Click, "Dodaj u listu B", "AddToB");
+        AddMenuItem(TrackContextMenu, ContextShuffle_Click, "Izmešaj listu", "Shuffle");
+        AddMenuItem(TrackContextMenu, ContextRemove_Click, "Ukloni izabrane", "Remove");
+        AddMenuItem(TrackContextMenu, ContextOpenFileLocation_Click, "Otvori lokaciju fajla", "OpenLocation");
 
         // Ads context menu
-        AddMenuItem(AdsContextMenu, ContextPreview_Click);
-        AddMenuItem(AdsContextMenu, AdsPlayNow_Click);
-        AddMenuItem(AdsContextMenu, AdsPlayAfterTrack_Click);
-        AddMenuItem(AdsContextMenu, AdsPlayNowWithDucking_Click);
-        AddMenuItem(AdsContextMenu, AdsPlayAfterTrackWithDucking_Click);
-        AddMenuItem(AdsContextMenu, AdsScheduleSetup_Click);
-        AddMenuItem(AdsContextMenu, AdsRemove_Click);
+        AddMenuItem(AdsContextMenu, ContextPreview_Click, "Preslušaj (CUE)", "Preview");
+        AddMenuItem(AdsContextMenu, AdsPlayNow_Click, "Pusti odmah");
+        AddMenuItem(AdsContextMenu, AdsPlayAfterTrack_Click, "Emituj po završetku trenutne");
+        AddMenuItem(AdsContextMenu, AdsPlayNowWithDucking_Click, "Odmah + ducking");
+        AddMenuItem(AdsContextMenu, AdsPlayAfterTrackWithDucking_Click, "Čekaj kraj pesme + ducking");
+        AddMenuItem(AdsContextMenu, AdsScheduleSetup_Click, "Zakaži emitovanje…");
+        AddMenuItem(AdsContextMenu, AdsRemove_Click, "Ukloni izabrane");
 
         // Playlist "more" menu
-        AddMenuItem(ListMoreMenu, ListLoad_Click);
-        AddMenuItem(ListMoreMenu, ListSave_Click);
-        AddMenuItem(ListMoreMenu, ListShuffleMode_Click);
-        AddMenuItem(ListMoreMenu, ListShuffleSettings_Click);
-        AddMenuItem(ListMoreMenu, ListShuffleOnce_Click);
-        AddMenuItem(ListMoreMenu, ListClear_Click);
+        AddMenuItem(ListMoreMenu, ListLoad_Click, "Učitaj listu…");
+        AddMenuItem(ListMoreMenu, ListSave_Click, "Sačuvaj listu…");
+        AddMenuItem(ListMoreMenu, ListShuffleMode_Click, "Shuffle režim", "ShuffleMode").Name = "ShuffleModeMenuItem";
+        AddMenuItem(ListMoreMenu, ListShuffleSettings_Click, "Razmak izvođača…");
+        AddMenuItem(ListMoreMenu, ListShuffleOnce_Click, "Izmešaj listu");
+        AddMenuItem(ListMoreMenu, ListClear_Click, "Obriši listu");
 
         // Application menu
         AppMenuButton.Click += AppMenuButton_Click;
         AppMenuButton.ContextMenu = AppMenu;
-        AddMenuItem(AppMenu, OpenScheduler_Click);
-        AddMenuItem(AppMenu, OpenAdsPopup_Click);
-        AddMenuItem(AppMenu, OpenReports_Click);
-        AddMenuItem(AppMenu, OpenEncoderButton_Click);
-        AddMenuItem(AppMenu, OpenAudioProcessor_Click);
-        AddMenuItem(AppMenu, EmitTimeButton_Click);
-        AddMenuItem(AppMenu, ShowFormatClock_Click);
-        AddMenuItem(AppMenu, OpenDiagnostics_Click);
-        AddMenuItem(AppMenu, OpenSettings_Click);
+        AddMenuItem(AppMenu, OpenScheduler_Click, "Zakazivanje");
+        AddMenuItem(AppMenu, OpenAdsPopup_Click, "Reklame i blokovi");
+        AddMenuItem(AppMenu, OpenReports_Click, "Izveštaji");
+        AddMenuItem(AppMenu, OpenEncoderButton_Click, "Encoder");
+        AddMenuItem(AppMenu, OpenAudioProcessor_Click, "Audio procesor");
+        AddMenuItem(AppMenu, EmitTimeButton_Click, "Emituj tačno vreme");
+        AddMenuItem(AppMenu, ShowFormatClock_Click, "Format sata");
+        AddMenuItem(AppMenu, OpenDiagnostics_Click, "Dijagnostika i logovi");
+        AddMenuItem(AppMenu, OpenSettings_Click, "Podešavanja");
 
         // Header
         WebsiteLinkText.MouseLeftButtonUp += WebsiteLink_MouseLeftButtonUp;
@@ -465,10 +474,11 @@ public partial class MainWindow : Window
         clockPanel.MouseLeftButtonUp += Clock_MouseLeftButtonUp;
         StreamTile.MouseLeftButtonUp += StreamTile_MouseLeftButtonUp;
         ProcessorTile.MouseLeftButtonUp += ProcessorTile_MouseLeftButtonUp;
-        NewButton(OpenSettings_Click);
-        NewButton(MinimizeWindow_Click);
+        _windowButtons.Children.Add(GlyphButton(NewButton(OpenSettings_Click), "\uE713", "Podešavanja"));
+        _windowButtons.Children.Add(GlyphButton(NewButton(MinimizeWindow_Click), "\uE921", "Umanji"));
         MaximizeButton.Click += MaximizeWindow_Click;
-        NewButton(CloseWindow_Click);
+        _windowButtons.Children.Add(GlyphButton(MaximizeButton, "\uE922", "Uvećaj"));
+        _windowButtons.Children.Add(GlyphButton(NewButton(CloseWindow_Click), "\uE8BB", "Zatvori"));
 
         // Deck A
         DeckALocateButton.Click += DeckLocate_Click;
@@ -495,9 +505,9 @@ public partial class MainWindow : Window
         DeckBNextButton.Click += DeckBNext_Click;
 
         // Playlists
-        BuildListHeader(ListAHeader, ShuffleAButton);
+        BuildListHeader(ListAHeader, ShuffleAButton, ShuffleAButtonGlyph, ShuffleAButtonText, "A");
         WirePlaylist(ListA);
-        BuildListHeader(ListBHeader, ShuffleBButton);
+        BuildListHeader(ListBHeader, ShuffleBButton, ShuffleBButtonGlyph, ShuffleBButtonText, "B");
         WirePlaylist(ListB);
 
         // Stop broadcast and time announcement
@@ -507,9 +517,9 @@ public partial class MainWindow : Window
         StopBroadcastButton.PreviewKeyDown += StopBroadcast_PreviewKeyDown;
         TimeAnnounceButton.Click += EmitTimeButton_Click;
         TimeAnnounceButton.ContextMenu = new ContextMenu();
-        AddMenuItem(TimeAnnounceButton.ContextMenu, EmitTimeButton_Click);
-        AddMenuItem(TimeAnnounceButton.ContextMenu, PreviewTimeAnnouncement_Click);
-        AddMenuItem(TimeAnnounceButton.ContextMenu, OpenTimeSettings_Click);
+        AddMenuItem(TimeAnnounceButton.ContextMenu, EmitTimeButton_Click, "Emituj tačno vreme");
+        AddMenuItem(TimeAnnounceButton.ContextMenu, PreviewTimeAnnouncement_Click, "Preslušaj najavu vremena");
+        AddMenuItem(TimeAnnounceButton.ContextMenu, OpenTimeSettings_Click, "Podešavanja tačnog vremena");
 
         // Cart wall
         Button[] cartPads = { CartPad1, CartPad2, CartPad3, CartPad4, CartPad5, CartPad6, CartPad7, CartPad8, CartPad9, CartPad10, CartPad11, CartPad12 };
@@ -517,21 +527,26 @@ public partial class MainWindow : Window
         for (int i = 0; i < cartPads.Length; i++)
         {
             cartPads[i].Content = cartPadTexts[i];
+            // GetCartSlotFromSender reads the slot (1-12) from the Tag.
+            cartPads[i].Tag = i + 1;
+            RegisterName($"CartPad{i + 1}", cartPads[i]);
+            RegisterName($"CartPadText{i + 1}", cartPadTexts[i]);
             cartPads[i].PreviewMouseLeftButtonDown += CartwallPad_LeftButtonDown;
             cartPads[i].PreviewMouseRightButtonUp += CartwallPad_RightClick;
             CartwallGrid.Children.Add(cartPads[i]);
         }
 
         // Library
+        LibraryTabMusic.IsChecked = true;
         LibraryTabMusic.Checked += LibraryTab_Checked;
         LibraryTabMasks.Checked += LibraryTab_Checked;
         LibraryTabAds.Checked += LibraryTab_Checked;
-        var libraryMoreButton = NewButton(LibraryMoreButton_Click);
+        var libraryMoreButton = GlyphButton(NewButton(LibraryMoreButton_Click), "\uE712", "Dodaj ili obriši stavke");
         libraryMoreButton.ContextMenu = new ContextMenu();
-        AddMenuItem(libraryMoreButton.ContextMenu, LibraryModuleAddFiles_Click);
-        AddMenuItem(libraryMoreButton.ContextMenu, LibraryModuleAddFolder_Click);
-        AddMenuItem(libraryMoreButton.ContextMenu, MaskClear_Click);
-        AddMenuItem(libraryMoreButton.ContextMenu, AdsClear_Click);
+        AddMenuItem(libraryMoreButton.ContextMenu, LibraryModuleAddFiles_Click, "Dodaj fajlove…");
+        AddMenuItem(libraryMoreButton.ContextMenu, LibraryModuleAddFolder_Click, "Dodaj folder…");
+        AddMenuItem(libraryMoreButton.ContextMenu, MaskClear_Click, "Obriši sve maske");
+        AddMenuItem(libraryMoreButton.ContextMenu, AdsClear_Click, "Obriši sve reklame");
         LibrarySearchBox.TextChanged += LibrarySearch_TextChanged;
         MaskSearchBox.TextChanged += MaskSearch_TextChanged;
         AdsSearchBox.TextChanged += AdsSearch_TextChanged;
@@ -545,14 +560,14 @@ public partial class MainWindow : Window
         // Encoder
         StartStreamButton.Click += StartStreamButton_Click;
         StopStreamButton.Click += StopStreamButton_Click;
-        NewButton(OpenEncoderButton_Click);
+        _encoderButtons.Children.Add(LabeledButton(NewButton(OpenEncoderButton_Click), "\uE93E", "Encoder"));
 
         // Processor, master and microphone
         ProcessorBadge.MouseLeftButtonUp += ProcessorTile_MouseLeftButtonUp;
         MasterVolumeSlider.ValueChanged += MasterVolumeSlider_ValueChanged;
         MasterMuteButton.Click += MasterMuteButton_Click;
-        ProcessorAirButtons.Children.Add(NewButton(SwitchToA_Click));
-        ProcessorAirButtons.Children.Add(NewButton(SwitchToB_Click));
+        ProcessorAirButtons.Children.Add(LabeledButton(NewButton(SwitchToA_Click), "\uE8AB", "Etar: lista A"));
+        ProcessorAirButtons.Children.Add(LabeledButton(NewButton(SwitchToB_Click), "\uE8AB", "Etar: lista B"));
         MicButton.Click += MicButton_Click;
         MicDeviceCombo.SelectionChanged += MicDeviceCombo_SelectionChanged;
 
@@ -561,18 +576,18 @@ public partial class MainWindow : Window
         EmitTimeButton.Click += EmitTimeButton_Click;
         AutoTimeToggle.Click += AutoTimeToggle_Click;
         AssistantSuggestButton.Click += AssistantSuggestButton_Click;
-        NewButton(ShowAllMessages_Click);
+        _messageButtons.Children.Add(LabeledButton(NewButton(ShowAllMessages_Click), "\uE8BD", "Sve poruke"));
 
         // Scheduler overlay
-        NewButton(CloseScheduler_Click);
-        NewButton(SchedulerPickFile_Click);
-        NewButton(SchedulerPickFolder_Click);
-        NewButton(SchedulerUseLibrary_Click);
-        NewButton(SchedulerUseBlock_Click);
-        NewButton(SchedulerAdd_Click);
-        NewButton(SchedulerToggle_Click);
-        NewButton(SchedulerSuspend_Click);
-        NewButton(SchedulerRemove_Click);
+        _schedulerHeaderButtons.Children.Add(GlyphButton(NewButton(CloseScheduler_Click), "\uE711", "Zatvori"));
+        _schedulerSourceButtons.Children.Add(LabeledButton(NewButton(SchedulerPickFile_Click), "\uE8E5", "Fajl…"));
+        _schedulerSourceButtons.Children.Add(LabeledButton(NewButton(SchedulerPickFolder_Click), "\uE8B7", "Folder…"));
+        _schedulerSourceButtons.Children.Add(LabeledButton(NewButton(SchedulerUseLibrary_Click), "\uE8F1", "Iz biblioteke"));
+        _schedulerSourceButtons.Children.Add(LabeledButton(NewButton(SchedulerUseBlock_Click), "\uE789", "Reklamni blok"));
+        _schedulerItemButtons.Children.Add(LabeledButton(NewButton(SchedulerAdd_Click), "\uE710", "Dodaj"));
+        _schedulerItemButtons.Children.Add(LabeledButton(NewButton(SchedulerToggle_Click), "\uE8FB", "Uključi / isključi"));
+        _schedulerItemButtons.Children.Add(LabeledButton(NewButton(SchedulerSuspend_Click), "\uE769", "Suspenduj"));
+        _schedulerItemButtons.Children.Add(LabeledButton(NewButton(SchedulerRemove_Click), "\uE74D", "Obriši"));
 
         // Status bar and popups
         SchedulerStatusText.MouseLeftButtonUp += SchedulerStatus_MouseLeftButtonUp;
@@ -591,26 +606,38 @@ public partial class MainWindow : Window
         CueDeviceBox.SelectionChanged += CueDeviceBox_SelectionChanged;
         CartColorBox.SelectionChanged += CartColorBox_SelectionChanged;
         BlocksList.SelectionChanged += BlocksList_Changed;
+
+        BuildLayout(clockPanel, libraryMoreButton);
     }
 
     /// <summary>
-    /// Header children are added in a fixed order: add, folder, remove, shuffle, then the more-menu
-    /// button. The DockPanel lays them out in that order, so reordering these calls moves the
-    /// buttons. The same handlers are attached for both playlists.
+    /// Toolbar children are added in a fixed order: add, folder, remove, shuffle, then the more-menu
+    /// button. The toolbar panel is the header's first child (CompactListToolbar folds it); the
+    /// title panel is added last by BuildLayout. The same handlers are attached for both
+    /// playlists; the Tag ("A" or "B") tells them which list a button belongs to.
     /// </summary>
-    private void BuildListHeader(DockPanel header, Button shuffleButton)
+    private void BuildListHeader(DockPanel header, Button shuffleButton, TextBlock shuffleGlyph, TextBlock shuffleText, string side)
     {
-        header.Children.Add(NewButton(ListAdd_Click));
-        header.Children.Add(NewButton(ListFolder_Click));
-        header.Children.Add(NewButton(ListRemove_Click));
+        var toolbar = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        DockPanel.SetDock(toolbar, Dock.Right);
+        toolbar.Children.Add(ToolbarButton(NewButton(ListAdd_Click), "\uE710", "Dodaj", "Dodaj fajlove u listu", side));
+        toolbar.Children.Add(ToolbarButton(NewButton(ListFolder_Click), "\uE8B7", "Folder", "Dodaj folder u listu", side));
+        toolbar.Children.Add(ToolbarButton(NewButton(ListRemove_Click), "\uE74D", "Ukloni", "Ukloni izabrane", side));
         // The shuffle button keeps its own ContextMenu with settings and shuffle-once, separate
         // from the shared ListMoreMenu.
         shuffleButton.Click += ListShuffleMode_Click;
+        shuffleButton.Tag = side;
         shuffleButton.ContextMenu = new ContextMenu();
-        AddMenuItem(shuffleButton.ContextMenu, ListShuffleSettings_Click);
-        AddMenuItem(shuffleButton.ContextMenu, ListShuffleOnce_Click);
-        header.Children.Add(shuffleButton);
-        header.Children.Add(NewButton(OpenListMoreMenu_Click));
+        AddMenuItem(shuffleButton.ContextMenu, ListShuffleSettings_Click, "Razmak izvođača…").Tag = side;
+        AddMenuItem(shuffleButton.ContextMenu, ListShuffleOnce_Click, "Izmešaj listu").Tag = side;
+        shuffleButton.Content = GlyphAndText(shuffleGlyph, shuffleText, "\uE8B1", "Shuffle");
+        shuffleButton.Margin = new Thickness(0, 0, 6, 0);
+        shuffleButton.SetResourceReference(StyleProperty, "Ui.Button.Small");
+        toolbar.Children.Add(shuffleButton);
+        var more = ToolbarButton(NewButton(OpenListMoreMenu_Click), "\uE712", "Više", "Učitaj, sačuvaj, shuffle, obriši", side);
+        more.ContextMenu = ListMoreMenu;
+        toolbar.Children.Add(more);
+        header.Children.Add(toolbar);
     }
 
     /// <summary>
@@ -632,13 +659,16 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Appends a MenuItem with only a Click handler and no header. Items appear in call order, so
-    /// menu order follows the order of the AddMenuItem calls. The same handler may be added to
-    /// several menus, such as ContextPreview_Click in both the track and ads menus.
+    /// Appends a MenuItem with a Click handler, its Serbian header (translated by
+    /// LanguageManager.ApplyTo) and the Uid that TrackContextMenu_Opened and OpenListMoreMenu_Click
+    /// switch on. Items appear in call order, so menu order follows the order of the AddMenuItem
+    /// calls. The same handler may be added to several menus, such as ContextPreview_Click in both
+    /// the track and ads menus.
     /// </summary>
-    private static MenuItem AddMenuItem(ItemsControl menu, RoutedEventHandler handler)
+    private static MenuItem AddMenuItem(ItemsControl menu, RoutedEventHandler handler, string header, string? uid = null)
     {
-        var item = new MenuItem();
+        var item = new MenuItem { Header = header };
+        if (uid != null) item.Uid = uid;
         item.Click += handler;
         menu.Items.Add(item);
         return item;

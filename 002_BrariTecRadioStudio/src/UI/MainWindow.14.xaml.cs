@@ -19,7 +19,9 @@ public partial class MainWindow : Window
         Offline,
         Connecting,
         Online,
-        Fault
+        Fault,
+        /// <summary>The encoder answers and no stream session runs: the stream is switched off.</summary>
+        Disabled
     }
 }
 

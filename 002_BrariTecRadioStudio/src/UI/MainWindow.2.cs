@@ -119,7 +119,7 @@ public partial class MainWindow : Window
             _isTemporarySequenceActive = false;
             // Each stop has its own try block, so one failing device still lets the mic, ducking
             // and streaming shutdown run.
-            try { _playbackService.StopA(PlayerStopOrigin.LicenseBlock); }
+            try { _playbackService.StopA(PlayerStopOrigin.LicenseBlock, false); }
             catch (Exception stopAEx) { BrariTecRadioStudio.Services.AppLogger.Warn("License block StopA warning: " + stopAEx.Message); }
             try { _playbackService.StopB(); }
             catch (Exception stopBEx) { BrariTecRadioStudio.Services.AppLogger.Warn("License block StopB warning: " + stopBEx.Message); }
@@ -191,11 +191,10 @@ public partial class MainWindow : Window
         if (listBox == BlockItemsList)
         {
             var block = SelectedBlock();
-            // The selected index is bounds-checked against the block's paths, because the list can
-            // be out of step with the block.
-            return block is not null && BlockItemsList.SelectedIndex >= 0 && BlockItemsList.SelectedIndex < block.TrackPaths.Count
-                ? new PlaylistTrack(block.TrackPaths[BlockItemsList.SelectedIndex])
-                : null;
+            // The list shows only the block's existing files, so the row indexes those; out of range
+            // gives no track.
+            var path = block?.ExistingTrackPaths().ElementAtOrDefault(BlockItemsList.SelectedIndex);
+            return path is not null ? new PlaylistTrack(path) : null;
         }
         return null;
     }
@@ -224,7 +223,7 @@ public partial class MainWindow : Window
             {
                 // Plays on deck A at once and keeps the mixer gain. Auto-mix is off so the manual
                 // choice is not crossfaded away.
-                LoadTrackToA(track, autoPlay: true, preserveCurrentMixerGain: true, allowAutoMix: false, postAdContentSide: side);
+                LoadTrackToA(track, autoPlay: true, side: side);
             }
             else if (listBox == MaskList)
             {
@@ -236,7 +235,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                LoadTrackToA(track, autoPlay: true, preserveCurrentMixerGain: true, allowAutoMix: false, postAdContentSide: null);
+                LoadTrackToA(track, autoPlay: true);
             }
             AppendStatus(T("Pušteno odmah u etar:") + " " + track.DisplayName);
         }, T("Greška pri puštanju u etar"));
@@ -336,8 +335,8 @@ public partial class MainWindow : Window
         if (fromIndex != targetIndex) service.MoveToIndex(fromIndex, targetIndex);
         // An empty anchor path is stored when no current position exists.
         _air.SetLockedNext(side, track, currentIndex < 0 ? string.Empty : current);
-        RefreshPlaylists(saveChanges: false, scrollToCurrent: true);
-        SelectTrackIn(side, track.FilePath, focusList: true);
+        RefreshPlaylists();
+        SelectTrackIn(side, track.FilePath, scrollIntoView: true);
         if (alsoSwitchAfterCurrent)
         {
             RequestAirSwitch(side, AirSwitchTiming.AfterCurrent, PreferredSwitchStyle, track);
@@ -429,8 +428,8 @@ public partial class MainWindow : Window
             target.SaveToDisk();
             RemoveTracksFrom(from, moved);
         }
-        RefreshPlaylists(saveChanges: false, scrollToCurrent: true);
-        if (moved.Count > 0) SelectTrackIn(to, moved[0].FilePath, focusList: true);
+        RefreshPlaylists();
+        if (moved.Count > 0) SelectTrackIn(to, moved[0].FilePath, scrollIntoView: true);
         // When nothing moves, the multi-item text is shown with a count of 0.
         AppendStatus(moved.Count == 1
             ? $"{T("Premešteno u listu")} {SideName(to)}: {moved[0].DisplayName}"
@@ -457,7 +456,7 @@ public partial class MainWindow : Window
         var service = ListService(side);
         // The number shown counts only paths the list accepted.
         var added = paths.Count(p => service.Add(p));
-        if (added > 0) { service.SaveToDisk(); RefreshPlaylists(saveChanges: false, scrollToCurrent: true); }
+        if (added > 0) { service.SaveToDisk(); RefreshPlaylists(); }
         AppendStatus($"{T("Dodato u listu")} {SideName(side)}: {added}");
     }
 

@@ -70,9 +70,11 @@ public partial class MainWindow
         }
     }
 
-    private void AdsRemove_Click(object sender, RoutedEventArgs e)
+    private void AdsRemove_Click(object sender, RoutedEventArgs e) => PopupAdsRemove(SelectedAdsTrack()?.FilePath);
+
+    private void PopupAdsRemove(string? path)
     {
-        var track = SelectedAdsTrack();
+        var track = _adsService.Tracks.FirstOrDefault(t => SamePath(t.FilePath, path));
         if (track is null) return;
 
         int index = _adsService.Tracks.ToList().FindIndex(t => t.FilePath == track.FilePath);
@@ -345,20 +347,22 @@ public partial class MainWindow
     private void BlockRemoveItem_Click(object sender, RoutedEventArgs e)
     {
         var block = SelectedBlock();
-        // The selected row index is passed straight to the service as the item position, which
-        // assumes the items list shows the block's items in stored order.
-        if (block is null || BlockItemsList.SelectedIndex < 0) return;
+        // The list shows only the block's existing files, so the selected row is mapped back to
+        // its path and that path's stored position.
+        var path = block?.ExistingTrackPaths().ElementAtOrDefault(BlockItemsList.SelectedIndex);
+        if (block is null || path is null) return;
 
-        if (_adBlockService.RemoveTrack(block.Id, BlockItemsList.SelectedIndex))
+        if (_adBlockService.RemoveTrack(block.Id, block.TrackPaths.IndexOf(path)))
         {
             RefreshBlocks();
             AppendStatus(LanguageManager.T("Obrisana stavka iz bloka:") + " " + block.DisplayName);
         }
     }
 
-    private void AdsScheduleSetup_Click(object sender, RoutedEventArgs e)
+    private void AdsScheduleSetup_Click(object sender, RoutedEventArgs e) => ScheduleAd(SelectedAdsTrack(), this);
+
+    private void ScheduleAd(PlaylistTrack? track, Window owner)
     {
-        var track = SelectedAdsTrack();
         if (track is null)
         {
             AppendStatus(LanguageManager.T("Izaberi reklamu za podešavanje tajmera."));
@@ -371,7 +375,7 @@ public partial class MainWindow
         var existing = _schedulerService.FindBySource(track.FilePath, "Fajl");
         var dialog = new AdScheduleDialog(track.FilePath, track.DisplayName, existing)
         {
-            Owner = this
+            Owner = owner
         };
 
         if (dialog.ShowDialog() != true || dialog.ResultItem is null)
@@ -548,21 +552,21 @@ public partial class MainWindow
                 Index = rows.Count + 1,
                 FilePath = path,
                 DisplayName = Path.GetFileName(path),
-                DurationText = FormatDuration(duration)
+                DurationText = FormatDuration(duration),
+
+                StatusText = isActive
+                    ? (isUpcoming ? "⚡ " + LanguageManager.T("Uskoro") : "🟢 " + LanguageManager.T("Aktivna"))
+                    : "⛔ " + LanguageManager.T("Isključena"),
+                StatusBrush = isActive ? (isUpcoming ? Brushes.Gold : Brushes.LimeGreen) : Brushes.Gray,
+
+                // Each item's offset is the sum of the durations before it, so with durations 0:30 and
+                // 0:45 the offsets are +0:00 and +0:30. The real start is the block's next run plus
+                // that offset, for example 12:00:00 + 0:30 = 12:00:30.
+                OffsetText = "+" + FormatDuration(offset),
+                // The offset does not include the intro, so these times assume the tracks begin right
+                // at NextRunAt.
+                RealStartText = preview.NextRunAt.HasValue ? preview.NextRunAt.Value.Add(offset).ToString("HH:mm:ss") : "—"
             };
-
-            item.StatusText = isActive
-                ? (isUpcoming ? "⚡ " + LanguageManager.T("Uskoro") : "🟢 " + LanguageManager.T("Aktivna"))
-                : "⛔ " + LanguageManager.T("Isključena");
-            item.StatusBrush = isActive ? (isUpcoming ? Brushes.Gold : Brushes.LimeGreen) : Brushes.Gray;
-
-            // Each item's offset is the sum of the durations before it, so with durations 0:30 and
-            // 0:45 the offsets are +0:00 and +0:30. The real start is the block's next run plus
-            // that offset, for example 12:00:00 + 0:30 = 12:00:30.
-            item.OffsetText = "+" + FormatDuration(offset);
-            // The offset does not include the intro, so these times assume the tracks begin right
-            // at NextRunAt.
-            item.RealStartText = preview.NextRunAt.HasValue ? preview.NextRunAt.Value.Add(offset).ToString("HH:mm:ss") : "—";
 
             rows.Add(item);
             offset += duration;

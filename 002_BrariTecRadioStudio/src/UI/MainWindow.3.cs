@@ -367,10 +367,9 @@ namespace BrariTecRadioStudio.UI
                 _resumeTrackPath = string.Empty;
 
                 var resumeTrack = new PlaylistTrack(resumePath);
-                // autoStart is false so the seek happens before playback. Otherwise the song would
-                // play briefly from the start before jumping. addToHistory is false because the
-                // song already aired once.
-                LoadTrackToA(resumeTrack, preserveLcd: false, addToHistory: false, autoStart: false, restoreDnaFrom: null);
+                // autoPlay is false so the seek happens before playback. Otherwise the song would
+                // play briefly from the start before jumping.
+                LoadTrackToA(resumeTrack, autoPlay: false);
                 _playbackService.SeekA(resumePosition);
                 _playbackService.PlayA();
                 SendProgramMetadata(resumeTrack);
@@ -390,7 +389,7 @@ namespace BrariTecRadioStudio.UI
                 _nextTrackDelayTimer.Stop();
 
                 if (_settings.TrackGapMilliseconds <= 0)
-                    SafeUiAction(() => PlayNextTrackInA(playAfterLoad: false), "Greška pri automatskom puštanju sledeće stavke");
+                    SafeUiAction(() => PlayNextTrackInA(manualRequest: false), "Greška pri automatskom puštanju sledeće stavke");
                 else
                 {
                     // The gap has a floor of 25 ms for the timer interval, so a gap of 10 ms is

@@ -171,6 +171,7 @@ public partial class MainWindow : Window
     /// </summary>
     private AirSide? SideOf(object? listBox) => listBox == ListA ? AirSide.A : listBox == ListB ? AirSide.B : null;
 
+    [System.Diagnostics.CodeAnalysis.MemberNotNull(nameof(_air))]
     private void InitializeAirLists()
     {
         var history = new PlayHistoryService(Path.Combine(AppPaths.DataDirectory, "istorija-emitovanja.json"));
@@ -359,7 +360,7 @@ public partial class MainWindow : Window
     {
         // State is only updated after the playback service accepts the crossfade. On false,
         // nothing here has changed.
-        if (!_playbackService.CrossfadeAWithFile(track.FilePath, fadeMs, loudnessMatch: false)) return false;
+        if (!_playbackService.CrossfadeAWithFile(track.FilePath, fadeMs)) return false;
         _currentTrackPathA = track.FilePath;
         RegisterProgramTrackStart(track, side);
         NowPlayingA.Text = track.DisplayName;
@@ -370,7 +371,7 @@ public partial class MainWindow : Window
         _lastSliderValueA = -1;
         _lastTimeTextA = string.Empty;
         EngineStatusText.Text = LanguageManager.T("Crossfade");
-        RefreshPlaylists(loadLastTrack: false, quiet: true);
+        RefreshPlaylists();
         SendProgramMetadata(track);
         ReportMainBroadcastStart(track, note);
         AppLogger.Info($"PROGRAM_CROSSFADE | next={track.DisplayName} | side={(side.HasValue ? SideName(side.Value) : "-")} | fadeMs={fadeMs}");
@@ -443,7 +444,7 @@ public partial class MainWindow : Window
         _air.SkipReady(side, track.FilePath);
         // Prelaz koji čeka i dalje ide na validnu listu (controller prereši).
         if (_air.PendingSwitch?.Target == side)
-            _air.RequestSwitch(side, _air.PendingSwitch.Timing, _air.PendingSwitch.Style);
+            _air.RequestSwitch(side, _air.PendingSwitch.Timing, _air.PendingSwitch.Style, null);
         AppendStatus(T("Spremna pesma preskočena u listi") + " " + SideName(side) + ".");
     }
 

@@ -749,7 +749,7 @@ namespace BrariTecRadioStudio.UI
 
                 _autoTimeLastTrigger = key;
                 AppendStatus(LanguageManager.F("Automatsko emitovanje vremena ({0}).", now.ToString("HH:mm")));
-                EmitTimeAnnouncement(toFront: true);
+                EmitTimeAnnouncement(automatic: true);
             }
         }
 

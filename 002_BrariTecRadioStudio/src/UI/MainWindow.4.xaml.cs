@@ -254,7 +254,7 @@ namespace BrariTecRadioStudio.UI
             if (DateTime.UtcNow - _artworkLastPrefetchUtc < TimeSpan.FromSeconds(10))
                 return;
             _artworkLastPrefetchUtc = DateTime.UtcNow;
-            var (next, _) = ResolveNextProgramTrack();
+            var (next, _, _) = ResolveNextProgramTrack();
             // Only music items get a prefetch, matching the rule in ApplyDeckArtwork.
             if (next == null || ItemTypeKey(next.FilePath) != "MUZIKA")
                 return;

@@ -31,6 +31,8 @@ namespace BrariTecRadioStudio.UI
         private bool IsSelectedCartPad(CartwallPad x) => x.Slot == _selectedCartSlot;
     private sealed class ListenerSnapshot
     {
+        /// <summary>No count read yet.</summary>
+        public static ListenerSnapshot Unknown => new();
         public string EndpointType { get; init; } = string.Empty;
         public string Endpoint { get; init; } = string.Empty;
         public string ProfileName { get; init; } = string.Empty;
@@ -68,6 +70,7 @@ namespace BrariTecRadioStudio.UI
         public string? Action2Text { get; set; }
         public Action? Action2 { get; set; }
         public DateTime? HideAtUtc { get; set; }
+        public int? HideAtCheck { get; set; }
     }
     private sealed record StreamHealthView(StreamHealth Health, EncoderSessionInfo Session, string Detail);
     internal sealed class ListenerBar { public ListenerBar(double height, double opacity) { Height = height; Opacity = opacity; } public double Height { get; } public double Opacity { get; } }

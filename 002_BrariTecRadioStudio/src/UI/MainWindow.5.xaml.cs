@@ -272,7 +272,7 @@ public partial class MainWindow : Window
     {
         // The campaign list is synced to the current ad files before rows are built, without
         // clearing their schedules.
-        _adCampaignService.SyncWithAdList(_adsService.Tracks.Select(t => t.FilePath), clearSchedule: false);
+        _adCampaignService.SyncWithAdList(_adsService.Tracks.Select(t => t.FilePath), force: false);
         _adsView = _adsService.Filter(AdsSearchBox?.Text);
         var now = DateTime.Now;
         var items = _adsView
@@ -405,7 +405,7 @@ public partial class MainWindow : Window
             summary.Text = DiagnosticsService.BuildReport(_settings);
             try
             {
-                log.Text = File.Exists(AppLogger.TodayLogFile) ? File.ReadAllText(AppLogger.TodayLogFile) : T("Log za danas nije kreiran.");
+                log.Text = File.Exists(AppLogger.CurrentLogFile) ? File.ReadAllText(AppLogger.CurrentLogFile) : T("Log za danas nije kreiran.");
             }
             catch (Exception ex)
             {

@@ -14,7 +14,7 @@ public partial class MainWindow : Window
         // Picks a session in this order: one that is streaming, then one marked active, then any
         // session. The global settings are used only when none of these has a host and a positive
         // port.
-        var active = sessions.FirstOrDefault(s => s.State == StreamSessionState.Streaming)
+        var active = sessions.FirstOrDefault(s => s.State == EncoderSessionInfo.Connected)
                      ?? sessions.FirstOrDefault(s => s.IsActive)
                      ?? sessions.FirstOrDefault();
         if (active != null && !string.IsNullOrWhiteSpace(active.Host) && active.Port > 0)
@@ -157,10 +157,10 @@ public partial class MainWindow : Window
             // JSON counts as success only if a current listener count is found. Peak and max stay
             // null when they are absent, so the tooltip leaves them out. If the JSON is valid but
             // has no current count, the XML regex is still tried.
-            if (TryFindJsonInt(doc.RootElement, "currentlisteners", "current_listeners", out current))
+            if (TryFindJsonInt(doc.RootElement, new[] { "currentlisteners", "current_listeners" }, out current))
             {
-                if (TryFindJsonInt(doc.RootElement, "peaklisteners", out var peakValue)) peak = peakValue;
-                if (TryFindJsonInt(doc.RootElement, "maxlisteners", out var maxValue)) max = maxValue;
+                if (TryFindJsonInt(doc.RootElement, new[] { "peaklisteners" }, out var peakValue)) peak = peakValue;
+                if (TryFindJsonInt(doc.RootElement, new[] { "maxlisteners" }, out var maxValue)) max = maxValue;
                 return true;
             }
         }
@@ -455,7 +455,8 @@ public partial class MainWindow : Window
     private void ShowOperatorAlert(string key, OperatorAlertLevel level, string text,
         string? actionText = null, Action? action = null,
         string? action2Text = null, Action? action2 = null,
-        bool dismissible = true, int autoHideSeconds = 0)
+        bool dismissible = true, int autoHideSeconds = 0,
+        bool autoClear = false, int autoClearAfterChecks = 0)
     {
         try
         {
@@ -477,6 +478,9 @@ public partial class MainWindow : Window
             // An autoHideSeconds of zero or below means the alert stays until it is cleared. Only
             // alerts with a hide time are removed by ExpireOperatorAlerts.
             existing.HideAtUtc = autoHideSeconds > 0 ? DateTime.UtcNow.AddSeconds(autoHideSeconds) : null;
+            // autoClear marks an alert that its watch replaces or clears itself; with a count it
+            // also goes after that many air-safety checks (ExpireOperatorAlerts runs once a check).
+            existing.HideAtCheck = autoClear && autoClearAfterChecks > 0 ? _airSafetyTick + autoClearAfterChecks : null;
             RenderOperatorAlerts();
         }
         catch (Exception ex)
@@ -494,7 +498,7 @@ public partial class MainWindow : Window
     private void ExpireOperatorAlerts()
     {
         var now = DateTime.UtcNow;
-        if (_operatorAlerts.RemoveAll(a => a.HideAtUtc is { } hideAt && hideAt <= now) > 0) RenderOperatorAlerts();
+        if (_operatorAlerts.RemoveAll(a => (a.HideAtUtc is { } hideAt && hideAt <= now) || (a.HideAtCheck is { } check && check <= _airSafetyTick)) > 0) RenderOperatorAlerts();
     }
 
     /// <summary>Isti utisak kao Now Playing: do 3 upozorenja (kritično ispred info), preostala na "JOŠ N UPOZORENJA".</summary>

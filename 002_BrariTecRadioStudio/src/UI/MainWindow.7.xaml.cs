@@ -79,9 +79,15 @@ namespace BrariTecRadioStudio.UI
         {
             if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
             if (e.Data.GetData(DataFormats.FileDrop) is not string[] paths || paths.Length == 0) return;
+            PopupAdsHandleDrop(paths);
+        }
+
+        private void PopupAdsHandleDrop(IEnumerable<string> paths)
+        {
             if (_adsService.AddDroppedPaths(paths))
             {
                 RefreshAds();
+                NotifyAdsWindows();
                 AppendStatus(T("Prevučeni fajlovi/folderi dodati u reklame."));
             }
             else

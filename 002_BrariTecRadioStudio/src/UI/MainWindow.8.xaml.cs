@@ -353,7 +353,7 @@ namespace BrariTecRadioStudio.UI
                 // nego "pesme u duckingu" ili prethodnog emitovanja. Uvek obeleži kao kraj A stavke
                 // da originalni bedž pesme (FILE/RAD/LIVE...) ne ostane zalepljen za reklamu/J.LIVE overlay.
                 _air.ContinuationBasePath = _currentTrackPathA;
-                StartTemporarySequence(paths, name, keepTrackA: false, continuePlaylist: true, context: context);
+                StartTemporarySequence(paths, name, resumeOriginal: false, continuePlaylist: true, context: context);
                 AppendStatus(LanguageManager.T("Scheduler posle kraja pesme pokrenuo:") + " " + name);
                 AppLogger.Info("Scheduler posle kraja pesme pokrenuo: " + name);
                 return true;
@@ -401,7 +401,7 @@ namespace BrariTecRadioStudio.UI
                     return true;
                 }
 
-                StartTemporarySequence(paths, name, keepTrackA: false, continuePlaylist: true, context: context);
+                StartTemporarySequence(paths, name, resumeOriginal: false, continuePlaylist: true, context: context);
                 AppendStatus(LanguageManager.T("Nema sledeće pesme za ducking, reklama ide sama:") + " " + name);
                 AppLogger.Info("Ducking režim reklame prebačen na čistu reklamu jer nema sledeće pesme: " + name);
                 return true;

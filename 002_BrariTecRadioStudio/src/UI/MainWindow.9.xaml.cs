@@ -374,7 +374,7 @@ public partial class MainWindow : Window
                 segCache[i] = brush;
                 // Grid children run top to bottom while segment i counts from the bottom, so the
                 // index is mirrored.
-                track.Children[VuSegmentCount - 1 - i].Background = brush;
+                ((Border)track.Children[VuSegmentCount - 1 - i]).Background = brush;
             }
         }
 
@@ -395,11 +395,11 @@ public partial class MainWindow : Window
     {
         // VuScale runs from the highest threshold at index 0 to the lowest at ^1. NaN and −∞ fall
         // into this branch.
-        if (double.IsNaN(db) || db <= VuScale[^1].db)
+        if (double.IsNaN(db) || db <= VuScale[^1].Db)
         {
             return 0;
         }
-        if (db >= VuScale[0].db)
+        if (db >= VuScale[0].Db)
         {
             return 100;
         }
@@ -407,11 +407,11 @@ public partial class MainWindow : Window
         {
             var hi = VuScale[i];
             var lo = VuScale[i + 1];
-            if (db <= hi.db && db >= lo.db)
+            if (db <= hi.Db && db >= lo.Db)
             {
                 // Linear interpolation between the two thresholds around db. For example, for the
                 // pair (−10 dB, 60 %) and (−20 dB, 40 %), −15 dB gives 40 + 0.5 × 20 = 50 %.
-                return lo.pct + ((db - lo.db) / (hi.db - lo.db)) * (hi.pct - lo.pct);
+                return lo.Pct + ((db - lo.Db) / (hi.Db - lo.Db)) * (hi.Pct - lo.Pct);
             }
         }
         return 0;

@@ -107,7 +107,7 @@ public partial class MainWindow
     /// neighbour in the full list, even if that neighbour is hidden. Only one track moves, even
     /// when several rows are selected.
     /// </summary>
-    private void MoveSelected(AirSide side, int direction) { var track = SelectedTrackIn(side); if (track == null) return; var list = ListService(side); var realIndex = RealIndex(side, track); if (!(direction < 0 ? list.MoveUp(realIndex) : list.MoveDown(realIndex))) return; RefreshPlaylists(); SelectTrackIn(side, track.FilePath, ensureVisible: true); AppendStatus($"{(direction < 0 ? T("Pomereno nagore u listi") : T("Pomereno nadole u listi"))} {SideName(side)}: {track.DisplayName}"); }
+    private void MoveSelected(AirSide side, int direction) { var track = SelectedTrackIn(side); if (track == null) return; var list = ListService(side); var realIndex = RealIndex(side, track); if (!(direction < 0 ? list.MoveUp(realIndex) : list.MoveDown(realIndex))) return; RefreshPlaylists(); SelectTrackIn(side, track.FilePath, scrollIntoView: true); AppendStatus($"{(direction < 0 ? T("Pomereno nagore u listi") : T("Pomereno nadole u listi"))} {SideName(side)}: {track.DisplayName}"); }
     /// <summary>
     /// Shuffle history and any lock on this side are reset, because the old order no longer matches
     /// the list.

@@ -106,15 +106,15 @@ public partial class MainWindow
         {
             // Device numbers shift when cards are plugged or unplugged, so a match by product name
             // decides and the stored index is only tried first.
-            var count = WaveOut.DeviceCount;
+            var count = AudioDeviceService.OutputDeviceCount;
             if (preferredIndex >= 0 && preferredIndex < count &&
-                string.Equals(WaveOut.GetCapabilities(preferredIndex).ProductName, name, StringComparison.Ordinal))
+                string.Equals(AudioDeviceService.GetOutputCapabilities(preferredIndex).ProductName, name, StringComparison.Ordinal))
             {
                 return preferredIndex;
             }
             for (var i = 0; i < count; i++)
             {
-                if (string.Equals(WaveOut.GetCapabilities(i).ProductName, name, StringComparison.Ordinal))
+                if (string.Equals(AudioDeviceService.GetOutputCapabilities(i).ProductName, name, StringComparison.Ordinal))
                     return i;
             }
         }
@@ -281,7 +281,7 @@ public partial class MainWindow
     {
         if (kind == AirSilenceKind.SilentAudio)
         {
-            PlayNextTrackInA(playImmediately: true);
+            PlayNextTrackInA(manualRequest: false);
             return;
         }
         // Another path may already have started playback; this check prevents a second start.
@@ -505,7 +505,7 @@ public partial class MainWindow
         }
         try
         {
-            LoadTrackToA(track, playImmediately: true, forceAir: true, sequentialCue: false, ingestSide: side);
+            LoadTrackToA(track, autoPlay: true, side: side);
             AppLogger.Warn("AIR_RESUME | emitovanje nastavljeno | lista " + SideName(side) + " | " + track.DisplayName);
             AppendStatus(LanguageManager.F("Emitovanje je automatski nastavljeno (lista {0}): {1}", SideName(side), track.DisplayName));
             ShowOperatorAlert(ResumeAlertKey, OperatorAlertLevel.Info,

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
                 return false;
             }
 
-            LoadTrackToA(new PlaylistTrack(path));
+            LoadTrackToA(new PlaylistTrack(path), autoPlay: true);
             if (_activeSequenceContext != null)
             {
                 // FirstPlayedAt is set only by the first successful load. Later items keep it, so
@@ -207,19 +207,18 @@ public partial class MainWindow : Window
     internal IReadOnlyList<BrariTecRadioStudio.Services.Ads.AdTimerSource> BuildAdTimerSources()
         => _schedulerService.Items.Select(t => new BrariTecRadioStudio.Services.Ads.AdTimerSource
         {
-            ScheduledItemId = t.Id,
-            Source = t.Source,
-            BlockId = t.SourceKind == ScheduleSource.Block ? SafeParseGuid(t.SourceReference) : null,
-            FilePath = t.SourceKind == ScheduleSource.File ? t.SourceReference : null,
-            FilePaths = t.SourceKind == ScheduleSource.File
-                ? (string.IsNullOrWhiteSpace(t.SourceReference)
-                    ? new List<string>()
-                    : t.SourceReference.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).ToList())
-                : new List<string>(),
-            Times = t.Times,
-            WeekDays = t.WeekDays,
-            RunOnWeekend = t.RunOnWeekend,
-            Enabled = t.Enabled
+            Id = t.Id,
+            Name = t.Name,
+            SourceType = t.SourceType,
+            FilePath = t.FilePath,
+            Mode = t.Mode,
+            Action = t.Action,
+            Enabled = t.Enabled,
+            RunAt = t.RunAt,
+            TimeOfDay = t.TimeOfDay,
+            Days = t.Days,
+            Hours = t.Hours,
+            Suspended = t.Suspended
         }).ToList();
 
     internal static TimeSpan AdItemDuration(string path) => GetAudioDurationSafe(path);

@@ -69,6 +69,23 @@ namespace BrariTecRadioStudio.UI
             await _streamingService.EnsureEncoderUiAsync();
         }
 
+        /// <summary>
+        /// Stream settings (server, port, SID, bitrate, source) with start/stop and metadata. One
+        /// window is kept; its Closed handler clears the field, so the next call builds a new one.
+        /// </summary>
+        private void OpenStreamingEncoderWindow()
+        {
+            if (_streamingEncoderWindow is null)
+            {
+                _streamingEncoderWindow = new StreamingEncoderWindow(_streamingService, _settingsService,
+                    () => GetCurrentTrackMetadataForStreaming() ?? string.Empty) { Owner = this };
+                _streamingEncoderWindow.Closed += (_, _) => _streamingEncoderWindow = null;
+            }
+
+            if (!_streamingEncoderWindow.IsVisible) _streamingEncoderWindow.Show();
+            _streamingEncoderWindow.Activate();
+        }
+
         private void StreamingService_StatusChanged(object? sender, EventArgs e)
         {
             AppLogger.BlackBox($"BLACKBOX_STREAM_STATUS_CHANGED | status={_streamingService.StatusText}; streaming={_streamingService.IsStreaming}; connecting={_streamingService.IsConnecting}; stopping={_streamingService.IsStopping}; reconnects={_streamingService.ReconnectCount}; bytes={_streamingService.TotalBytesSent}; lastWriteUtc={(_streamingService.LastSuccessfulWriteUtc.HasValue ? _streamingService.LastSuccessfulWriteUtc.Value.ToString("O") : "n/a")}; {BuildBlackBoxStateSnapshot("stream-status-changed")}");
@@ -275,9 +292,9 @@ namespace BrariTecRadioStudio.UI
             var paused = sessions.FirstOrDefault(s => s.State == 4);
             if (paused is not null)
                 return new StreamHealthView(StreamHealth.Fault, paused, paused.LastError);
-            // With the encoder unreachable, sessions is empty here, so the view carries no session
-            // and the detail text says the encoder does not respond.
-            return new StreamHealthView(StreamHealth.Offline, sessions.FirstOrDefault(), online ? T("Stream nije pokrenut") : T("Encoder ne odgovara"));
+            // With the encoder answering, no session runs: the stream is switched off. Unreachable,
+            // sessions is empty, so the view carries no session and says the encoder does not respond.
+            return new StreamHealthView(online ? StreamHealth.Disabled : StreamHealth.Offline, sessions.FirstOrDefault(), online ? T("Stream nije pokrenut") : T("Encoder ne odgovara"));
         }
 
         private static string SessionEndpoint(EncoderSessionInfo s)
@@ -343,7 +360,7 @@ namespace BrariTecRadioStudio.UI
                 EncoderStateDot.Fill = tint;
                 EncoderStateText.Foreground = tint;
                 // Offline keeps a neutral border so the badge does not look highlighted.
-                EncoderStateBadge.BorderBrush = view.Health == StreamHealth.Offline ? ThemeBrush("Border") : tint;
+                EncoderStateBadge.BorderBrush = view.Health is StreamHealth.Offline or StreamHealth.Disabled ? ThemeBrush("Border") : tint;
             }
             SetText(EncoderStateText, labelKey);
             var s = view.Session;
@@ -370,7 +387,7 @@ namespace BrariTecRadioStudio.UI
         {
             if (ListenerHistoryBars is null) return;
             // Fiksni prozor od 30 slotova; prazni slotovi dobijaju baznu šipku od 2 px.
-            var data = _listenerHistory.Select(x => x.Listeners).TakeLast(ListenerHistorySlots).ToList();
+            var data = _listenerHistory.Select(x => x.Count).TakeLast(ListenerHistorySlots).ToList();
             // The 1.15 factor leaves headroom so the tallest bar reaches about 34 / 1.15 ≈ 29.6 px
             // and never touches the 34 px top. Max(1, …) keeps the divisor nonzero when every
             // sample is zero or the history is empty; with no data, max is 1.15.

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     /// so a change in any of them makes the cached copy stale. Read and replace it only while
     /// holding _asRunTodaySync.
     /// </summary>
-    private (string Station, DateTime Day, long Count, AsRunDay Entries)? _asRunTodayCache;
+    private (string Path, DateTime Time, long Size, AsRunDay Day)? _asRunTodayCache;
 
     // ==================== PRE-AIR ====================
     private readonly DispatcherTimer _adsPreAirTimer;
@@ -315,9 +315,9 @@ public partial class MainWindow : Window
     private bool _continuePlaylistAfterSequence;
     private string? _resumeTrackPath;
     private TimeSpan _resumeTrackPosition;
-    private List<string>? _pendingSequenceAfterTrackEnd;
+    private List<string> _pendingSequenceAfterTrackEnd = new();
     private string? _pendingSequenceName;
-    private List<string>? _pendingOverlaySequenceAfterTrackEnd;
+    private List<string> _pendingOverlaySequenceAfterTrackEnd = new();
     private string? _pendingOverlaySequenceName;
     private readonly Queue<string> _adOverlaySequenceQueue = new();
     private bool _isAdOverlaySequenceActive;

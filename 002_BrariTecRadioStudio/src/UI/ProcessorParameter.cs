@@ -82,3 +82,9 @@ public sealed class ProcessorParameter : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler? PropertyChanged;
 }
+
+/// <summary>Ids of the ProcessorParameter sliders, in the order of its Value switch.</summary>
+public static class ProcessorParameterId
+{
+    public const int InputGain = 0, AgcTarget = 1, AgcMaxGain = 2, AgcMaxAttenuation = 3, AgcAttack = 4, AgcRelease = 5, AgcGate = 6;
+}

@@ -222,7 +222,7 @@ public partial class ReportsWindow : Window
                 // result, so switching tabs can show a report for an older period or filter.
                 var (entries, missingDays) = ReportData.LoadPeriod(directory, from, to);
                 if (music)
-                    _musicReport = MusicReportBuilder.Build(entries, from, to, missingDaysOfPeriod: missingDays);
+                    _musicReport = MusicReportBuilder.Build(entries, from, to, daysWithoutData: missingDays);
                 else
                     _adReport = AdClientReportBuilder.Build(campaigns, entries, from, to, client, campaignId, missingDays);
             });

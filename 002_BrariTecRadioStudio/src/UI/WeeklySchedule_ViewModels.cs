@@ -11,6 +11,26 @@ namespace BrariTecRadioStudio.UI
 {
     internal sealed class WsPickerRow
     {
+        /// <summary>
+        /// A campaign in the block's picker: an error among the reasons, or being in the block
+        /// already, keeps it out; a category the block already has is only shown.
+        /// </summary>
+        public WsPickerRow(AdCampaign campaign, (string Text, Brush Brush, bool Blocking) reasons, bool categoryUsed, bool inBlock)
+        {
+            Id = campaign.Id;
+            Name = campaign.DisplayName;
+            Client = campaign.Client;
+            Category = campaign.Category;
+            Sub = string.Join(" · ", new[] { campaign.Client, campaign.Category }.Where(s => !string.IsNullOrWhiteSpace(s)));
+            DurationText = campaign.DurationSeconds > 0 ? AdText.Duration(TimeSpan.FromSeconds(campaign.DurationSeconds)) : "—";
+            ReasonText = inBlock ? LanguageManager.T("Već je u bloku")
+                : reasons.Text.Length > 0 ? reasons.Text
+                : categoryUsed ? LanguageManager.T("Kategorija je već u bloku") : string.Empty;
+            ReasonBrush = reasons.Brush;
+            CanAdd = !inBlock && !reasons.Blocking;
+            Tooltip = campaign.AudioPath;
+        }
+
         public Guid    Id               { get; init; }
         public string  Name             { get; init; } = string.Empty;
         public string  Sub              { get; init; } = string.Empty;

@@ -287,5 +287,12 @@ namespace BrariTecRadioStudio.Services.Ads
                .Concat(FileTimerPlays.Where(p => from == null || p.At >= from.Value).SelectMany(p => p.Issues))
                .Concat(DayIssues)
                .OrderBy(i => i.At ?? DateTime.MinValue);
+
+        /// <summary>
+        /// Planned and aired plays of one campaign from <paramref name="from"/> up to, not
+        /// including, <paramref name="to"/>; without a campaign there is nothing to count.
+        /// </summary>
+        public int CountEmissions(DateTime from, DateTime to, Guid? campaignId)
+            => campaignId is Guid id ? Ledger.All(id).Count(r => r.At >= from && r.At < to) : 0;
     }
 }

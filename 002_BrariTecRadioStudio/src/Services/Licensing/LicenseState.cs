@@ -9,6 +9,9 @@ namespace BrariTecRadioStudio.Services.Licensing
     /// </summary>
     public sealed class LicenseState
     {
+        /// <summary>A fresh state before any check: not configured, not Ok (a new instance, as the type is mutable).</summary>
+        public static LicenseState Unconfigured => new();
+
         [JsonPropertyName("status")]
         public string Status { get; set; } = "not_configured";
 
