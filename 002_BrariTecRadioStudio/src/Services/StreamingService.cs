@@ -101,7 +101,6 @@ namespace BrariTecRadioStudio.Services
 
         public async Task<bool> StartAsync(AppSettings settings)
         {
-            ArgumentNullException.ThrowIfNull(settings);
             _starting = true;
             _lastCommandError = string.Empty;
             Refresh();

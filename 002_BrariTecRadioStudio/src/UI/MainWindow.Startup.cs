@@ -106,7 +106,6 @@ public partial class MainWindow : Window
         RefreshCartwall();
         RestoreWindowState();
 
-        AudioValidationSession.RegisterStream(_streamingService);
         _schedulerService.Start();
         StartAdsPreAirPreparation();
         _timer.Start();
