@@ -1,7 +1,6 @@
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using System.Net.Sockets; using System.Net; using System.Text;
-using System.Windows; using System.Windows.Controls;
 using System.Text.Json;
 using System.Runtime.InteropServices;
 using System.IO;

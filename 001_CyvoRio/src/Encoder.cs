@@ -4,21 +4,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Net.Http;
-using System.Windows.Threading;
-using BrariTecRadioStudio;
 using NAudio.Lame;
-using NAudio.Vorbis;
 using NAudio.Wave;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Linq;
-using OpusEncoder;
-using OggOpus = NAudio.Opus.OggOpus;
-using BrariTecStudio.Ui;
 namespace CyvoRio;
 public static class EncoderLog
 {

@@ -24,10 +24,7 @@ using System.Windows.Threading;
 using System;
 using BrariTecRadioStudio;
 using NAudio.Lame;
-using NAudio.Vorbis;
 using NAudio.Wave;
-using OpusEncoder;
-using OggOpus=NAudio.Opus.OggOpus;
 namespace CyvoRio;
 sealed class EncoderControlServer:IDisposable{
 	internal const string PipeName="CyvoRio.Control";
@@ -98,7 +95,7 @@ sealed class EncoderControlServer:IDisposable{
 		};
 		await runtime.Manager.UpdateProfileAsync(profile).ConfigureAwait(false);
 		await window.Dispatcher.InvokeAsync(()=>EncoderUi.AcceptProfile(window,profile));
-		await runtime.StartAsync(profile.Id).ConfigureAwait(false);
+		if(profile.Enabled)await runtime.StartAsync(profile.Id).ConfigureAwait(false);
 		await AttachInputsAsync(root).ConfigureAwait(false);
 	}
 	async Task AttachInputsAsync(JsonElement root){

@@ -3,6 +3,10 @@ public sealed class EncoderSettings
 {
     public InputSettings Input{get;set;}=new();
     public List<StreamProfile> Streams{get;set;}=new();
+    /// <summary>Kept beside the encoder logs: OAS_ENCODER_CONFIG_DIR, else %AppData%\BrariTecStudio.</summary>
+    static string FilePath=>Path.Combine(Environment.GetEnvironmentVariable("OAS_ENCODER_CONFIG_DIR") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"BrariTecStudio"),"encoder-settings.json");
+    public static EncoderSettings Load()=>File.Exists(FilePath)?System.Text.Json.JsonSerializer.Deserialize<EncoderSettings>(File.ReadAllText(FilePath))??new():new();
+    public void Save(){Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);File.WriteAllText(FilePath,System.Text.Json.JsonSerializer.Serialize(this,new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));}
 }
 public sealed class InputSettings
 {

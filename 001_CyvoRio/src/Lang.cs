@@ -21,10 +21,7 @@ using BrariTecRadioStudio;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using NAudio.Lame;
-using NAudio.Vorbis;
 using NAudio.Wave;
-using OpusEncoder;
-using OggOpus=NAudio.Opus.OggOpus;
 using BrariTecStudio.Ui;
 namespace CyvoRio;
 /// <summary>

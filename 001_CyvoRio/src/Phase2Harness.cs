@@ -78,6 +78,9 @@ public static class Phase2Harness
 
     private static string FindX86Worker()
     {
+        // Outside Windows no CyvoRio.exe exists: the worker is this build itself, started by dotnet
+        // with the headless runtimeconfig beside it.
+        if (!OperatingSystem.IsWindows()) return typeof(Phase2Harness).Assembly.Location;
         string[] matches = Directory.GetFiles(Directory.GetCurrentDirectory(), "CyvoRio.exe", SearchOption.AllDirectories)
             .Where(p => p.Contains("win-x86", StringComparison.OrdinalIgnoreCase)).ToArray();
         // When several win-x86 builds exist under the working directory, the first match found is
@@ -87,7 +90,9 @@ public static class Phase2Harness
 
     private static System.Diagnostics.Process StartWorker(string exe, string pipeName)
     {
-        var psi = new System.Diagnostics.ProcessStartInfo { FileName = exe, Arguments = pipeName, WorkingDirectory = Path.GetDirectoryName(exe)!, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        var dll = exe.EndsWith(".dll", StringComparison.OrdinalIgnoreCase);
+        var runtimeConfig = Path.Combine(Path.GetDirectoryName(exe)!, "CyvoRio.headless.runtimeconfig.json");
+        var psi = new System.Diagnostics.ProcessStartInfo { FileName = dll ? Environment.ProcessPath! : exe, Arguments = dll ? $"exec --runtimeconfig \"{runtimeConfig}\" \"{exe}\" {pipeName}" : pipeName, WorkingDirectory = Path.GetDirectoryName(exe)!, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         var p = System.Diagnostics.Process.Start(psi) ?? throw new InvalidOperationException("Could not start x86 encoder worker");
         // Standard error is drained in the background so a full error pipe cannot stall the worker
         // while the harness waits for it to exit.
@@ -161,6 +166,9 @@ public sealed class LocalReceiver : IAsyncDisposable
         byte[] buffer = new byte[8192];
         try
         {
+            // The workers log in as Icecast sources, so the receiver accepts the login first;
+            // what it counts after that is encoded audio.
+            await stream.WriteAsync("HTTP/1.0 200 OK\r\n\r\n"u8.ToArray(), token);
             while (!token.IsCancellationRequested)
             {
                 int read = await stream.ReadAsync(buffer, token);

@@ -3,10 +3,6 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using CyvoRio.Audio;
-using CyvoRio.Input;
-using CyvoRio.Services;
-using CyvoRio.Streaming;
 
 namespace CyvoRio.Testing;
 

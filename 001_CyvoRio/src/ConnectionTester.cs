@@ -1,0 +1,39 @@
+namespace CyvoRio;
+
+/// <summary>Outcome of a connection test: the mapped status and the steps that were taken.</summary>
+public sealed record ConnectionTestResult(bool Success, StreamStatus Status, string Summary, string ServerResponse, IReadOnlyList<string> Steps);
+
+/// <summary>Logs a source in to the server as a stream would, sends no audio and closes again.</summary>
+public static class ConnectionTester
+{
+    public static async Task<ConnectionTestResult> TestAsync(StreamProfile profile, bool probeListeners, CancellationToken token)
+    {
+        var steps = new List<string>();
+        var endpointError = StreamManager.EndpointError(profile);
+        if (endpointError.Length > 0) return new(false, StreamStatus.Error, endpointError, string.Empty, ["Profil: " + endpointError]);
+        steps.Add("Profil ispravan: " + profile.Endpoint);
+        try
+        {
+            using var connection = await new StreamingServerConnectionFactory()
+                .ConnectAsync(profile, token, () => steps.Add($"TCP veza sa {profile.Host}:{profile.Port}")).ConfigureAwait(false);
+            steps.Add($"Prijava prihvaćena ({connection.Protocol})");
+            if (probeListeners)
+            {
+                var (listeners, reason) = await ListenerProbe.QueryAsync(profile, token).ConfigureAwait(false);
+                steps.Add($"Slušaoci: {listeners?.ToString() ?? "—"} ({reason})");
+            }
+            steps.Add("Veza zatvorena bez slanja zvuka");
+            return new(true, StreamStatus.Online, $"Prijava uspela: {connection.Protocol}", connection.ServerResponse, steps);
+        }
+        catch (StreamConnectException ex)
+        {
+            steps.Add("Odbijeno: " + ex.Message);
+            return new(false, StreamSession.StatusFor(ex.Failure), ex.Message, ex.ServerResponse, steps);
+        }
+        catch (Exception ex) when (!token.IsCancellationRequested)
+        {
+            steps.Add("Greška: " + Log.SafeException(ex));
+            return new(false, StreamStatus.Error, Log.SafeException(ex), string.Empty, steps);
+        }
+    }
+}
