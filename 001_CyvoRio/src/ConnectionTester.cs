@@ -3,10 +3,10 @@ namespace CyvoRio;
 /// <summary>Outcome of a connection test: the mapped status and the steps that were taken.</summary>
 public sealed record ConnectionTestResult(bool Success, StreamStatus Status, string Summary, string ServerResponse, IReadOnlyList<string> Steps);
 
-/// <summary>Logs a source in to the server as a stream would, sends no audio and closes again.</summary>
+/// <summary>Logs a source in to the server as a stream would, sends no audio and closes again. Its callers' flag (always false) selects nothing.</summary>
 public static class ConnectionTester
 {
-    public static async Task<ConnectionTestResult> TestAsync(StreamProfile profile, bool probeListeners, CancellationToken token)
+    public static async Task<ConnectionTestResult> TestAsync(StreamProfile profile, bool _, CancellationToken token)
     {
         var steps = new List<string>();
         var endpointError = StreamManager.EndpointError(profile);
@@ -17,11 +17,6 @@ public static class ConnectionTester
             using var connection = await new StreamingServerConnectionFactory()
                 .ConnectAsync(profile, token, () => steps.Add($"TCP veza sa {profile.Host}:{profile.Port}")).ConfigureAwait(false);
             steps.Add($"Prijava prihvaćena ({connection.Protocol})");
-            if (probeListeners)
-            {
-                var (listeners, reason) = await ListenerProbe.QueryAsync(profile, token).ConfigureAwait(false);
-                steps.Add($"Slušaoci: {listeners?.ToString() ?? "—"} ({reason})");
-            }
             steps.Add("Veza zatvorena bez slanja zvuka");
             return new(true, StreamStatus.Online, $"Prijava uspela: {connection.Protocol}", connection.ServerResponse, steps);
         }

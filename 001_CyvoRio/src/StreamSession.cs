@@ -35,7 +35,8 @@ public sealed class StreamSession
     private string? sentTitle;
     private int? listeners;
     private DateTime? connectedSince, nextRetry, lastAttempt, listenersUpdated;
-    private long bytesSent, bytesEncoded, overflow, silenceFillMs;
+    private long overflow, silenceFillMs;
+    private readonly HealthSnapshot counters = new(new ExternalStreamWorkerConfig());
     private int reconnects;
 
     public StreamSession(StreamProfile profile, IStreamingServerConnection connection, InputSettings settings, string configError)
@@ -155,7 +156,6 @@ public sealed class StreamSession
     /// <summary>One connection: log in, encode and send until the connection fails or the token stops it.</summary>
     private async Task StreamOnceAsync(CancellationToken token)
     {
-        current = null;
         var source = await connection.ConnectAsync(profile, token,
             () => SetStatus(state, StreamStatus.Authenticating, "Prijava izvora na " + profile.Endpoint)).ConfigureAwait(false);
         IAudioEncoder? encoder = null;
@@ -164,7 +164,7 @@ public sealed class StreamSession
             current = source;
             serverResponse = source.ServerResponse;
             protocol = source.Protocol;
-            encoder = AudioEncoderFactory.Create(profile, new SentCounter(source.Audio, this));
+            encoder = AudioEncoderFactory.Create(profile, new CountingStream(source.Audio, counters));
             queue = NewQueue();
             sentTitle = null;
             connectedSince = DateTime.UtcNow;
@@ -281,7 +281,6 @@ public sealed class StreamSession
     {
         var failover = inputs.Failover;
         var main = inputs.Main;
-        var sent = Interlocked.Read(ref bytesSent);
         var queued = queue.Reader.CanCount ? queue.Reader.Count : 0;
         return new StreamHealthSnapshot
         {
@@ -301,7 +300,7 @@ public sealed class StreamSession
             MainHealthy = main.SignalPresent, AutoDjHealthy = inputs.AutoDj.SignalPresent,
             MetadataStatus = metadataStatus, BitrateKbps = profile.BitrateKbps,
             BufferFill = queued * 100 / QueueBlocks,
-            BytesSent = sent, BytesEncoded = Interlocked.Read(ref bytesEncoded),
+            BytesSent = Interlocked.Read(ref counters.BytesSent), BytesEncoded = Interlocked.Read(ref counters.BytesEncoded),
             OverflowCount = Interlocked.Read(ref overflow), SilenceFillMs = Interlocked.Read(ref silenceFillMs),
             ReconnectCount = reconnects, ConnectedSinceUtc = connectedSince, SendMetadata = profile.SendMetadata,
             Listeners = listeners, ListenerStatus = listenerStatus, ListenersUpdatedUtc = listenersUpdated, StatsUrl = profile.StatsUrl,
@@ -330,24 +329,4 @@ public sealed class StreamSession
 
     private static Channel<byte[]> NewQueue() =>
         Channel.CreateBounded<byte[]>(new BoundedChannelOptions(QueueBlocks) { SingleReader = true, FullMode = BoundedChannelFullMode.Wait });
-
-    /// <summary>Counts the encoder's output as it is written to the connection.</summary>
-    private sealed class SentCounter(Stream inner, StreamSession owner) : Stream
-    {
-        public override bool CanRead => false;
-        public override bool CanSeek => false;
-        public override bool CanWrite => true;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => 0; set => throw new NotSupportedException(); }
-        public override void Flush() => inner.Flush();
-        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count)
-        {
-            Interlocked.Add(ref owner.bytesEncoded, count);
-            inner.Write(buffer, offset, count);
-            Interlocked.Add(ref owner.bytesSent, count);
-        }
-    }
 }

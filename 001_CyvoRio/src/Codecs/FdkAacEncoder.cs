@@ -60,15 +60,7 @@ public sealed class FdkAacEncoder : IAudioEncoder
     public void Encode(ReadOnlySpan<byte> pcm16)
     {
         ObjectDisposedException.ThrowIf(encoder == 0, this);
-        var data = pcm16;
-        if (inputChannels == 1)
-        {
-            if (scratch.Length < pcm16.Length / 2) scratch = new byte[pcm16.Length / 2];
-            var stereo = MemoryMarshal.Cast<byte, short>(pcm16);
-            var mono = MemoryMarshal.Cast<byte, short>(scratch.AsSpan(0, pcm16.Length / 2));
-            for (var i = 0; i < mono.Length; i++) mono[i] = (short)((stereo[i * 2] + stereo[i * 2 + 1]) >> 1);
-            data = scratch.AsSpan(0, pcm16.Length / 2);
-        }
+        var data = inputChannels == 1 ? Downmix(pcm16, ref scratch) : pcm16;
         while (data.Length >= 2)
         {
             var chunk = Math.Min(data.Length & ~1, InputBytes);
@@ -76,6 +68,16 @@ public sealed class FdkAacEncoder : IAudioEncoder
             var consumed = Run(chunk / 2) * 2;
             data = data[Math.Min(consumed, chunk)..];
         }
+    }
+
+    /// <summary>Averages each stereo pair into scratch, which grows as needed; the AAC encoders share it.</summary>
+    internal static ReadOnlySpan<byte> Downmix(ReadOnlySpan<byte> pcm16, ref byte[] scratch)
+    {
+        if (scratch.Length < pcm16.Length / 2) scratch = new byte[pcm16.Length / 2];
+        var stereo = MemoryMarshal.Cast<byte, short>(pcm16);
+        var mono = MemoryMarshal.Cast<byte, short>(scratch.AsSpan(0, pcm16.Length / 2));
+        for (var i = 0; i < mono.Length; i++) mono[i] = (short)((stereo[i * 2] + stereo[i * 2 + 1]) >> 1);
+        return scratch.AsSpan(0, pcm16.Length / 2);
     }
 
     /// <summary>One aacEncEncode call; writes its frames and returns the samples it took.</summary>

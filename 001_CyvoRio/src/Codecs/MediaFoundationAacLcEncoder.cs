@@ -57,15 +57,7 @@ public sealed class MediaFoundationAacLcEncoder : IAudioEncoder
     public void Encode(ReadOnlySpan<byte> pcm16)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
-        var data = pcm16;
-        if (Channels == 1)
-        {
-            if (scratch.Length < pcm16.Length / 2) scratch = new byte[pcm16.Length / 2];
-            var stereo = MemoryMarshal.Cast<byte, short>(pcm16);
-            var mono = MemoryMarshal.Cast<byte, short>(scratch.AsSpan(0, pcm16.Length / 2));
-            for (var i = 0; i < mono.Length; i++) mono[i] = (short)((stereo[i * 2] + stereo[i * 2 + 1]) >> 1);
-            data = scratch.AsSpan(0, pcm16.Length / 2);
-        }
+        var data = Channels == 1 ? FdkAacEncoder.Downmix(pcm16, ref scratch) : pcm16;
         if (data.IsEmpty) return;
         var buffer = MediaFoundationApi.CreateMemoryBuffer(data.Length);
         buffer.Lock(out var pointer, out _, out _);

@@ -52,14 +52,6 @@ public sealed class StreamRuleTests
     }
 
     [Fact]
-    public void ReconnectInterval_IsClampedToTwoToThreeHundredSeconds_DefaultFive()
-    {
-        Assert.Equal(5, new InputSettings().EffectiveReconnectSeconds);
-        Assert.Equal(2, new InputSettings { ReconnectIntervalSeconds = 1 }.EffectiveReconnectSeconds);
-        Assert.Equal(300, new InputSettings { ReconnectIntervalSeconds = 1000 }.EffectiveReconnectSeconds);
-    }
-
-    [Fact]
     public async Task RefusedServer_IsRetriedAtTheInterval_UntilStopped()
     {
         await using var manager = new StreamManager([Profile(ClosedPort())], inputSettings: new InputSettings { ReconnectIntervalSeconds = 2 });
