@@ -3,10 +3,10 @@ namespace CyvoRio;
 /// <summary>Outcome of a connection test: the mapped status and the steps that were taken.</summary>
 public sealed record ConnectionTestResult(bool Success, StreamStatus Status, string Summary, string ServerResponse, IReadOnlyList<string> Steps);
 
-/// <summary>Logs a source in to the server as a stream would, sends no audio and closes again. Its callers' flag (always false) selects nothing.</summary>
+/// <summary>Logs a source in to the server as a stream would and closes again; every caller passes sendAudio false, and no audio is sent.</summary>
 public static class ConnectionTester
 {
-    public static async Task<ConnectionTestResult> TestAsync(StreamProfile profile, bool _, CancellationToken token)
+    public static async Task<ConnectionTestResult> TestAsync(StreamProfile profile, bool sendAudio, CancellationToken token)
     {
         var steps = new List<string>();
         var endpointError = StreamManager.EndpointError(profile);

@@ -36,7 +36,6 @@ namespace BrariTecRadioStudio.Services
         private static readonly UTF8Encoding Utf8NoBom = new(false);
 
         private readonly CyvoRioInputConfig _inputs = new();
-        private readonly string? _encoderExePath;
         private readonly SemaphoreSlim _requestGate = new(1, 1);
         private readonly CancellationTokenSource _disposed = new();
         private readonly object _sync = new();
@@ -56,9 +55,8 @@ namespace BrariTecRadioStudio.Services
         private long _encoderSignalTicks;
         private string _signature = string.Empty;
 
-        public StreamingService(string? encoderExePath = null)
+        public StreamingService()
         {
-            _encoderExePath = encoderExePath;
             AudioValidationSession.RegisterStream(this);
             _ = Task.Run(PollLoopAsync);
         }
@@ -303,9 +301,7 @@ namespace BrariTecRadioStudio.Services
         private bool LaunchEncoder()
         {
             if (_encoderProcess is { HasExited: false }) return true;
-            var candidates = _encoderExePath is { Length: > 0 }
-                ? new[] { _encoderExePath }
-                : new[] { Path.Combine(AppPaths.InstallDirectory, "CyvoRio.exe"), Path.Combine(AppPaths.InstallDirectory, "CyvoRio", "CyvoRio.exe") };
+            var candidates = new[] { Path.Combine(AppPaths.InstallDirectory, "CyvoRio.exe"), Path.Combine(AppPaths.InstallDirectory, "CyvoRio", "CyvoRio.exe") };
             var path = candidates.FirstOrDefault(File.Exists);
             if (path is null)
             {

@@ -185,7 +185,7 @@ namespace BrariTecRadioStudio.UI
             var items = _blockDraft.Items ?? [];
             // Only campaign items with an Id that still exists in the data count toward used
             // categories; stale Ids are dropped.
-            var inBlock = items.Where(x => x.CampaignId != null)
+            var inBlock = items.Where(x => x.Role == AdItemRole.Campaign && x.CampaignId != null)
                 .Select(x => data.Campaigns.FirstOrDefault(c => c.Id == x.CampaignId)).Where(c => c != null).ToList();
             var usedCategories = new HashSet<string>(inBlock.Select(c => c.Category).Where(c => !string.IsNullOrWhiteSpace(c)));
 
@@ -205,7 +205,7 @@ namespace BrariTecRadioStudio.UI
                     var availability = AdAvailabilityChecker.Check(c, slotAt?.Date, slotAt?.TimeOfDay,
                         (from, to, campaignId) => plan?.CountEmissions(from, to, campaignId) ?? 0);
                     return new WsPickerRow(c, ColoredReasons(availability), usedCategories.Contains(c.Category),
-                        items.Any(x => x.CampaignId == c.Id));
+                        items.Any(x => x.Role == AdItemRole.Campaign && x.CampaignId == c.Id));
                 })
                 .OrderByDescending(r => r.CanAdd)
                 .ThenBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase)

@@ -221,8 +221,7 @@ public partial class MainWindow : Window
         {
             if (SideOf(listBox) is { } side)
             {
-                // Plays on deck A at once and keeps the mixer gain. Auto-mix is off so the manual
-                // choice is not crossfaded away.
+                // Plays on deck A at once and keeps the mixer gain.
                 LoadTrackToA(track, autoPlay: true, side: side);
             }
             else if (listBox == MaskList)

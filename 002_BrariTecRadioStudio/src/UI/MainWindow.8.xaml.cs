@@ -93,6 +93,7 @@ namespace BrariTecRadioStudio.UI
             try { _streamingEncoderWindow?.Close(); } catch { }
             _nextTrackDelayTimer.Stop();
             _licenseRuntimeGuardTimer.Stop();
+            _listenerStatsTimer.Stop();
             _playlistDurationWarmupTimer?.Stop();
             _timer.Stop();
             _schedulerService.Stop();

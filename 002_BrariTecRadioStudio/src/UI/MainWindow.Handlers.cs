@@ -43,9 +43,8 @@ public partial class MainWindow : Window
     {
         var maximized = WindowState == WindowState.Maximized;
         var glyph = maximized ? "\uE923" : "\uE922";
-        // The layout puts the glyph in a TextBlock of the icon font; only its text changes.
-        if (MaximizeButton.Content is TextBlock text) text.Text = glyph;
-        else MaximizeButton.Content = glyph;
+        // GlyphButton gave the button the icon font, so the glyph is its whole content.
+        MaximizeButton.Content = glyph;
         MaximizeButton.ToolTip = maximized ? T("Vrati veličinu") : T("Uvećaj");
     }
 

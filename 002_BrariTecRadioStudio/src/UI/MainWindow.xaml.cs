@@ -30,7 +30,7 @@ public partial class MainWindow : Window
 
     private readonly object _asRunTodaySync = new();
     /// <summary>
-    /// One cached day of as-run entries. It is tagged with the station, the day and an entry count,
+    /// One cached day of as-run entries. It is tagged with the file's path, write time and size,
     /// so a change in any of them makes the cached copy stale. Read and replace it only while
     /// holding _asRunTodaySync.
     /// </summary>

@@ -36,6 +36,8 @@ namespace BrariTecRadioStudio.Services.Ads
         public static bool IsFixed(string type) => Normalize(type) != Ad;
     }
 
+    public enum AdItemRole { Campaign, Other }
+
     public sealed class AdBlockItem
     {
         public string Type { get; set; } = AdItemType.Ad;
@@ -43,6 +45,9 @@ namespace BrariTecRadioStudio.Services.Ads
         public Guid? CampaignId { get; set; }
         public bool Locked { get; set; }
         public bool AutoFilled { get; set; }
+        /// <summary>An ad tied to its campaign, or one of the other items placed around the ads.</summary>
+        [JsonIgnore]
+        public AdItemRole Role => CampaignId != null && AdItemType.Normalize(Type) == AdItemType.Ad ? AdItemRole.Campaign : AdItemRole.Other;
         /// <summary>
         /// Shallow copy; all members are strings, a nullable Guid and bools, so the copy shares no
         /// mutable state.
