@@ -25,8 +25,8 @@ static class EncoderUi{
 		var window=new EncoderWindow(runtime,settings);
 		var server=new EncoderControlServer(runtime,window);
 		_=server.RunAsync();
-		// The encoder keeps running for the Studio: closing only hides the window until the control pipe asks for shutdown.
-		window.Closing+=(_,e)=>{if(!ShutdownRequested){e.Cancel=true;window.Hide();}};
+		// Started with --background the encoder keeps running for the Studio: closing only hides the window until the control pipe asks for shutdown.
+		window.Closing+=(_,e)=>{if(background&&!ShutdownRequested){e.Cancel=true;window.Hide();}};
 		app.Startup+=(_,_)=>{if(!background)window.Show();if(settings.Input.AutoStartEnabledStreams)window.Do(runtime.StartAllAsync);};
 		int code=app.Run();
 		// Off the UI thread: its dispatcher has stopped, so continuations must not be posted to it.

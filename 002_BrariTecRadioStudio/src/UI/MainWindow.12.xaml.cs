@@ -265,7 +265,7 @@ public partial class MainWindow : Window
     // Processor, master and microphone
     internal Border ProcessorBadge = new();
     internal TextBlock ProcessorBadgeText = new();
-    internal Slider MasterVolumeSlider = new();
+    internal Slider MasterVolumeSlider = new() { Maximum = 100, Value = 100 };
     internal TextBlock MasterVolumeText = new();
     internal Button MasterMuteButton = new();
     internal UniformGrid ProcessorAirButtons = new();
@@ -363,8 +363,8 @@ public partial class MainWindow : Window
     // Legacy host
     internal StackPanel LegacyHost = new();
     /// <summary>
-    /// These legacy controls are created and some are wired, but nothing in InitializeComponent
-    /// adds them to LegacyHost or RootGrid.
+    /// These legacy controls are created and some are wired; BuildLegacyHost keeps those that no
+    /// other panel shows in the hidden LegacyHost.
     /// </summary>
     internal Border SeekBarTrackA = new();
     internal Border SeekFillA = new();
@@ -636,6 +636,8 @@ public partial class MainWindow : Window
         toolbar.Children.Add(shuffleButton);
         var more = ToolbarButton(NewButton(OpenListMoreMenu_Click), "\uE712", "Više", "Učitaj, sačuvaj, shuffle, obriši", side);
         more.ContextMenu = ListMoreMenu;
+        // A right-click opens the shared menu through the same method, so its items carry this list's tag.
+        more.ContextMenuOpening += (s, e) => { e.Handled = true; OpenListMoreMenu_Click(s, e); };
         toolbar.Children.Add(more);
         header.Children.Add(toolbar);
     }

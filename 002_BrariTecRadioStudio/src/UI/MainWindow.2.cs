@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         return false;
     }
 
-    private bool TryRequireRadioLicense(string actionName)
+    internal bool TryRequireRadioLicense(string actionName)
     {
         if (IsRadioUsageAllowed()) return true;
         var msg = BuildLicenseRuntimeStatusText(_currentLicenseState);

@@ -83,6 +83,7 @@ namespace BrariTecRadioStudio.UI
             _playbackService.OverlayPlaybackStopped -= PlaybackService_OverlayPlaybackStopped;
             _schedulerService.ItemTriggered -= SchedulerService_ItemTriggered;
             _streamingService.StatusChanged -= StreamingService_StatusChanged;
+            _adCampaignService.Changed -= AdCampaignService_Changed;
 
             try { _adsBlocksWindow?.Close(); } catch { }
             try { CloseAdsWorkspace(); } catch { }

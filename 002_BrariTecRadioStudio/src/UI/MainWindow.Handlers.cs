@@ -651,6 +651,9 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog() != true || dialog.ResultItem is null) return;
 
         var saved = _schedulerService.Upsert(dialog.ResultItem);
+        // Playback reads the block's intro; the timer keeps a copy of it.
+        _adBlockService.SetIntro(block.Id, saved.IntroFilePath);
+        RefreshBlocks();
         RefreshScheduler();
         NotifyAdsWindows();
         AppendStatus($"{LanguageManager.T("Tajmer bloka sačuvan:")} {saved.Name} | {LanguageManager.T(saved.Enabled ? saved.Mode : "Isključen")} | {LanguageManager.T(saved.Action)}");
@@ -661,7 +664,8 @@ public partial class MainWindow : Window
     {
         var block = _adBlockService.Blocks.FirstOrDefault(b => b.Id == id);
         if (block is null || !_adBlockService.RemoveBlock(id)) return;
-        _schedulerService.RemoveByFilePath(id.ToString());
+        // RemoveByFilePath takes only "Fajl" entries; the block's own timers are found by its id.
+        while (BlockTimerFor(id) is { } timer) _schedulerService.Remove(timer.Id);
         RefreshBlocks();
         RefreshScheduler();
         NotifyAdsWindows();

@@ -774,7 +774,11 @@ public partial class MainWindow
         SchedulerSourceBox.VerticalContentAlignment = VerticalAlignment.Center;
         SchedulerSourceBox.SetResourceReference(Control.BackgroundProperty, "Input");
         _schedulerSourceButtons.Margin = new Thickness(8, 0, 0, 0);
-        var source = Column(Styled(SchedulerSourceTypeText, "Text3", 11, FontWeights.SemiBold, "Izvor"), DockRight(_schedulerSourceButtons, SchedulerSourceBox));
+        // The block that "Reklamni blok" takes is chosen in this list.
+        PlainList(BlocksList);
+        BlocksList.MaxHeight = 96;
+        BlocksList.Margin = new Thickness(0, 6, 0, 0);
+        var source = Column(Styled(SchedulerSourceTypeText, "Text3", 11, FontWeights.SemiBold, "Izvor"), DockRight(_schedulerSourceButtons, SchedulerSourceBox), BlocksList);
 
         SchedulerModeOff.Content = "Isključen";
         SchedulerModeOnce.Content = "Jednom";
@@ -815,6 +819,8 @@ public partial class MainWindow
         for (var i = 0; i < dayBoxes.Length; i++)
         {
             dayBoxes[i].Content = dayNames[i];
+            // Every day and hour starts checked, as in the schedule dialogs, so a new timer fires.
+            dayBoxes[i].IsChecked = true;
             dayBoxes[i].Margin = new Thickness(0, 0, 10, 0);
             days.Children.Add(dayBoxes[i]);
         }
@@ -826,6 +832,7 @@ public partial class MainWindow
         for (var i = 0; i < hourBoxes.Length; i++)
         {
             hourBoxes[i].Content = i.ToString("00", CultureInfo.InvariantCulture);
+            hourBoxes[i].IsChecked = true;
             hourBoxes[i].Margin = new Thickness(0, 2, 6, 2);
             hours.Children.Add(hourBoxes[i]);
         }
@@ -911,7 +918,7 @@ public partial class MainWindow
             SeekBarTrackA, SeekKnobA, SliderA, SliderB, EngineStatusText, StreamEndpointText, StreamStatusText,
             NowPlayingA, TimeTextA, NowPlayingB, TimeTextB, VuRight, AiStatusText, AiTickerStateText, AiMessageText,
             AiLastActionText, AiStreamStatusText, AiNowNextText, AiEnergyText, AiTickerScroll, StatusText, CountTextA,
-            CountTextB, FooterText, SearchABox, SearchBBox, MainDeviceBox, CueDeviceBox, BlocksList, BlockItemsList,
+            CountTextB, FooterText, SearchABox, SearchBBox, MainDeviceBox, CueDeviceBox, BlockItemsList,
             BlockInfoText
         })
             LegacyHost.Children.Add(element);

@@ -82,11 +82,20 @@ public partial class MainWindow : Window
         _playbackService.OverlayPlaybackStopped += PlaybackService_OverlayPlaybackStopped;
         _schedulerService.ItemTriggered += SchedulerService_ItemTriggered;
         _streamingService.StatusChanged += StreamingService_StatusChanged;
+        _adCampaignService.Changed += AdCampaignService_Changed;
         _timer.Tick += (_, e) => Timer_Tick(_timer, e);
         _nextTrackDelayTimer.Tick += NextTrackDelayTimer_Tick;
         _listenerStatsTimer.Tick += ListenerStatsTimer_Tick;
         _playlistDurationWarmupTimer.Tick += PlaylistDurationWarmupTimer_Tick;
         _licenseRuntimeGuardTimer.Tick += LicenseRuntimeGuardTimer_Tick;
+
+        // Both decks start with no artwork shown, the default background not yet taken and no ready track.
+        foreach (var side in Enum.GetValues<AirSide>())
+        {
+            _artworkShownPath[side] = string.Empty;
+            _artDefaultBackground[side] = null;
+            _readyPath[side] = string.Empty;
+        }
 
         InitializeAirLists();
         ApplyShuffleSettingsToController();
@@ -111,6 +120,17 @@ public partial class MainWindow : Window
         _timer.Start();
         _listenerStatsTimer.Start();
         _licenseRuntimeGuardTimer.Start();
+    }
+
+    /// <summary>
+    /// A campaign change reaches the block items (type and campaign link), the blocks and the
+    /// open ads windows.
+    /// </summary>
+    private void AdCampaignService_Changed(object? sender, EventArgs e)
+    {
+        _adBlockService.RefreshItems();
+        RefreshBlocks();
+        NotifyAdsWindows();
     }
 
     /// <summary>

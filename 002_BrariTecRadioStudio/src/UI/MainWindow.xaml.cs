@@ -236,7 +236,7 @@ public partial class MainWindow : Window
     private const int VuSegmentCount = 28;
     private readonly Brush[] _vuSegBrushL;
     private readonly Brush[] _vuSegBrushR;
-    private double _cueVolumePercent;
+    private double _cueVolumePercent = 100;
     private bool _masterMuted;
 
     /// <summary>

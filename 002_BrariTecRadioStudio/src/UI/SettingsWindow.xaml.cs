@@ -618,7 +618,7 @@ namespace BrariTecRadioStudio.UI
             string mode = (settings.StreamingInputMode ?? "MAIN").ToUpperInvariant() switch
             {
                 "AUTODJ" => T("AutoDJ"),
-                "AUTO_FAILOVER" => T("automatski rezervni izvor (failover)"),
+                "AUTO_FAILOVER" or "BACKUP" => T("automatski rezervni izvor (failover)"),
                 _ => T("glavni ulaz")
             };
             return $"{T("Izvor:")} {audio} · {T("režim:")} {mode}";

@@ -493,8 +493,15 @@ namespace BrariTecRadioStudio.UI
             AppendLog(T("Status streama") + ": " + status);
         }
 
+        /// <summary>
+        /// Starts go through the owner main window's licence check, as its own Start stream button
+        /// does; without that owner nothing is started.
+        /// </summary>
+        private bool TryRequireRadioLicense(string actionName) => Owner is MainWindow main && main.TryRequireRadioLicense(actionName);
+
         private async void StartButton_Click(object? sender, RoutedEventArgs e)
         {
+            if (!TryRequireRadioLicense("encoder window start")) return;
             SaveUiIntoSettings();
             NormalizeStreamingSettings(_settings);
             _settingsService.Save(_settings);
@@ -697,6 +704,7 @@ namespace BrariTecRadioStudio.UI
                 AppendLog(T("Encoder restart je već u toku."));
                 return false;
             }
+            if (!TryRequireRadioLicense("encoder window " + reason)) return false;
 
             _encoderRestartInProgress = true;
             try
