@@ -653,7 +653,6 @@ public partial class MainWindow : Window
         var saved = _schedulerService.Upsert(dialog.ResultItem);
         // Playback reads the block's intro; the timer keeps a copy of it.
         _adBlockService.SetIntro(block.Id, saved.IntroFilePath);
-        RefreshBlocks();
         RefreshScheduler();
         NotifyAdsWindows();
         AppendStatus($"{LanguageManager.T("Tajmer bloka sačuvan:")} {saved.Name} | {LanguageManager.T(saved.Enabled ? saved.Mode : "Isključen")} | {LanguageManager.T(saved.Action)}");
