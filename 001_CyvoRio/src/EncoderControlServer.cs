@@ -99,7 +99,7 @@ sealed class EncoderControlServer:IDisposable{
 		await AttachInputsAsync(root).ConfigureAwait(false);
 	}
 	async Task AttachInputsAsync(JsonElement root){
-		inputStop?.Cancel();await Task.WhenAll(mainInput??Task.CompletedTask,autoInput??Task.CompletedTask).ConfigureAwait(false);inputStop?.Dispose();
+		inputStop?.Cancel();try{await Task.WhenAll(mainInput??Task.CompletedTask,autoInput??Task.CompletedTask).ConfigureAwait(false);}catch(Exception ex){EncoderLog.Write("ulazni kanal: "+Log.SafeException(ex));}inputStop?.Dispose();
 		inputStop=CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
 		var token=inputStop.Token;
 		mainInput=root.TryGetProperty("mainPipe",out var m) && !string.IsNullOrWhiteSpace(m.GetString())?ReadInputAsync(m.GetString(),InputMode.Main,token):Task.CompletedTask;
