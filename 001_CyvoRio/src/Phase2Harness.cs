@@ -53,9 +53,9 @@ public static class Phase2Harness
         {
             FillSine(pcm, blocks++);
             await server.WriteAsync(pcm.AsMemory(), token).ConfigureAwait(false);
-            // Each block holds 16384 / 2 = 8192 samples, and 8192 / 44100 ≈ 186 ms, so this delay
+            // Each block holds 16384 / 4 = 4096 stereo 16-bit frames, and 4096 / 44100 ≈ 93 ms, so this delay
             // paces each write to the length of the block it sends.
-            await Task.Delay(186, token).ConfigureAwait(false);
+            await Task.Delay(TimeSpan.FromSeconds(pcm.Length / 4.0 / 44100), token).ConfigureAwait(false);
         }
         await server.FlushAsync(token).ConfigureAwait(false);
         // Disposing the pipe closes the worker's input, which the exit wait below depends on.
