@@ -64,7 +64,11 @@ internal static class Program
             var health = new HealthSnapshot(config);
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
             Console.WriteLine("STATUS|Connected|input=PCM16 stereo 44100Hz");
-            await Task.WhenAll(ReadPipeAsync(pipe, buffer, health, linked.Token), StreamAsync(config, buffer, health, linked.Token)).ConfigureAwait(false);
+            var reading = ReadPipeAsync(pipe, buffer, health, linked.Token);
+            try { await StreamAsync(config, buffer, health, linked.Token).ConfigureAwait(false); }
+            finally { linked.Cancel(); }
+            await reading.ConfigureAwait(false);
+            if (health.State == EncoderState.Faulted) return 3;
             Console.WriteLine("STATUS|Stopped");
             return 0;
         }

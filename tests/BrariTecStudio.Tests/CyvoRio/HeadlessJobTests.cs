@@ -1,4 +1,6 @@
 using System.IO.Pipes;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -58,6 +60,31 @@ public sealed class HeadlessJobTests(IcecastServer icecast) : IClassFixture<Icec
         // The phase-1 login is SHOUTcast v1 on port + 1, which icecast serves for /live.
         var config = new ExternalStreamWorkerConfig { Host = "127.0.0.1", Port = icecast.Port, Username = "source", Password = "hackme" };
         await RunWorkerAsync(config, "/live");
+    }
+
+    [Fact]
+    public async Task Worker_SingleStreamRefusedLogin_FaultsAndExitsWhileTheInputStaysOpen()
+    {
+        // Every source login is refused; port + 1 is closed, so the refusal is the last failure.
+        var refusing = new TcpListener(IPAddress.Loopback, 0);
+        refusing.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await refusing.AcceptTcpClientAsync();
+                await client.GetStream().ReadAsync(new byte[256]);
+                await client.GetStream().WriteAsync("invalid password\r\n"u8.ToArray());
+            }
+        });
+        var config = new ExternalStreamWorkerConfig { Host = "127.0.0.1", Port = ((IPEndPoint)refusing.LocalEndpoint).Port, Password = "wrong" };
+        var pipeName = "cyvorio-test-" + Guid.NewGuid().ToString("N");
+        await using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        using var worker = new CyvoRioProcess(pipeName);
+        await SendConfigAsync(pipe, config);
+        Assert.Equal(3, worker.WaitForExit(30));
+        Assert.Contains("ERROR|Authentication failure", worker.Output);
+        refusing.Stop();
     }
 
     [Fact]
