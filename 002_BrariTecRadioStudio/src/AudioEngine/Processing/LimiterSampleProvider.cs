@@ -40,7 +40,7 @@ namespace BrariTecRadioStudio.AudioEngine.Processing
                 {
                     // For example, with threshold 0.8, a sample of 1.0 at gain 1 gives a target of
                     // 0.8 and a new gain of 0.96.
-                    var targetGain = threshold / gainSample;
+                    var targetGain = threshold / Math.Abs(sample);
                     gain += (targetGain - gain) * attack;
                 }
                 else
