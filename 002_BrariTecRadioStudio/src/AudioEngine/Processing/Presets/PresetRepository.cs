@@ -45,6 +45,7 @@ public sealed class PresetRepository
         // Overwriting keeps the existing name and file; a first save of a built-in override gets
         // the "builtin-" prefix so it cannot clash with a user file of the same safe name.
         var targetName = existing?.Name ?? name.Trim(); var path = existing?.FilePath ?? Path.Combine(Root, (existing?.IsBuiltIn is true ? BuiltInPrefix : "") + SafeName(targetName) + ".json");
+        if (existing is null && !overwrite && File.Exists(path)) throw new IOException("Preset sa tim imenom već postoji.");
         // Presets are always stored with GlobalBypass set to true, so loading one never carries a
         // bypass toggle.
         File.WriteAllText(path, JsonSerializer.Serialize(new PresetFile(CurrentVersion, targetName, description, ProcessorState.Normalize(state with { GlobalBypass = true })), _json));
