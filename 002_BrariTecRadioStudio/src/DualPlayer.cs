@@ -13,6 +13,9 @@ public class DualPlayer
 
     private int fadeDurationMs = 2000;
 
+    private readonly object fadeLock = new object();
+    private bool fadeCancelled = false;
+
     public AudioPlayer Active =>
         isAActive ? PlayerA : PlayerB;
 
@@ -23,8 +26,13 @@ public class DualPlayer
     {
         // Loading replaces whatever Standby held, and its volume starts at zero so the crossfade
         // can raise it.
-        Standby.Load(filePath);
-        Standby.Volume = 0f;
+        lock (fadeLock)
+        {
+            // A running fade gives up the player it was fading out before it is reloaded.
+            fadeCancelled = true;
+            Standby.Load(filePath);
+            Standby.Volume = 0f;
+        }
     }
 
     public void PlayActive()
@@ -40,6 +48,8 @@ public class DualPlayer
             return;
 
         isSwitching = true;
+        lock (fadeLock)
+            fadeCancelled = false;
 
         var oldPlayer = Active;
         var newPlayer = Standby;
@@ -53,7 +63,7 @@ public class DualPlayer
         });
 
         // Roles flip at once, while the fade runs in the background; the old player is stopped
-        // only when the fade ends.
+        // only when the fade ends, unless LoadNext takes it over first.
         isAActive = !isAActive;
     }
 
@@ -67,13 +77,25 @@ public class DualPlayer
         {
             float ratio = (float)i / steps;
 
-            to.Volume = ratio;
-            from.Volume = 1 - ratio;
+            lock (fadeLock)
+            {
+                if (fadeCancelled)
+                {
+                    to.Volume = 1f;
+                    return;
+                }
+                to.Volume = ratio;
+                from.Volume = 1 - ratio;
+            }
 
             System.Threading.Thread.Sleep(sleep);
         }
 
-        from.Stop();
+        lock (fadeLock)
+        {
+            if (!fadeCancelled)
+                from.Stop();
+        }
     }
 
     public void StopAll()
