@@ -301,7 +301,10 @@ namespace BrariTecRadioStudio
             _loadedLanguageCode = code;
             // Cached translations belong to the previous language and would otherwise be served
             // after the switch.
-            _translationCache.Clear();
+            lock (_translationCache)
+            {
+                _translationCache.Clear();
+            }
             lock (_messageCache)
             {
                 // Keširane poruke vrijede samo za prethodno učitani jezik.
@@ -329,9 +332,12 @@ namespace BrariTecRadioStudio
                 return key;
             }
 
-            if (_translationCache.TryGetValue(key, out var cached))
+            lock (_translationCache)
             {
-                return cached;
+                if (_translationCache.TryGetValue(key, out var cached))
+                {
+                    return cached;
+                }
             }
 
             var translated = _lang.TryGetValue(key, out var value) && !string.IsNullOrWhiteSpace(value)
@@ -340,7 +346,10 @@ namespace BrariTecRadioStudio
 
             // Misses are cached too, storing the key itself, so a missing phrase is not searched
             // for again until the language changes.
-            _translationCache[key] = translated;
+            lock (_translationCache)
+            {
+                _translationCache[key] = translated;
+            }
             return translated;
         }
 
