@@ -49,7 +49,7 @@ public static class ArtworkMatching
     /// </summary>
     public static string MainArtist(string? artist)
     {
-        var value = CleanForSearch(artist);
+        var value = CleanForSearch(Regex.Replace(artist ?? string.Empty, @" (feat|ft)\. ", " $1 "));
 
         // Each hit cuts the value, so the shortest lead part survives; "A & B feat C" ends as "A".
         foreach (var separator in new[] { " & ", " feat ", " ft ", " x ", ", ", " I ", " i ", " Feat. ", " Ft. " })
