@@ -292,6 +292,8 @@ namespace BrariTecRadioStudio.Services
                     // unchanged output keeps playing without a gap.
                     if (mainChanged)
                         TryRecreateMainOutput();
+                    if (mainChanged && _mainOut == null)
+                        throw new InvalidOperationException("Main output nije pokrenut.");
                     if (cueChanged)
                         TryRecreateCueOutputLocked();
 
@@ -487,6 +489,11 @@ namespace BrariTecRadioStudio.Services
         {
             lock (_sync)
             {
+                // A running crossfade is finished at once, so the incoming track that the window
+                // already shows is the one that is paused or stopped.
+                if (_trackCrossfadeActive)
+                    CompleteTrackCrossfadeLocked();
+
                 if (_pauseA != null)
                     _pauseA.Paused = true;
 
@@ -510,6 +517,9 @@ namespace BrariTecRadioStudio.Services
                 // These values are captured before the stop only for the log line below.
                 TimeSpan beforePosition = _readerA?.CurrentTime ?? TimeSpan.Zero;
                 TimeSpan beforeTotal = _readerA?.TotalTime ?? TimeSpan.Zero;
+
+                if (_trackCrossfadeActive)
+                    CompleteTrackCrossfadeLocked();
 
                 if (_pauseA != null)
                     _pauseA.Paused = true;
