@@ -204,13 +204,13 @@ public sealed class PlaylistService
 
         // Clearing happens after parsing, so a playlist that fails to read throws before the
         // current list is touched. With replaceExisting, an import that adds nothing still leaves
-        // the list empty in memory, and no save follows.
+        // the list empty, and that emptied list is saved when it held tracks before.
+        var added = replaceExisting && _tracks.Count > 0;
         if (replaceExisting)
         {
             _tracks.Clear();
         }
 
-        var added = false;
         foreach (var file in files)
         {
             added |= Add(file);
