@@ -62,7 +62,12 @@ namespace BrariTecRadioStudio.Services
             {
                 // Save takes the same lock again inside; this works because C# lock is re-entrant
                 // on one thread.
-                var settings = Load();
+                // Unlike Load, a file that exists but cannot be read or parsed throws here, so
+                // defaults are never saved over stored settings.
+                var file = StoragePathHelper.NormalizePath(_settingsFile);
+                var settings = File.Exists(file)
+                    ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(file)) ?? new AppSettings()
+                    : new AppSettings();
                 mutate(settings);
                 Save(settings);
                 return settings;

@@ -536,10 +536,7 @@ namespace BrariTecRadioStudio.UI
 
             // The in-memory settings and the stored settings are both updated so the defaults
             // apply now and after a restart.
-            _settings.SilenceTrimRelativeDb = 30;
-            _settings.SilenceTrimStartMaxMs = 5000;
-            _settings.SilenceTrimEndMaxMs = 12000;
-            _settingsService.Update(s =>
+            UpdateSettings(s =>
             {
                 s.SilenceTrimRelativeDb = 30;
                 s.SilenceTrimStartMaxMs = 5000;
