@@ -89,9 +89,9 @@ public sealed class SilenceTrimService : IDisposable
                     if (priority) { _queue.Remove(path); _queue.AddFirst(path); }
                     continue;
                 }
-                // This checks only the threshold, not size or time; Analyze repeats the full check
+                // This checks the threshold, size and write time; Analyze repeats the full check
                 // before reading the file.
-                if (_cache.TryGetValue(path, out var entry) && entry.RelativeDb == RelativeDb) continue;
+                if (TryGet(path) is not null) continue;
                 if (priority) _queue.AddFirst(path);
                 else _queue.AddLast(path);
                 _queued.Add(path);
