@@ -365,9 +365,9 @@ namespace BrariTecRadioStudio.UI
                 return false;
             }
 
-            // A value that TimeSpan parses is taken as given; only a failed parse reaches the
-            // two-part fallback below.
-            if (TimeSpan.TryParse(raw, out time))
+            // A value that TimeSpan parses to less than one day is taken as given; anything else
+            // reaches the two-part fallback below.
+            if (TimeSpan.TryParse(raw, out time) && time < TimeSpan.FromDays(1))
                 return true;
 
             var parts = raw.Split(':');

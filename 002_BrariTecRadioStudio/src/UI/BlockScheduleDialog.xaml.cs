@@ -236,8 +236,8 @@ namespace BrariTecRadioStudio.UI
                 message = LanguageManager.T("Za satni režim koristi mm:ss ili HH:mm:ss.");
                 return false;
             }
-            // Non-hourly modes accept anything TimeSpan.TryParse accepts.
-            if (TimeSpan.TryParse(rawTime, out time)) return true;
+            // Non-hourly modes accept anything TimeSpan.TryParse accepts below one day.
+            if (TimeSpan.TryParse(rawTime, out time) && time < TimeSpan.FromDays(1)) return true;
             message = LanguageManager.T("Koristi format HH:mm:ss.");
             return false;
         }
