@@ -208,11 +208,11 @@ public sealed class AudioProcessorViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Copies only touch the stored slots; Chain.State does not change until SetAB switches to the
-    /// copied slot.
+    /// Copying into the inactive slot only touches the stored slots; copying into the active slot
+    /// also applies it to Chain.State, keeping the live bypass.
     /// </summary>
-    public void CopyAToB() { _stateB = _stateA; RaisePreset(); }
-    public void CopyBToA() { _stateA = _stateB; RaisePreset(); }
+    public void CopyAToB() { _stateB = _stateA; if (_isB) Chain.State = _stateB with { GlobalBypass = Chain.State.GlobalBypass }; RaisePreset(); }
+    public void CopyBToA() { _stateA = _stateB; if (!_isB) Chain.State = _stateA with { GlobalBypass = Chain.State.GlobalBypass }; RaisePreset(); }
 
     /// <summary>Switch between A (false) and B (true). The current state is stored into
     /// the slot being left, then the destination slot is applied.</summary>
@@ -295,7 +295,7 @@ public sealed class AudioProcessorViewModel : INotifyPropertyChanged
         : LanguageManager.T("KOREKCIJA") + "  —  bypass";
 
     ProcessorState _last;
-    string _lastCorrection = string.Empty;
+    string _lastCorrection = string.Empty, _lastMultibandStatus = string.Empty, _lastLimiterStatus = string.Empty;
 
     public void Refresh()
     {
@@ -311,7 +311,7 @@ public sealed class AudioProcessorViewModel : INotifyPropertyChanged
         if (!ReferenceEquals(current, _last))
         {
             _last = current;
-            foreach (var name in new[] { nameof(GlobalBypass), nameof(MatchLevel), nameof(MatchStatus), nameof(AgcEnabled), nameof(InputGainEnabled), nameof(Status), nameof(MultibandStatus), nameof(EqualizerStatus), nameof(LimiterStatus), nameof(EqSummary) })
+            foreach (var name in new[] { nameof(GlobalBypass), nameof(MatchLevel), nameof(MatchStatus), nameof(AgcEnabled), nameof(InputGainEnabled), nameof(Status), nameof(MultibandStatus), nameof(EqualizerStatus), nameof(LimiterStatus), nameof(EqSummary), nameof(IsPresetDirty), nameof(PresetStatus) })
                 PropertyChanged?.Invoke(this, new(name));
             InputGain.Refresh();
             foreach (var p in AgcParameters) p.Refresh();
@@ -320,6 +320,9 @@ public sealed class AudioProcessorViewModel : INotifyPropertyChanged
         // formatted text and raised only when what is shown would differ.
         string correction = AgcCorrection;
         if (correction != _lastCorrection) { _lastCorrection = correction; PropertyChanged?.Invoke(this, new(nameof(AgcCorrection))); }
+        string multibandStatus = MultibandStatus, limiterStatus = LimiterStatus;
+        if (multibandStatus != _lastMultibandStatus) { _lastMultibandStatus = multibandStatus; PropertyChanged?.Invoke(this, new(nameof(MultibandStatus))); }
+        if (limiterStatus != _lastLimiterStatus) { _lastLimiterStatus = limiterStatus; PropertyChanged?.Invoke(this, new(nameof(LimiterStatus))); }
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
