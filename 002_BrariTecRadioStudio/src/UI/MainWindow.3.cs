@@ -230,16 +230,19 @@ namespace BrariTecRadioStudio.UI
 
             // The song and its position are captured before the sequence replaces track A, because
             // loading the first item overwrites _currentTrackPathA.
-            _resumeTrackPath = _currentTrackPathA;
-            _resumeTrackPosition = _playbackService.CurrentTimeA;
-            // The song is resumed only if a track was loaded on A; a paused track counts too, and
-            // it is restarted at the saved position afterwards.
-            _resumeOriginalTrackAfterSequence = _playbackService.HasTrackA;
-            // The continuation point is set as well, so a later playlist continuation goes on from
-            // this song and not from the last ad.
-            _air.ContinuationBasePath = _currentTrackPathA;
+            if (!_isTemporarySequenceActive)
+            {
+                _resumeTrackPath = _currentTrackPathA;
+                _resumeTrackPosition = _playbackService.CurrentTimeA;
+                // The song is resumed only if a track was loaded on A; a paused track counts too, and
+                // it is restarted at the saved position afterwards.
+                _resumeOriginalTrackAfterSequence = _playbackService.HasTrackA;
+                // The continuation point is set as well, so a later playlist continuation goes on from
+                // this song and not from the last ad.
+                _air.ContinuationBasePath = _currentTrackPathA;
+            }
 
-            StartTemporarySequence(paths, name, _resumeOriginalTrackAfterSequence, continuePlaylist: false, context: context);
+            StartTemporarySequence(paths, name, _resumeOriginalTrackAfterSequence, continuePlaylist: _isTemporarySequenceActive && _continuePlaylistAfterSequence, context: context);
             AppendStatus(LanguageManager.T("Odmah emitovanje:") + " " + name);
         }
 
@@ -345,13 +348,20 @@ namespace BrariTecRadioStudio.UI
             OnAdSequenceFinished(endedContext);
 
             // A pending air switch comes before resuming or continuing. Resume and continuation
-            // are cleared first, so if the switch is taken, neither of them runs later.
+            // are cleared first, so if the switch is taken, neither of them runs later; if it is
+            // not taken, they are restored.
             if (_air.PendingSwitch != null)
             {
+                var savedResume = _resumeOriginalTrackAfterSequence;
+                var savedResumePath = _resumeTrackPath;
+                var savedContinue = _continuePlaylistAfterSequence;
                 _resumeOriginalTrackAfterSequence = false;
                 _resumeTrackPath = string.Empty;
                 _continuePlaylistAfterSequence = false;
                 if (TryTakePendingAirSwitchAfterSequence()) return;
+                _resumeOriginalTrackAfterSequence = savedResume;
+                _resumeTrackPath = savedResumePath;
+                _continuePlaylistAfterSequence = savedContinue;
             }
 
             // The song is resumed only if its file still exists; otherwise the code falls through
