@@ -379,10 +379,11 @@ namespace BrariTecRadioStudio.UI
 
         private bool TryReadSchedulerTime(out TimeSpan time)
         {
-            // A full TimeSpan string is tried first. A two-part value falls through to here only
-            // when the TimeSpan parse fails, and it is read as minutes and seconds, each 0 to 59.
-            if (TimeSpan.TryParse(SchedulerTimeBox.Text, out time)) return true;
+            // A full TimeSpan string below one day is tried first, except for a two-part value in
+            // hourly mode. A two-part value falls through to here in hourly mode or when the
+            // TimeSpan parse fails, and it is read as minutes and seconds, each 0 to 59.
             var parts = (SchedulerTimeBox.Text ?? string.Empty).Split(':');
+            if (!(SchedulerModeHourly.IsChecked == true && parts.Length == 2) && TimeSpan.TryParse(SchedulerTimeBox.Text, out time) && time < TimeSpan.FromDays(1)) return true;
             if (parts.Length == 2 && int.TryParse(parts[0], out var min) && int.TryParse(parts[1], out var sec) && min is >= 0 and < 60 && sec is >= 0 and < 60)
             {
                 time = new TimeSpan(0, min, sec);
