@@ -634,7 +634,7 @@ namespace BrariTecRadioStudio.UI
 
             // No crossfade while a sequence is running or queued, or while a delayed next track is
             // waiting. Those paths handle the track end themselves.
-            if (_isTemporarySequenceActive || _pendingSequenceAfterTrackEnd.Count > 0 || _nextTrackDelayTimer.IsEnabled)
+            if (_isTemporarySequenceActive || _pendingSequenceAfterTrackEnd.Count > 0 || _pendingOverlaySequenceAfterTrackEnd.Count > 0 || _nextTrackDelayTimer.IsEnabled)
                 return false;
 
             if (!_playbackService.HasTrackA || !_playbackService.IsTrackAPlaying)
