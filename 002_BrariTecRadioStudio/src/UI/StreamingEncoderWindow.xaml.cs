@@ -350,9 +350,9 @@ namespace BrariTecRadioStudio.UI
 
                 var duration = _streamingService.CurrentConnectionDuration;
                 // hh format wraps at 24 h, so long sessions print total hours. For example, 100 h
-                // 5 min prints as 100:05:00. Durations from 24 to 99 hours still go through hh.
-                BrariTecTimeTextBlock.Text = duration.TotalHours >= 100
-                    ? $"{(int)duration.TotalHours:000}:{duration.Minutes:00}:{duration.Seconds:00}"
+                // 5 min prints as 100:05:00 and 30 h prints as 30:00:00.
+                BrariTecTimeTextBlock.Text = duration.TotalHours >= 24
+                    ? $"{(int)duration.TotalHours:00}:{duration.Minutes:00}:{duration.Seconds:00}"
                     : duration.ToString(@"hh\:mm\:ss");
 
                 var currentBytes = _streamingService.TotalBytesSent;
