@@ -39,7 +39,7 @@ internal static class Program
         }
         if (args.Length == 2 && args[0].Equals("--soak-test", StringComparison.OrdinalIgnoreCase)
             && int.TryParse(args[1], out var soakSeconds))
-            return await Phase2Harness.RunAsync(soakSeconds).ConfigureAwait(false);
+            return await SoakTestHarness.RunAsync(soakSeconds).ConfigureAwait(false);
         if (args.Length == 1 && args[0].Equals("--background", StringComparison.OrdinalIgnoreCase)) return EncoderUi.Run(true);
         if (args.Length == 0) return EncoderUi.Run(false);
         // Any single non-blank argument not matched above is taken as the input pipe name. Other

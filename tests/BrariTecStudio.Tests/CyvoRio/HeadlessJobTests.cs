@@ -57,7 +57,7 @@ public sealed class HeadlessJobTests(IcecastServer icecast) : IClassFixture<Icec
     [Fact]
     public async Task Worker_SingleStreamConfig_GoesOnlineAndTheServerPlaysIt()
     {
-        // The phase-1 login is SHOUTcast v1 on port + 1, which icecast serves for /live.
+        // The single-stream login is SHOUTcast v1 on port + 1, which icecast serves for /live.
         var config = new ExternalStreamWorkerConfig { Host = "127.0.0.1", Port = icecast.Port, Username = "source", Password = "hackme" };
         await RunWorkerAsync(config, "/live");
     }

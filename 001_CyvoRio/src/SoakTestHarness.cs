@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace CyvoRio;
 
-public static class Phase2Harness
+public static class SoakTestHarness
 {
     /// <summary>
     /// Runs the x86 encoder worker against three local TCP receivers: one that reads normally,
@@ -37,7 +37,7 @@ public static class Phase2Harness
         }).ToArray();
 
         string worker = FindX86Worker();
-        string pipe = "BrariTecPhase2Soak_" + Guid.NewGuid().ToString("N");
+        string pipe = "BrariTecSoak_" + Guid.NewGuid().ToString("N");
         await using NamedPipeServerStream server = new(pipe, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         using var process = StartWorker(worker, pipe);
         // The config must be the first thing on the pipe, so nothing is written until the worker
@@ -80,7 +80,7 @@ public static class Phase2Harness
     {
         // Outside Windows no CyvoRio.exe exists: the worker is this build itself, started by dotnet
         // with the headless runtimeconfig beside it.
-        if (!OperatingSystem.IsWindows()) return typeof(Phase2Harness).Assembly.Location;
+        if (!OperatingSystem.IsWindows()) return typeof(SoakTestHarness).Assembly.Location;
         string[] matches = Directory.GetFiles(Directory.GetCurrentDirectory(), "CyvoRio.exe", SearchOption.AllDirectories)
             .Where(p => p.Contains("win-x86", StringComparison.OrdinalIgnoreCase)).ToArray();
         // When several win-x86 builds exist under the working directory, the first match found is
