@@ -262,7 +262,7 @@ namespace BrariTecRadioStudio.Services
             // is added.
             TryRecreateMainOutput();
 
-            AppLogger.Info("NEW_AUDIO_CORE_ZIP1_FIX1 | PlaybackService initialized | x64/local master mixer | old audio engine not used");
+            AppLogger.Info("NEW_AUDIO_CORE | PlaybackService initialized | x64/local master mixer | old audio engine not used");
         }
 
         public bool SetDevices(int main, int cue, out string status)
@@ -375,7 +375,7 @@ namespace BrariTecRadioStudio.Services
                 _isAPlaying = false;
                 _naturalEndAQueued = false;
 
-                AppLogger.Info($"NEW_AUDIO_CORE_ZIP1_FIX1 | Plejer A učitao: {Path.GetFileName(path)} | total={_readerA.TotalTime} | effectiveEnd={_effectiveEndA}");
+                AppLogger.Info($"NEW_AUDIO_CORE | Plejer A učitao: {Path.GetFileName(path)} | total={_readerA.TotalTime} | effectiveEnd={_effectiveEndA}");
             }
         }
 
@@ -427,7 +427,7 @@ namespace BrariTecRadioStudio.Services
 
                 _isBPlaying = false;
 
-                AppLogger.Info("NEW_AUDIO_CORE_ZIP1_FIX1 | Cue/B učitao: " + Path.GetFileName(path));
+                AppLogger.Info("NEW_AUDIO_CORE | Cue/B učitao: " + Path.GetFileName(path));
             }
         }
 
@@ -481,7 +481,7 @@ namespace BrariTecRadioStudio.Services
                 // to the reader position.
                 ArmAEndWatchLocked();
 
-                AppLogger.Info($"NEW_AUDIO_CORE_ZIP1_FIX1 | Player A PlayA ok | current={CurrentTimeA} | total={TotalTimeA} | expectedEndUtc={_aExpectedEndUtc:O}");
+                AppLogger.Info($"NEW_AUDIO_CORE | Player A PlayA ok | current={CurrentTimeA} | total={TotalTimeA} | expectedEndUtc={_aExpectedEndUtc:O}");
             }
         }
 
@@ -711,12 +711,12 @@ namespace BrariTecRadioStudio.Services
                     StartAPlaybackVolumeFadeLocked(GetCurrentAPlaybackTargetVolumeLocked(), fadeMilliseconds, rememberNormal: false);
                     EnsureMainOutputRunningLocked();
 
-                    AppLogger.Info($"NEW_AUDIO_CORE_ZIP1_FIX1 | Maska/upadica start: {Path.GetFileName(path)} | duck={musicVolumePercentDuringMask}%");
+                    AppLogger.Info($"NEW_AUDIO_CORE | Maska/upadica start: {Path.GetFileName(path)} | duck={musicVolumePercentDuringMask}%");
                     return true;
                 }
                 catch (Exception ex)
                 {
-                    AppLogger.Error("NEW_AUDIO_CORE_ZIP1_FIX1 | Greška pri puštanju maske/upadice.", ex);
+                    AppLogger.Error("NEW_AUDIO_CORE | Greška pri puštanju maske/upadice.", ex);
                     StopOverlayInternalLocked(raiseStopped: false);
                     _overlayDuckingActive = false;
                     _overlayExpectedEndUtc = DateTime.MinValue;
@@ -751,12 +751,12 @@ namespace BrariTecRadioStudio.Services
                     _mainMixer.AddMixerInput(_mixerInputMic);
                     EnsureMainOutputRunningLocked();
 
-                    AppLogger.Info("NEW_AUDIO_CORE_ZIP1_FIX1 | Mikrofon zakačen na master mix: " + inputName);
+                    AppLogger.Info("NEW_AUDIO_CORE | Mikrofon zakačen na master mix: " + inputName);
                     return true;
                 }
                 catch (Exception ex)
                 {
-                    AppLogger.Warn("NEW_AUDIO_CORE_ZIP1_FIX1 | Mikrofon nije zakačen na master mix: " + ex.Message);
+                    AppLogger.Warn("NEW_AUDIO_CORE | Mikrofon nije zakačen na master mix: " + ex.Message);
                     return false;
                 }
             }
@@ -1008,7 +1008,7 @@ namespace BrariTecRadioStudio.Services
                     if (positionNearEnd || clockNearEnd)
                     {
                         _naturalEndAQueued = true;
-                        AppLogger.Info($"NEW_AUDIO_CORE_ZIP1_FIX1 | A natural end detected | byPosition={positionNearEnd} | byClock={clockNearEnd} | current={ra} | effectiveEnd={_effectiveEndA}");
+                        AppLogger.Info($"NEW_AUDIO_CORE | A natural end detected | byPosition={positionNearEnd} | byClock={clockNearEnd} | current={ra} | effectiveEnd={_effectiveEndA}");
                         AppLogger.BlackBox($"BLACKBOX_AUDIO_A_NATURAL_END | path={_pathA}; byPosition={positionNearEnd}; byClock={clockNearEnd}; current={ra}; effectiveEnd={_effectiveEndA}; expectedEndUtc={_aExpectedEndUtc:O}");
 
                         // This tears down A inside the lock. The event is raised after the lock is
@@ -1548,7 +1548,7 @@ namespace BrariTecRadioStudio.Services
             }
             catch (Exception ex)
             {
-                AppLogger.Warn("NEW_AUDIO_CORE_ZIP1_FIX1 | Main output nije pokrenut: " + ex.Message);
+                AppLogger.Warn("NEW_AUDIO_CORE | Main output nije pokrenut: " + ex.Message);
                 try { _mainOut?.Dispose(); } catch { }
                 // On failure _mainOut is null, and EnsureMainOutputRunningLocked retries on the
                 // next play or attach.
@@ -1622,7 +1622,7 @@ namespace BrariTecRadioStudio.Services
 
             if (e.Exception != null)
             {
-                AppLogger.Warn("NEW_AUDIO_CORE_ZIP1_FIX1 | Cue PlaybackStopped exception: " + e.Exception.Message);
+                AppLogger.Warn("NEW_AUDIO_CORE | Cue PlaybackStopped exception: " + e.Exception.Message);
                 AppLogger.BlackBoxError("cue-player", "Cue PlaybackStopped exception", e.Exception);
             }
             else
@@ -1635,7 +1635,7 @@ namespace BrariTecRadioStudio.Services
         {
             try
             {
-                AppLogger.Info("NEW_AUDIO_CORE_ZIP1_FIX1 | TrackAStopped event");
+                AppLogger.Info("NEW_AUDIO_CORE | TrackAStopped event");
                 AppLogger.BlackBox("BLACKBOX_TRACK_A_STOPPED_RAISED | path=" + (_pathA ?? "null"));
                 // Handlers can run on a timer or thread-pool thread, not the UI thread. Their
                 // exceptions are logged and not propagated.
@@ -1643,7 +1643,7 @@ namespace BrariTecRadioStudio.Services
             }
             catch (Exception ex)
             {
-                AppLogger.Error("NEW_AUDIO_CORE_ZIP1_FIX1 | TrackAStopped handler error", ex);
+                AppLogger.Error("NEW_AUDIO_CORE | TrackAStopped handler error", ex);
             }
         }
 
@@ -1651,13 +1651,13 @@ namespace BrariTecRadioStudio.Services
         {
             try
             {
-                AppLogger.Info("NEW_AUDIO_CORE_ZIP1_FIX1 | OverlayPlaybackStopped event");
+                AppLogger.Info("NEW_AUDIO_CORE | OverlayPlaybackStopped event");
                 AppLogger.BlackBox("BLACKBOX_OVERLAY_STOPPED_RAISED");
                 OverlayPlaybackStopped?.Invoke(this, EventArgs.Empty);
             }
             catch (Exception ex)
             {
-                AppLogger.Error("NEW_AUDIO_CORE_ZIP1_FIX1 | OverlayPlaybackStopped handler error", ex);
+                AppLogger.Error("NEW_AUDIO_CORE | OverlayPlaybackStopped handler error", ex);
             }
         }
 

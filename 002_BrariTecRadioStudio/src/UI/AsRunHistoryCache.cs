@@ -8,8 +8,8 @@ using BrariTecRadioStudio.Services.Ads;
 
 namespace BrariTecRadioStudio.UI;
 
-/// <summary>Parsed, staleness-checked material as-run history (ASYNC_MODEL phase 4 — the
-/// one coherent background data pass). Indexing, front-selection ranking and the day
+/// <summary>Parsed, staleness-checked material as-run history (the one
+/// coherent background data pass). Indexing, front-selection ranking and the day
 /// ledger's stitching all read it through <see cref="MainWindow.BuildMaterialHistory"/>.
 ///
 /// <para><b>Why a cache is necessary:</b> the full file scan re-parses every day's
