@@ -372,14 +372,14 @@ namespace BrariTecRadioStudio.UI
 
             var parts = raw.Split(':');
             if (parts.Length == 2
-                && int.TryParse(parts[0], out var hour)
-                && int.TryParse(parts[1], out var minute2)
-                && hour is >= 0 and < 60
-                && minute2 is >= 0 and < 60)
+                && int.TryParse(parts[0], out var minutes)
+                && int.TryParse(parts[1], out var seconds)
+                && minutes is >= 0 and < 60
+                && seconds is >= 0 and < 60)
             {
                 // The two-part fallback reads its parts as minutes and seconds, so 7:30 gives
                 // 00:07:30.
-                time = new TimeSpan(0, hour, minute2);
+                time = new TimeSpan(0, minutes, seconds);
                 return true;
             }
 

@@ -311,15 +311,15 @@ public partial class MainWindow : Window
     {
         var service = ListService(side);
         var tracks = service.Tracks;
-        var side1 = side == _air.AirSide;
+        var isAirSide = side == _air.AirSide;
         // The anchor is the playing track when this side is braritec and that track is in the list.
         // Otherwise it is the last track this side put braritec.
-        var current = side1 && _playbackService.HasTrackA && AirListController.IndexOf(tracks, _currentTrackPathA) >= 0
+        var current = isAirSide && _playbackService.HasTrackA && AirListController.IndexOf(tracks, _currentTrackPathA) >= 0
             ? _currentTrackPathA
             : _air[side].LastAirPath;
         // If the track is the currently playing one there's nothing to do —
         // it is already braritec.
-        if (side1 && _playbackService.HasTrackA && string.Equals(track.FilePath, _currentTrackPathA, StringComparison.OrdinalIgnoreCase))
+        if (isAirSide && _playbackService.HasTrackA && string.Equals(track.FilePath, _currentTrackPathA, StringComparison.OrdinalIgnoreCase))
         {
             AppendStatus(T("Trenutna pesma već svira; ne može biti postavljena kao sledeća sama sebi."));
             return;

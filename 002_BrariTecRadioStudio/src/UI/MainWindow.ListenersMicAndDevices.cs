@@ -509,7 +509,7 @@ public partial class MainWindow : Window
         // Higher levels come first, and OrderByDescending is stable, so alerts of equal level keep
         // the order they were added in.
         var ordered = _operatorAlerts.OrderByDescending(a => a.Level).ToList();
-        foreach (var a in ordered.Take(3))
+        foreach (var a in ordered.Take(MaxVisibleAlerts))
         {
             // A per-iteration copy is used in the callbacks so that each button acts on its own
             // alert.
@@ -520,8 +520,8 @@ public partial class MainWindow : Window
                 current.Dismissible ? () => ClearOperatorAlert(current.Key) : null));
         }
         // With 5 alerts, 3 are built and the summary tile shows 2 more.
-        if (ordered.Count > 3)
-            OperatorAlertHost.Children.Add(OperatorAlertView.More(this, ordered.Count - 3));
+        if (ordered.Count > MaxVisibleAlerts)
+            OperatorAlertHost.Children.Add(OperatorAlertView.More(this, ordered.Count - MaxVisibleAlerts));
         OperatorAlertHost.Visibility = OperatorAlertHost.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 

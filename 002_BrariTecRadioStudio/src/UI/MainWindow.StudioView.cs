@@ -88,7 +88,7 @@ public partial class MainWindow : Window
         SwitchFadeRadio.IsChecked = _settings.AirSwitchFade;
         SwitchCutRadio.IsChecked = !_settings.AirSwitchFade;
         AutoTimeToggle.IsChecked = _settings.AutoTimeAnnouncementEnabled;
-        SetText(AppVersionText, "BrariTec Studio v1.4.1");
+        SetText(AppVersionText, "BrariTec Studio v" + DisplayVersion);
 
         BrariTecStudio.Ui.CompactListToolbar.Attach(ListAHeader);
         BrariTecStudio.Ui.CompactListToolbar.Attach(ListBHeader);

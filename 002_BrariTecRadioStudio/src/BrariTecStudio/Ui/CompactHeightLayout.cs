@@ -98,7 +98,7 @@ public static class CompactHeightLayout
 
         // The tightest level shrinks decks, buttons and the braritec panel and hides secondary
         // texts.
-        bool href = level == 2;
+        bool tightest = level == 2;
 
         if (F<UniformGrid>("CartwallGrid") is { } grid)
         {
@@ -124,56 +124,56 @@ public static class CompactHeightLayout
             cartHeader.Visibility = level > 0 ? Visibility.Collapsed : Visibility.Visible;
         }
 
-        H("StopBroadcastButton", href ? 32 : 38);
+        H("StopBroadcastButton", tightest ? 32 : 38);
 
         if (F<Border>("BrariTecTab") is { } braritecTab)
         {
-            braritecTab.Padding = href ? new Thickness(22, 4, 22, 5) : new Thickness(26, 6, 26, 8);
+            braritecTab.Padding = tightest ? new Thickness(22, 4, 22, 5) : new Thickness(26, 6, 26, 8);
         }
 
         foreach (string side in new[] { "A", "B" })
         {
             if (F<FrameworkElement>($"Deck{side}Art") is { } art)
             {
-                art.Width = href ? 76 : 104;
-                art.Height = href ? 76 : 104;
+                art.Width = tightest ? 76 : 104;
+                art.Height = tightest ? 76 : 104;
             }
-            H($"Waveform{side}", href ? 28 : 38);
+            H($"Waveform{side}", tightest ? 28 : 38);
             foreach (string button in new[] { "Play", "Stop", "Next" })
             {
-                H($"Deck{side}{button}Button", href ? 36 : 44);
+                H($"Deck{side}{button}Button", tightest ? 36 : 44);
             }
         }
 
         if (F<TextBlock>("BrariTecRemainingText") is { } remaining)
         {
-            remaining.FontSize = href ? 32 : 38;
+            remaining.FontSize = tightest ? 32 : 38;
         }
 
         if (F<Border>("BrariTecPanel") is { } braritec && braritec.Child is Grid braritecGrid)
         {
             if (braritecGrid.RowDefinitions.Count > 0)
             {
-                braritecGrid.RowDefinitions[0].Height = new GridLength(href ? 38 : 46);
+                braritecGrid.RowDefinitions[0].Height = new GridLength(tightest ? 38 : 46);
             }
         }
 
-        H("AirSwitchButton", href ? 28 : 32);
+        H("AirSwitchButton", tightest ? 28 : 32);
 
         foreach (string name in new[] { "BrariTecElapsedText", "BrariTecSwitchCaption" })
         {
             if (F<UIElement>(name) is { } element)
             {
-                element.Visibility = href ? Visibility.Collapsed : Visibility.Visible;
+                element.Visibility = tightest ? Visibility.Collapsed : Visibility.Visible;
             }
         }
 
         foreach (string name in new[] { "SwitchAfterCurrentRadio", "SwitchNowRadio" })
         {
-            H(name, href ? 24 : 28);
+            H(name, tightest ? 24 : 28);
         }
-        H("SwitchFadeRadio", href ? 28 : 32);
-        H("SwitchCutRadio", href ? 28 : 32);
+        H("SwitchFadeRadio", tightest ? 28 : 32);
+        H("SwitchCutRadio", tightest ? 28 : 32);
 
         // Extra information is shown only at level 0.
         Visibility extra = level > 0 ? Visibility.Collapsed : Visibility.Visible;
@@ -199,7 +199,7 @@ public static class CompactHeightLayout
         {
             // Hides the first sibling of the panel holding the big listener count, only if that
             // panel has more than one child.
-            bigPanel.Children[0].Visibility = href ? Visibility.Collapsed : Visibility.Visible;
+            bigPanel.Children[0].Visibility = tightest ? Visibility.Collapsed : Visibility.Visible;
         }
 
         foreach (string name in new[] { "ProcessorAirButtons", "MicDeviceCombo", "LineInStatusText" })
