@@ -578,7 +578,7 @@ namespace BrariTecRadioStudio.Services
                 if (_outB.PlaybackState != PlaybackState.Playing)
                     _outB.Play();
 
-                AppLogger.Info("CUE_PLAY_STOP_FIX_DIAG | PlayB | path=" + Path.GetFileName(_pathB ?? string.Empty) + $"; current={_readerB.CurrentTime}; total={_readerB.TotalTime}; mainVol={_mainOutputVolume:0.000}; cueVol={_cueOutputVolume:0.000}; mainDevice={_mainDevice}; cueDevice={_cueDevice}; mainState={_mainOut?.PlaybackState.ToString() ?? "null"}; cueState={_outB?.PlaybackState.ToString() ?? "null"}");
+                AppLogger.Info("CUE_PLAY_STOP_DIAG | PlayB | path=" + Path.GetFileName(_pathB ?? string.Empty) + $"; current={_readerB.CurrentTime}; total={_readerB.TotalTime}; mainVol={_mainOutputVolume:0.000}; cueVol={_cueOutputVolume:0.000}; mainDevice={_mainDevice}; cueDevice={_cueDevice}; mainState={_mainOut?.PlaybackState.ToString() ?? "null"}; cueState={_outB?.PlaybackState.ToString() ?? "null"}");
             }
         }
 
@@ -1036,7 +1036,7 @@ namespace BrariTecRadioStudio.Services
                     if (overlayPositionNearEnd || overlayClockNearEnd)
                     {
                         _overlayEndQueued = true;
-                        AppLogger.Info($"NEW_AUDIO_CORE_ZIP4_DUCKING_FIX | Overlay end detected | byPosition={overlayPositionNearEnd} | byClock={overlayClockNearEnd} | current={_overlayReader.CurrentTime} | total={_overlayReader.TotalTime}");
+                        AppLogger.Info($"NEW_AUDIO_CORE_DUCKING | Overlay end detected | byPosition={overlayPositionNearEnd} | byClock={overlayClockNearEnd} | current={_overlayReader.CurrentTime} | total={_overlayReader.TotalTime}");
                         AppLogger.BlackBox($"BLACKBOX_OVERLAY_NATURAL_END | path={_pathA}; byPosition={overlayPositionNearEnd}; byClock={overlayClockNearEnd}; current={_overlayReader.CurrentTime}; total={_overlayReader.TotalTime}");
 
                         StopOverlayInternalLocked(raiseStopped: false);
@@ -1049,7 +1049,7 @@ namespace BrariTecRadioStudio.Services
                 else if (_overlayReader == null && _overlayDuckingActive)
                 {
                     // Safety net: never keep A ducked once the overlay reader is gone.
-                    AppLogger.Warn("NEW_AUDIO_CORE_ZIP4_DUCKING_FIX | Overlay ducking was active without overlay reader. Restoring music level.");
+                    AppLogger.Warn("NEW_AUDIO_CORE_DUCKING | Overlay ducking was active without overlay reader. Restoring music level.");
                     _overlayDuckingActive = false;
                     _overlayExpectedEndUtc = DateTime.MinValue;
                     RestoreADuckingLocked(DuckingFadeMilliseconds);
@@ -1187,11 +1187,11 @@ namespace BrariTecRadioStudio.Services
             }
             catch (Exception ex)
             {
-                AppLogger.Warn("CUE_PLAY_STOP_FIX_DIAG | StopB keep-loaded warning: " + ex.Message);
+                AppLogger.Warn("CUE_PLAY_STOP_DIAG | StopB keep-loaded warning: " + ex.Message);
             }
 
             _isBPlaying = false;
-            AppLogger.Info($"CUE_PLAY_STOP_FIX_DIAG | StopB keep loaded for Play | path={Path.GetFileName(_pathB ?? string.Empty)}; current={_readerB.CurrentTime}; total={_readerB.TotalTime}; cueVol={_cueOutputVolume:0.000}; cueDevice={_cueDevice}");
+            AppLogger.Info($"CUE_PLAY_STOP_DIAG | StopB keep loaded for Play | path={Path.GetFileName(_pathB ?? string.Empty)}; current={_readerB.CurrentTime}; total={_readerB.TotalTime}; cueVol={_cueOutputVolume:0.000}; cueDevice={_cueDevice}");
         }
 
         private void RebuildCuePipelineFromCurrentReaderLocked(bool paused)
@@ -1236,7 +1236,7 @@ namespace BrariTecRadioStudio.Services
             _outB.Init(_meterB, false);
             _outB.PlaybackStopped += OutB_PlaybackStopped;
 
-            AppLogger.Info($"CUE_PLAY_STOP_FIX_DIAG | Cue pipeline rebuilt | paused={paused}; path={Path.GetFileName(_pathB ?? string.Empty)}; cueVol={_cueOutputVolume:0.000}; cueDevice={_cueDevice}");
+            AppLogger.Info($"CUE_PLAY_STOP_DIAG | Cue pipeline rebuilt | paused={paused}; path={Path.GetFileName(_pathB ?? string.Empty)}; cueVol={_cueOutputVolume:0.000}; cueDevice={_cueDevice}");
         }
 
         private void StopBInternalLocked(bool disposeReader)

@@ -46,8 +46,8 @@ public partial class AdsWorkspaceWindow : Window
         WsData data = _data;
         AdBlockInfo blockSnapshot = MainWindow.ToAdBlockInfo(_blockDraft);
         // Campaigns are a snapshot too — the user isn't drafting campaigns here, and
-        // off-thread CampaignService would hit a LocalCache it doesn't own (ASYNC_MODEL
-        // rule 2). This is exactly how block-save candidates are captured.
+        // off-thread CampaignService would hit a LocalCache it doesn't own. This is exactly how
+        // block-save candidates are captured.
         var request = new AdAutoFillRequest
         {
             // Keep structural autofill markers out of the next pass; their reasons were

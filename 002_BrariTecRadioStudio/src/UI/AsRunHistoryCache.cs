@@ -18,7 +18,7 @@ namespace BrariTecRadioStudio.UI;
 /// hours stale. The cache invalidates per file on (last write, length), so live-day
 /// growth stays exact: a changed file is re-read, every other day is reused.</para>
 ///
-/// <para>Called only from the background data worker (LocalCache rule 4); the mutex is a
+/// <para>Called only from the background data worker; the mutex is a
 /// cheap extra guard for the sync SelectMaterialAds path reading its own snapshot.</para></summary>
 internal static class AsRunHistoryCache
 {

@@ -71,7 +71,7 @@ public partial class MainWindow : Window
     private AirListController _air;
     private AirSide _lastFocusedListSide;
 
-    // ==================== FASE D: AVISOS AL OPERADOR + CLAVE DE AIRE ====================
+    // ==================== AVISOS AL OPERADOR + CLAVE DE AIRE ====================
     private const string MissedAlertKey = "scheduler-missed";
     private const string SilenceAlertKey = "air-silence";
     private const string DeviceAlertKey = "air-device";
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
     private DateTime _nextBackupCheckUtc;      // próxima copia automática
     private bool _backupRunning;
 
-    // ==================== F2-G+H+I: CARÁTULAS ====================
+    // ==================== CARÁTULAS ====================
     private readonly ArtworkService _artwork = new();
     /// <summary>
     /// Keys are file paths compared without regard to case, so the same file written with different
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
     private CancellationTokenSource? _cueWaveformCts;
     private Window? _diagnosticsWindow;
 
-    // F6+: licencias
+    // licencias
     private readonly LicenseClient _licenseClient = new();
     private LicenseState _currentLicenseState = LicenseState.Unconfigured;
     private bool _licenseUsageAllowed;
