@@ -27,7 +27,7 @@ static class EncoderUi{
 		_=server.RunAsync();
 		// Started with --background the encoder keeps running for the Studio: closing only hides the window until the control pipe asks for shutdown.
 		window.Closing+=(_,e)=>{if(background&&!ShutdownRequested){e.Cancel=true;window.Hide();}};
-		app.Startup+=(_,_)=>{if(!background)window.Show();if(settings.Input.AutoStartEnabledStreams)window.Do(runtime.StartAllAsync);};
+		app.Startup+=(_,_)=>{if(!background)window.Show();if(settings.Input.AutoStartEnabledStreams)window.RunCommand(runtime.StartAllAsync);};
 		int code=app.Run();
 		// Off the UI thread: its dispatcher has stopped, so continuations must not be posted to it.
 		Task.Run(async()=>{server.Dispose();await runtime.DisposeAsync().ConfigureAwait(false);}).GetAwaiter().GetResult();
@@ -94,9 +94,9 @@ sealed class EncoderWindow:Window{
 		Refresh();
 	}
 	string SelectedId=>(streams.SelectedItem as StreamRow)?.Id??string.Empty;
-	Button CommandButton(string text,Func<Task> action){var b=new Button{Content=text,Margin=new Thickness(0,8,8,0),Padding=new Thickness(12,4,12,4)};b.Click+=(_,_)=>Do(action);return b;}
+	Button CommandButton(string text,Func<Task> action){var b=new Button{Content=text,Margin=new Thickness(0,8,8,0),Padding=new Thickness(12,4,12,4)};b.Click+=(_,_)=>RunCommand(action);return b;}
 	/// <summary>Runs a runtime command; a failure goes to the encoder log, which this window lists.</summary>
-	internal async void Do(Func<Task> action){try{await action();}catch(Exception ex){EncoderLog.Write(Log.SafeException(ex));}Refresh();}
+	internal async void RunCommand(Func<Task> action){try{await action();}catch(Exception ex){EncoderLog.Write(Log.SafeException(ex));}Refresh();}
 	void OnLog(string message)=>Dispatcher.InvokeAsync(()=>{log.Add($"{DateTime.Now:HH:mm:ss}  {message}");if(log.Count>500)log.RemoveAt(0);logList.ScrollIntoView(log[^1]);});
 	internal void Accept(StreamProfile profile){
 		var copy=profile.Clone();int at=settings.Streams.FindIndex(p=>string.Equals(p.Id,profile.Id,StringComparison.OrdinalIgnoreCase));

@@ -120,13 +120,13 @@ public static class LiveServerTests
             // test cut the link and count connections.
             profile.Host = "127.0.0.1";
             profile.Port = drop.Port;
-            var ssc = new StreamManager(new SingleItemSource<StreamProfile>(profile), null, new InputSettings { AutoReconnect = true, ReconnectIntervalSeconds = 3 });
-            var rtc = EncoderRuntime.ForManager(ssc);
+            var manager = new StreamManager(new SingleItemSource<StreamProfile>(profile), null, new InputSettings { AutoReconnect = true, ReconnectIntervalSeconds = 3 });
+            var runtime = EncoderRuntime.ForManager(manager);
             var interruptions = new List<string>();
 
             try
             {
-                await rtc.StartAsync("live");
+                await runtime.StartAsync("live");
                 var swR = System.Diagnostics.Stopwatch.StartNew();
                 // 4096 stereo frames of 16-bit samples, i.e. 4096 × 2 channels × 2 bytes = 16384
                 // bytes per block.
@@ -150,10 +150,10 @@ public static class LiveServerTests
                         bufR[i * 4] = (byte)v; bufR[i * 4 + 1] = (byte)(v >> 8);
                         bufR[i * 4 + 2] = (byte)v; bufR[i * 4 + 3] = (byte)(v >> 8);
                     }
-                    ssc.PublishInput(InputMode.Main, bufR);
+                    manager.PublishInput(InputMode.Main, bufR);
                     framesR += 4096;
 
-                    var snap = ssc.Snapshot()[0];
+                    var snap = manager.Snapshot()[0];
                     // Logs only status changes, so the trace shows each transition once.
                     if (snap.Status != lastStatusR)
                     {
@@ -178,7 +178,7 @@ public static class LiveServerTests
                         await Task.Delay(wait);
                 }
 
-                var final = ssc.Snapshot()[0];
+                var final = manager.Snapshot()[0];
                 foreach (var t in interruptions)
                     Console.WriteLine("TRACE | " + t);
                 // Passes only if the stream ended connected, recovered at least twice, and the
@@ -192,7 +192,7 @@ public static class LiveServerTests
                 // Disposing the runtime runs before the proxy is disposed, because `drop` was
                 // declared earlier. The encoder therefore stops before its connection is torn
                 // down.
-                await rtc.DisposeAsync();
+                await runtime.DisposeAsync();
             }
         }
 

@@ -19,7 +19,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using MediaColor = System.Windows.Media.Color;
 using Point = System.Windows.Point;
-using WpfMouseButtons = System.Windows.Forms.MouseButtons;
 
 namespace BrariTecRadioStudio.UI;
 

@@ -454,7 +454,7 @@ public partial class MainWindow : Window
     /// <summary>Prikazuje upozorenje; isti Key zamenjuje prethodni nivo. Dugmad zove uvek operator.</summary>
     private void ShowOperatorAlert(string key, OperatorAlertLevel level, string text,
         string? actionText = null, Action? action = null,
-        string? action2Text = null, Action? action2 = null,
+        string? secondaryActionText = null, Action? secondaryAction = null,
         bool dismissible = true, int autoHideSeconds = 0,
         bool autoClear = false, int autoClearAfterChecks = 0)
     {
@@ -472,8 +472,8 @@ public partial class MainWindow : Window
             existing.Text = text;
             existing.ActionText = actionText;
             existing.Action = action;
-            existing.Action2Text = action2Text;
-            existing.Action2 = action2;
+            existing.SecondaryActionText = secondaryActionText;
+            existing.SecondaryAction = secondaryAction;
             existing.Dismissible = dismissible;
             // An autoHideSeconds of zero or below means the alert stays until it is cleared. Only
             // alerts with a hide time are removed by ExpireOperatorAlerts.
@@ -516,7 +516,7 @@ public partial class MainWindow : Window
             var current = a;
             OperatorAlertHost.Children.Add(OperatorAlertView.Build(this, current.Level, current.Text,
                 current.ActionText, current.Action is null ? null : () => SafeUiAction(current.Action, LanguageManager.T("Greška pri akciji upozorenja")),
-                current.Action2Text, current.Action2 is null ? null : () => SafeUiAction(current.Action2, LanguageManager.T("Greška pri akciji upozorenja")),
+                current.SecondaryActionText, current.SecondaryAction is null ? null : () => SafeUiAction(current.SecondaryAction, LanguageManager.T("Greška pri akciji upozorenja")),
                 current.Dismissible ? () => ClearOperatorAlert(current.Key) : null));
         }
         // With 5 alerts, 3 are built and the summary tile shows 2 more.

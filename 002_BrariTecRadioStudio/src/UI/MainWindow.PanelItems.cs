@@ -67,8 +67,8 @@ namespace BrariTecRadioStudio.UI
         public bool Dismissible { get; set; } = true;
         public string? ActionText { get; set; }
         public Action? Action { get; set; }
-        public string? Action2Text { get; set; }
-        public Action? Action2 { get; set; }
+        public string? SecondaryActionText { get; set; }
+        public Action? SecondaryAction { get; set; }
         public DateTime? HideAtUtc { get; set; }
         public int? HideAtCheck { get; set; }
     }

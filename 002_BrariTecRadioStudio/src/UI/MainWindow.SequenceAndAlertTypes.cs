@@ -50,7 +50,7 @@ internal sealed class AdSequenceContext
 
 internal static class OperatorAlertView
 {
-    public static FrameworkElement Build(FrameworkElement owner, OperatorAlertLevel level, string text, string actionText, Action action, string action2Text, Action action2, Action close)
+    public static FrameworkElement Build(FrameworkElement owner, OperatorAlertLevel level, string text, string actionText, Action action, string secondaryActionText, Action secondaryAction, Action close)
     {
         var critical = level == OperatorAlertLevel.Critical;
         // Critical alerts use the "BrariTec" brush, Warning uses "Warn", and every other level falls
@@ -70,7 +70,7 @@ internal static class OperatorAlertView
         // Dock.Right items stack from the right edge in insertion order. The close button ends up
         // rightmost, then the secondary action, then the primary action. The message text is added
         // last, so it fills the space that remains.
-        AddButton(owner, dock, action2Text, action2, false, critical);
+        AddButton(owner, dock, secondaryActionText, secondaryAction, false, critical);
         AddButton(owner, dock, actionText, action, true, critical);
         var icon = new TextBlock { Text = level == OperatorAlertLevel.Info ? "\uE946" : "\uE7BA", FontFamily = (FontFamily)owner.FindResource("Font.Icon"), FontSize = 20, Foreground = critical ? (Brush)owner.FindResource("OnFill") : stripe, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
         DockPanel.SetDock(icon, Dock.Left);
