@@ -204,8 +204,7 @@ public static class ProtocolTests
             await using var server = new MockShoutcastV1("prava");
             await using var run = await Run(server.Profile("mp3", 128), settings);
             await run.WaitStatus(StreamStatus.AuthFailed, 8);
-            var text = run.Snapshot().StatusText;
-            return text;
+            return run.Snapshot().StatusText;
         });
 
         await Test("Pogrešna lozinka (SHOUTcast v2 NAK Deny) → AUTH FAILED", async () =>
@@ -213,8 +212,7 @@ public static class ProtocolTests
             await using var server = new MockShoutcastV2("korisnik", "prava");
             await using var run = await Run(server.Profile("mp3", 128), settings);
             await run.WaitStatus(StreamStatus.AuthFailed, 8);
-            var text = run.Snapshot().StatusText + " · " + run.Snapshot().ServerResponse;
-            return text;
+            return run.Snapshot().StatusText + " · " + run.Snapshot().ServerResponse;
         });
 
         await Test("Pogrešan port (niko ne sluša) → SERVER UNAVAILABLE „Port odbija“", async () =>
@@ -225,8 +223,7 @@ public static class ProtocolTests
                     Password = "x", Mount = "/live", Codec = "mp3", BitrateKbps = 128 }, settings);
             await run.WaitStatus(StreamStatus.ServerUnavailable, 8);
             Assert(run.Snapshot().StatusText.Contains("Port"), run.Snapshot().StatusText);
-            var text = run.Snapshot().StatusText;
-            return text;
+            return run.Snapshot().StatusText;
         });
 
         await Test("Nepostojeći host → SERVER UNAVAILABLE (DNS)", async () =>
@@ -236,8 +233,7 @@ public static class ProtocolTests
             // .invalid je rezervisan za testove i brzo se odbija; provera je na našoj strani stvarna putanja DNS greške.
             await run.WaitStatus(StreamStatus.ServerUnavailable, 15);
             Assert(run.Snapshot().StatusText.Contains("DNS"), run.Snapshot().StatusText);
-            var text = run.Snapshot().StatusText;
-            return text;
+            return run.Snapshot().StatusText;
         });
 
         await Test("Server prima TCP ali ne odgovara na prijavu → timeout prijave (8 s), bez visenja", async () =>
@@ -257,8 +253,7 @@ public static class ProtocolTests
             await run.WaitStatus(StreamStatus.ServerUnavailable, 14);
             silent.Stop();
             foreach (var c in accepted) c.Dispose();
-            var text = run.Snapshot().StatusText;
-            return text;
+            return run.Snapshot().StatusText;
         });
 
         await Test("Pogrešan tip servera (SHOUTcast v1 prema Icecast portu) → timeout prijave sa uputstvom „tip servera“",
@@ -273,8 +268,7 @@ public static class ProtocolTests
                 await using var run = await Run(profile, settings);
                 await run.WaitStatus(StreamStatus.ServerUnavailable, 14);
                 Assert(run.Snapshot().StatusText.Contains("tip servera"), run.Snapshot().StatusText);
-                var text = run.Snapshot().StatusText;
-                return text;
+                return run.Snapshot().StatusText;
             });
 
         await Test("Pogrešan tip servera (Icecast prema SHOUTcast v1 portu) → odbijeno sa uputstvom o tipu servera",
@@ -291,8 +285,7 @@ public static class ProtocolTests
                 await run.WaitAnyStatus(new[] { StreamStatus.Error, StreamStatus.ConnectionRejected }, 8);
                 Assert(run.Snapshot().StatusText.Contains("SHOUTcast") || run.Snapshot().StatusText.Contains("tip servera"),
                     run.Snapshot().StatusText);
-                var text = run.Snapshot().StatusText;
-                return text;
+                return run.Snapshot().StatusText;
             });
 
         await Test("„Mountpoint in use“ 2× pa slobodan → sam se poveže (ranije: trajno ugašen)", async () =>

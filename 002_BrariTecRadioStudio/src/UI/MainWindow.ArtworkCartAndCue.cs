@@ -617,7 +617,7 @@ namespace BrariTecRadioStudio.UI
             var cts = new CancellationTokenSource();
             _cueWaveformCts = cts;
             // Peaks are computed off the UI thread at 600 points.
-            _ = Task.Run(() => ComputeWaveformPeaks(path, 600, cts.Token), cts.Token).ContinueWith(task =>
+            _ = Task.Run(() => ComputeWaveformPeaks(path, WaveformPoints, cts.Token), cts.Token).ContinueWith(task =>
             {
                 // Cancelled, faulted or empty results are dropped silently.
                 if (task.Status != TaskStatus.RanToCompletion || task.Result is null)
