@@ -71,12 +71,12 @@ public sealed class MultibandBandViewModel:INotifyPropertyChanged {
         set {var s=_chain.State;var m=s.Multiband??MultibandState.Default;_chain.State=s with{Multiband=m.WithBand(_index,m.Band(_index) with{Enabled=value})};Refresh();}
     }
     public MultibandParameter[] Parameters{get;}
-    private string _gain=LanguageManager.T("GR — bypass");
+    private string _gainReductionText=LanguageManager.T("GR — bypass");
     /// <summary>
     /// Bypass text is shown whenever the chain is globally bypassed or this band is off, whatever
     /// the last meter reading was.
     /// </summary>
-    public string GainReduction=>_chain.State.GlobalBypass||!Enabled?LanguageManager.T("GR — bypass"):_gain;
+    public string GainReduction=>_chain.State.GlobalBypass||!Enabled?LanguageManager.T("GR — bypass"):_gainReductionText;
     /// <summary>
     /// Each parameter reads and writes only band _index inside the whole MultibandState. The other
     /// bands and the crossovers carry through unchanged.
@@ -87,7 +87,7 @@ public sealed class MultibandBandViewModel:INotifyPropertyChanged {
     /// The event is raised only when the formatted text changes. Small meter jitter below 0.05 dB
     /// therefore causes no UI update.
     /// </summary>
-    public void SetMeter(double reduction,bool processing){var s=processing?$"GR  {reduction:0.0} dB":LanguageManager.T("GR — bypass");if(_gain==s)return;_gain=s;PropertyChanged?.Invoke(this,new PropertyChangedEventArgs(nameof(GainReduction)));}
+    public void SetMeter(double reduction,bool processing){var s=processing?$"GR  {reduction:0.0} dB":LanguageManager.T("GR — bypass");if(_gainReductionText==s)return;_gainReductionText=s;PropertyChanged?.Invoke(this,new PropertyChangedEventArgs(nameof(GainReduction)));}
     public event PropertyChangedEventHandler? PropertyChanged;
 }
 public sealed class MultibandViewModel:INotifyPropertyChanged {
